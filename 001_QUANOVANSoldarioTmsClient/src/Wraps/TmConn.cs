@@ -438,18 +438,10 @@ namespace QUANOVAN.Soldario.TmsClient.Wraps
 		public static TmCommandReturnCode ControlByStatus(int cid, short Ch, short RTU, short Point, short Cmd)
 		{
 			short retValue = tmcControlByStatus(cid, Ch, RTU, Point, Cmd);
-			TmCommandReturnCode retCode;
-			try
-			{
-				// The numeric return value is mapped by its enum name. Any value with no
-				// TmCommandReturnCode member becomes Error_UNKNOWN.
-				retCode = (TmCommandReturnCode)Enum.Parse(typeof(TmCommandReturnCode), retValue.ToString(), true);
-			}
-			catch
-			{
-				retCode = TmCommandReturnCode.Error_UNKNOWN;
-			}
-			return retCode;
+			// Any value with no TmCommandReturnCode member becomes Error_UNKNOWN.
+			if (!Enum.IsDefined(typeof(TmCommandReturnCode), (int)retValue))
+				return TmCommandReturnCode.Error_UNKNOWN;
+			return (TmCommandReturnCode)retValue;
 		}
 
 		//SATPI void tmcRegEvent (int cid, TEvent& tmEvent);
