@@ -1,0 +1,416 @@
+// Stand-in for GoDiagram (Northwoods.Go): selection, input and the tools of a view.
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Linq;
+using System.Windows.Forms;
+
+namespace Northwoods.Go
+{
+    /// <summary>
+    /// What the last mouse or key event of a view was.
+    /// </summary>
+    public class GoInputEventArgs : EventArgs
+    {
+        public MouseButtons Buttons { get; set; }
+        public Point ViewPoint { get; set; }
+        public PointF DocPoint { get; set; }
+        public bool Alt { get; set; }
+        public bool Control { get; set; }
+        public bool Shift { get; set; }
+        public Keys Key { get; set; }
+        public int Delta { get; set; }
+    }
+
+    /// <summary>
+    /// The selected objects of a view; the first selected is the primary one.
+    /// </summary>
+    public class GoSelection : IGoCollection
+    {
+        private readonly List<GoObject> _objects = new List<GoObject>();
+        private readonly Dictionary<GoObject, IGoHandle> _handles = new Dictionary<GoObject, IGoHandle>();
+
+        public GoSelection(GoView view)
+        {
+            View = view;
+        }
+
+        public GoView View { get; private set; }
+
+        public int Count
+        {
+            get { return _objects.Count; }
+        }
+
+        public GoObject Primary
+        {
+            get { return _objects.Count > 0 ? _objects[0] : null; }
+        }
+
+        public bool Contains(GoObject obj)
+        {
+            return _objects.Contains(obj);
+        }
+
+        /// <summary>
+        /// Makes obj the only selected object.
+        /// </summary>
+        public void Select(GoObject obj)
+        {
+            Clear();
+            Add(obj);
+        }
+
+        public void Add(GoObject obj)
+        {
+            if (obj == null || _objects.Contains(obj))
+                return;
+            _objects.Add(obj);
+            obj.AddSelectionHandles(this, obj);
+            View.Invalidate();
+        }
+
+        public void Remove(GoObject obj)
+        {
+            if (_objects.Remove(obj))
+            {
+                obj.RemoveSelectionHandles(this);
+                View.Invalidate();
+            }
+        }
+
+        public void Clear()
+        {
+            foreach (var obj in _objects.ToList())
+                Remove(obj);
+        }
+
+        public virtual IGoHandle CreateBoundingHandle(GoObject obj, GoObject selectedObj)
+        {
+            return new GoHandle(selectedObj);
+        }
+
+        internal void AddHandle(GoObject obj, IGoHandle handle)
+        {
+            if (handle != null)
+                _handles[obj] = handle;
+        }
+
+        internal void RemoveHandle(GoObject obj)
+        {
+            _handles.Remove(obj);
+        }
+
+        internal IEnumerable<GoObject> HandledObjects
+        {
+            get { return _handles.Keys.ToList(); }
+        }
+
+        public IEnumerator<GoObject> GetEnumerator()
+        {
+            return _objects.ToList().GetEnumerator();
+        }
+
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
+    }
+
+    /// <summary>
+    /// Handles the input of a view while it is the view's current tool.
+    /// </summary>
+    [Serializable]
+    public class GoTool : IGoTool
+    {
+        [NonSerialized] private readonly GoView _view;
+
+        protected GoTool(GoView view)
+        {
+            _view = view;
+        }
+
+        public GoView View
+        {
+            get { return _view; }
+        }
+
+        public GoInputEventArgs LastInput
+        {
+            get { return _view.LastInput; }
+        }
+
+        public bool Started { get; set; }
+
+        public GoSelection Selection
+        {
+            get { return _view.Selection; }
+        }
+
+        /// <summary>
+        /// Hands the view back to its default tool.
+        /// </summary>
+        public void StopTool()
+        {
+            if (_view.Tool == this && _view.DefaultTool != this)
+                _view.Tool = null;
+        }
+
+        public virtual bool CanStart()
+        {
+            return true;
+        }
+
+        public virtual void Start()
+        {
+        }
+
+        public virtual void Stop()
+        {
+        }
+
+        public virtual void DoMouseDown()
+        {
+        }
+
+        public virtual void DoMouseMove()
+        {
+        }
+
+        public virtual void DoMouseUp()
+        {
+        }
+
+        public virtual void DoMouseWheel()
+        {
+            _view.DoWheel(LastInput);
+        }
+
+        public virtual void DoKeyDown()
+        {
+        }
+
+        public virtual bool DoClick(GoInputEventArgs evt)
+        {
+            return false;
+        }
+    }
+
+    /// <summary>
+    /// The default tool: it starts the first mouse-down tool that can start, selects what is
+    /// clicked, and handles Delete, Ctrl+Z, Ctrl+Y and the scrolling keys.
+    /// </summary>
+    [Serializable]
+    public class GoToolManager : GoTool
+    {
+        public GoToolManager(GoView view)
+            : base(view)
+        {
+        }
+
+        public override void DoMouseDown()
+        {
+            foreach (var tool in View.MouseDownTools.OfType<GoTool>())
+            {
+                if (tool.CanStart())
+                {
+                    View.Tool = tool;
+                    tool.DoMouseDown();
+                    return;
+                }
+            }
+            var picked = View.PickObject(true, false, LastInput.DocPoint, true);
+            if (picked == null)
+                Selection.Clear();
+            else
+                Selection.Select(picked);
+        }
+
+        public override void DoKeyDown()
+        {
+            var e = LastInput;
+            var undoManager = View.Document.UndoManager;
+            if (e.Key == Keys.Delete)
+                View.EditDelete();
+            else if (e.Control && e.Key == Keys.Z && undoManager != null)
+                undoManager.Undo();
+            else if (e.Control && e.Key == Keys.Y && undoManager != null)
+                undoManager.Redo();
+            else if (e.Key == Keys.Escape)
+                Selection.Clear();
+            else if (e.Key == Keys.Left) View.ScrollLine(-1, 0);
+            else if (e.Key == Keys.Right) View.ScrollLine(1, 0);
+            else if (e.Key == Keys.Up) View.ScrollLine(0, -1);
+            else if (e.Key == Keys.Down) View.ScrollLine(0, 1);
+            else if (e.Key == Keys.PageUp) View.ScrollPage(0, -1);
+            else if (e.Key == Keys.PageDown) View.ScrollPage(0, 1);
+            View.Invalidate();
+        }
+    }
+
+    /// <summary>
+    /// A right click shows the clicked object's context menu, asking the object and then its
+    /// parents.
+    /// </summary>
+    internal class GoToolContext : GoTool
+    {
+        public GoToolContext(GoView view)
+            : base(view)
+        {
+        }
+
+        public override bool CanStart()
+        {
+            return LastInput.Buttons == MouseButtons.Right;
+        }
+
+        public override void DoMouseUp()
+        {
+            var picked = View.PickObject(true, false, LastInput.DocPoint, false);
+            StopTool();
+            for (var o = picked; o != null; o = o.Parent)
+            {
+                var selectable = o;
+                while (!selectable.Selectable && selectable.Parent != null)
+                    selectable = selectable.Parent;
+                var menu = o.GetContextMenuStrip(View);
+                if (menu != null)
+                {
+                    View.Selection.Select(selectable);
+                    menu.Show(View, LastInput.ViewPoint);
+                    return;
+                }
+            }
+        }
+    }
+
+    /// <summary>
+    /// Dragging from a port that starts links to another port draws a new link of the view's
+    /// link class, when the first port accepts the second.
+    /// </summary>
+    internal class GoToolLinkingNew : GoTool
+    {
+        private GoPort _from;
+
+        public GoToolLinkingNew(GoView view)
+            : base(view)
+        {
+        }
+
+        public PointF? CurrentPoint { get; private set; }
+
+        public GoPort FromPort
+        {
+            get { return _from; }
+        }
+
+        public override bool CanStart()
+        {
+            if (LastInput.Buttons != MouseButtons.Left || LastInput.Alt)
+                return false;
+            var port = View.PickPort(LastInput.DocPoint);
+            return port != null && port.IsValidFrom;
+        }
+
+        public override void Start()
+        {
+            _from = View.PickPort(LastInput.DocPoint);
+            CurrentPoint = LastInput.DocPoint;
+        }
+
+        public override void DoMouseMove()
+        {
+            CurrentPoint = LastInput.DocPoint;
+            View.Invalidate();
+        }
+
+        public override void DoMouseUp()
+        {
+            var to = View.PickPort(LastInput.DocPoint);
+            var from = _from;
+            CurrentPoint = null;
+            StopTool();
+            if (from == null || to == null || !from.IsValidLink(to))
+                return;
+            var link = (GoLabeledLink)Activator.CreateInstance(View.NewLinkClass);
+            View.StartTransaction();
+            link.FromPort = from;
+            link.ToPort = to;
+            View.Document.Add(link);
+            link.CalculateRoute();
+            View.FinishTransaction("New Link");
+            View.Selection.Select(link);
+        }
+
+        public override void Stop()
+        {
+            CurrentPoint = null;
+            View.Invalidate();
+        }
+    }
+
+    /// <summary>
+    /// Pressing on a selectable object selects it; dragging moves the selected nodes.
+    /// </summary>
+    internal class GoToolDragging : GoTool
+    {
+        private PointF _last;
+        private bool _moved;
+
+        public GoToolDragging(GoView view)
+            : base(view)
+        {
+        }
+
+        public override bool CanStart()
+        {
+            return LastInput.Buttons == MouseButtons.Left && View.PickObject(true, false, LastInput.DocPoint, true) != null;
+        }
+
+        public override void Start()
+        {
+            var picked = View.PickObject(true, false, LastInput.DocPoint, true);
+            if (!Selection.Contains(picked))
+            {
+                if (LastInput.Control) Selection.Add(picked);
+                else Selection.Select(picked);
+            }
+            _last = LastInput.DocPoint;
+            _moved = false;
+        }
+
+        public override void DoMouseMove()
+        {
+            var p = LastInput.DocPoint;
+            float dx = p.X - _last.X, dy = p.Y - _last.Y;
+            var primary = Selection.Primary;
+            var grid = View.BackgroundGrid;
+            if (primary != null && grid.SnapDrag == GoViewSnapStyle.Jump && grid.CellSize.Width > 0 && grid.CellSize.Height > 0)
+            {
+                var target = new PointF(primary.Position.X + dx, primary.Position.Y + dy);
+                var snapped = grid.Snap(target);
+                dx = snapped.X - primary.Position.X;
+                dy = snapped.Y - primary.Position.Y;
+            }
+            if (dx == 0 && dy == 0)
+                return;
+            if (!_moved)
+            {
+                View.StartTransaction();
+                _moved = true;
+            }
+            foreach (var obj in Selection.Where(o => !(o is IGoLink)).ToList())
+                obj.Position = new PointF(obj.Position.X + dx, obj.Position.Y + dy);
+            _last = new PointF(_last.X + dx, _last.Y + dy);
+            View.Invalidate();
+        }
+
+        public override void DoMouseUp()
+        {
+            if (_moved)
+                View.FinishTransaction("Move Selection");
+            _moved = false;
+            StopTool();
+        }
+    }
+}

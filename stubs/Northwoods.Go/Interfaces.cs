@@ -1,0 +1,171 @@
+// Stand-in for GoDiagram (Northwoods.Go): the interfaces, small collections and enums.
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Northwoods.Go
+{
+    public interface IGoGraphPart
+    {
+        GoObject GoObject { get; }
+    }
+
+    public interface IGoPort : IGoGraphPart
+    {
+        IGoNode Node { get; }
+        GoLinkList Links { get; }
+    }
+
+    public interface IGoLink : IGoGraphPart
+    {
+        IGoPort FromPort { get; set; }
+        IGoPort ToPort { get; set; }
+        IGoNode FromNode { get; }
+        IGoNode ToNode { get; }
+    }
+
+    public interface IGoNode : IGoGraphPart
+    {
+        GoLinkList Links { get; }
+        GoPortList Ports { get; }
+    }
+
+    public interface IGoRoutable
+    {
+        void CalculateRoute();
+    }
+
+    public interface IGoCollection : IEnumerable<GoObject>
+    {
+        int Count { get; }
+    }
+
+    public interface IGoHandle
+    {
+        GoObject SelectedObject { get; }
+    }
+
+    public interface IGoUndoableEdit
+    {
+        string PresentationName { get; }
+        void Undo();
+        void Redo();
+    }
+
+    public interface IGoTool
+    {
+        bool CanStart();
+    }
+
+    /// <summary>
+    /// A snapshot of the links at a port or node, in the order they were attached.
+    /// </summary>
+    public class GoLinkList : IEnumerable<IGoLink>
+    {
+        private readonly List<IGoLink> _links;
+
+        internal GoLinkList(IEnumerable<IGoLink> links)
+        {
+            _links = links.ToList();
+        }
+
+        public int Count
+        {
+            get { return _links.Count; }
+        }
+
+        /// <summary>
+        /// The earliest attached link, or null.
+        /// </summary>
+        public IGoLink First
+        {
+            get { return _links.Count > 0 ? _links[0] : null; }
+        }
+
+        public IEnumerator<IGoLink> GetEnumerator()
+        {
+            return _links.GetEnumerator();
+        }
+
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
+    }
+
+    /// <summary>
+    /// A snapshot of a node's ports in child order.
+    /// </summary>
+    public class GoPortList : IEnumerable<IGoPort>
+    {
+        private readonly List<IGoPort> _ports;
+
+        internal GoPortList(IEnumerable<IGoPort> ports)
+        {
+            _ports = ports.ToList();
+        }
+
+        public int Count
+        {
+            get { return _ports.Count; }
+        }
+
+        public IEnumerator<IGoPort> GetEnumerator()
+        {
+            return _ports.GetEnumerator();
+        }
+
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
+    }
+
+    public enum GoStrokeStyle
+    {
+        Line,
+        RoundedLine,
+        RoundedLineWithJumpOvers,
+    }
+
+    public enum GoPortStyle
+    {
+        None,
+        Ellipse,
+        Rectangle,
+    }
+
+    public enum GoViewGridStyle
+    {
+        None,
+        Dot,
+        Cross,
+        Line,
+    }
+
+    public enum GoViewSnapStyle
+    {
+        None,
+        Jump,
+    }
+
+    [System.Flags]
+    public enum GoViewDisableKeys
+    {
+        None = 0,
+        Page = 1,
+        Home = 2,
+        End = 4,
+        ArrowScroll = 8,
+    }
+}
+
+namespace Northwoods.Go.Draw
+{
+    /// <summary>
+    /// The drawing add-on is not part of the stand-in; this type only lets the namespace exist.
+    /// </summary>
+    public static class GoDrawPlaceholder
+    {
+    }
+}
