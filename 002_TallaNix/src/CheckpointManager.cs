@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using TallaNix.Forms;
+using TallaNix.Io;
 using TallaNix.Ui.Canvas;
 using System.Windows.Forms;
 using System.Drawing;

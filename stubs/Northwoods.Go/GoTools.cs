@@ -273,7 +273,7 @@ namespace Northwoods.Go
                 var selectable = o;
                 while (!selectable.Selectable && selectable.Parent != null)
                     selectable = selectable.Parent;
-                var menu = o.GetContextMenuStrip(View);
+                var menu = View.GetContextMenu(o);
                 if (menu != null)
                 {
                     View.Selection.Select(selectable);

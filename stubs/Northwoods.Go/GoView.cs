@@ -388,6 +388,14 @@ namespace Northwoods.Go
             return best;
         }
 
+        /// <summary>
+        /// The context menu shown for an object on a right click: the object's own.
+        /// </summary>
+        public virtual ContextMenuStrip GetContextMenu(GoObject obj)
+        {
+            return obj.GetContextMenuStrip(this);
+        }
+
         public void StartTransaction()
         {
             _document.StartTransaction();
@@ -405,13 +413,16 @@ namespace Northwoods.Go
         {
             if (Selection.Count == 0)
                 return;
+            StartTransaction();
             var args = new CancelEventArgs();
             var handler = SelectionDeleting;
             if (handler != null)
                 handler(this, args);
             if (args.Cancel)
+            {
+                FinishTransaction("Delete");
                 return;
-            StartTransaction();
+            }
             foreach (var obj in Selection.ToList())
             {
                 var node = obj as GoNode;

@@ -233,7 +233,7 @@ namespace TallaNix.Forms
                 }
             else
                 {
-                node = ChoiceItemForm.Execute<UnitNode>(this.Text, list);
+                using (var choice = new ChoiceItemForm2<UnitNode>()) node = choice.Execute(this.Text, list, System.Drawing.Point.Empty);
                 if (node == null) return;
                 }
             

@@ -383,7 +383,7 @@ namespace TallaNix.Io {
       string curFileRelativeServerPath = _infr.GetServerRelativeTmsPath(fileName);
       // Uploads happen only after the local union file has been replaced, so the server gets the
       // finished merge.
-      _infr.WriteServerFile(curFileRelativeServerPath, curFilePath, overwrite: true);
+      _infr.WriteServerFile(curFileRelativeServerPath, curFilePath, updateLocalFileTime: true);
     }
 
     private SchemeInterface ReadMailSubstation(XmlReader reader) {

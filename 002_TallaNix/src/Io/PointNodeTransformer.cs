@@ -54,7 +54,7 @@ namespace TallaNix.Io
         public override object Allocate()
             {
             // Label and ports are not added here; they come from Initialize and the stored data.
-            var node = new PointNode(addDefaultLabel: false, addDefaultPorts: false);
+            var node = new PointNode(false, false);
             node.Initializing = true;
             // Updates stay suspended until ConsumeObjectFinish resets both flags.
             node.SuspendsUpdates = true;

@@ -80,7 +80,7 @@ namespace TallaNix.Io
 
                     // The end segment length is written only when it differs from the default,
                     // keeping files small; on load a missing "len" means 10.
-                    int II = p.Port.EndSegmentLengthAsInteger();
+                    int II = (int)Math.Round( p.Port.EndSegmentLength );
 
                     if( II != EndSegmentLengthDefault )
                         WriteAttrVal( "len", II );

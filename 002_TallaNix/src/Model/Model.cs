@@ -160,8 +160,8 @@ namespace TallaNix.Model {
 			set { _name = value; }
 		}
 
-		SubBus _tmpMap;
-		public SubBus TmpMap {
+		UnitZone _tmpMap;
+		public UnitZone TmpMap {
 			get { return _tmpMap; }
 			set { _tmpMap = value; }
 		}
@@ -218,8 +218,8 @@ namespace TallaNix.Model {
 			set { _voltageInVolts = value; }
 		}
 
-		SubPoint _tmpMap;
-		public SubPoint TmpMap {
+		UnitZonePoint _tmpMap;
+		public UnitZonePoint TmpMap {
 			get { return _tmpMap; }
 			set { _tmpMap = value; }
 		}

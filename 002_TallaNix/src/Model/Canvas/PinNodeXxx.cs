@@ -3,7 +3,6 @@ using System.Drawing;
 
 using Northwoods.Go;
 
-using TallaNix.Base;
 using TallaNix.Ui.Canvas;
 
 namespace TallaNix.Model.Canvas

@@ -422,7 +422,7 @@ namespace TallaNix.Model.Canvas
             // Name "A", 110 V and no links give ["n1=A", "vl=110"].
             props.Add("vl=" + VoltageInVolts);
 
-            var links = Links.ToServerModelValue();
+            var links = Utils.ToServerModelValue(Links);
             // Links are written only when there is at least one, comma-separated.
             if (links.Count > 0) props.Add("links=" + string.Join(",", links));
 

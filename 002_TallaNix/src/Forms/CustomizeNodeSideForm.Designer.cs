@@ -1,6 +1,6 @@
 namespace TallaNix.Forms
 {
-	partial class CustomizeSubNodeForm
+	partial class CustomizeNodeSideForm
 	{
 		/// <summary>
 		/// Required designer variable.
@@ -126,7 +126,7 @@ namespace TallaNix.Forms
 			this.moveUpToolStripButton.Text = "Переместить вверх";
 			this.moveUpToolStripButton.Click += new System.EventHandler(this.moveUpToolStripButton_Click);
 			// 
-			// CustomizeSubNodeForm
+			// CustomizeNodeSideForm
 			// 
 			this.AutoScaleDimensions = new System.Drawing.SizeF(8F, 16F);
 			this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
@@ -135,7 +135,7 @@ namespace TallaNix.Forms
 			this.Margin = new System.Windows.Forms.Padding(4);
 			this.MaximizeBox = false;
 			this.MinimizeBox = false;
-			this.Name = "CustomizeSubNodeForm";
+			this.Name = "CustomizeNodeSideForm";
 			this.ShowInTaskbar = false;
 			this.StartPosition = System.Windows.Forms.FormStartPosition.CenterParent;
 			this.Text = "Настройка узла";

@@ -7,18 +7,18 @@ using Northwoods.Go;
 
 namespace TallaNix.Forms
 {
-	public partial class CustomizeSubNodeForm : Form
+	public partial class CustomizeNodeSideForm : Form
 	{
 		#region Item
 		/// <summary>
-		/// Grid row for one SubPoint. EndSegmentLength is copied at load, so edits in the grid
+		/// Grid row for one UnitZonePoint. EndSegmentLength is copied at load, so edits in the grid
 		/// reach the port only when Apply is pressed.
 		/// </summary>
 		class Item
 		{
 			#region Properties
 
-			public SubPoint Point { get; set; }
+			public UnitZonePoint Point { get; set; }
 			public string Caption { get { return String.Format("{0}", Point.BayName); } }
 			public int VoltageInVolts { get { return Point.VoltageInVolts; } }
 			public int Side { get; set; }
@@ -45,12 +45,12 @@ namespace TallaNix.Forms
 
 		#region Fields
 		AppInfrastructure _infr;
-		SubNode _node;
+		UnitNode _node;
 		ItemCollection _items;
 		#endregion
 
 		#region Init & Dispose
-		private CustomizeSubNodeForm()
+		private CustomizeNodeSideForm()
 		{
 			_infr = AppInfrastructure.Instance;
 
@@ -81,11 +81,11 @@ namespace TallaNix.Forms
 		/// Modal. The dialog result is not used, so port changes come only from Apply, and closing
 		/// keeps whatever was already applied.
 		/// </summary>
-		public static void Execute(SubNode node)
+		public static void Execute(UnitNode node, UnitZone zone)
 		{
-			using (CustomizeSubNodeForm f = new CustomizeSubNodeForm())
+			using (CustomizeNodeSideForm f = new CustomizeNodeSideForm())
 			{
-				f.Initialize(node);
+				f.Initialize(node, zone);
 
 				DialogResult dr = f.ShowDialog();
 			}
@@ -95,16 +95,16 @@ namespace TallaNix.Forms
 
 		#region Usage
 
-		private void Initialize(SubNode node)
+		private void Initialize(UnitNode node, UnitZone zone)
 		{
 			_node = node;
 
 			_items = new ItemCollection();
-			IEnumerator<SubPoint> e = node.GetPointEnumerator();
+			IEnumerator<UnitZonePoint> e = node.GetPointEnumerator(zone);
 			while (e.MoveNext())
 			{
-				SubPoint sp = e.Current;
-				SubNode.Port p = sp.Port;
+				UnitZonePoint sp = e.Current;
+				UnitNode.Port p = sp.Port;
 
 				Item i = new Item()
 				{
@@ -222,8 +222,8 @@ namespace TallaNix.Forms
 
 			foreach (Item i in _items)
 			{
-				SubPoint sp = i.Point;
-				SubNode.Port p = sp.Port;
+				UnitZonePoint sp = i.Point;
+				UnitNode.Port p = sp.Port;
 
 				p.EndSegmentLength = i.EndSegmentLength;
 

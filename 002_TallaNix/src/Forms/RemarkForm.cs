@@ -1,0 +1,36 @@
+using System.Drawing;
+using System.Windows.Forms;
+
+namespace TallaNix.Forms
+{
+    /// <summary>
+    /// Asks for the remark of a manual checkpoint.
+    /// </summary>
+    public class RemarkForm : Form
+    {
+        private readonly TextBox _remark = new TextBox { Location = new Point(10, 30), Width = 340 };
+
+        private RemarkForm()
+        {
+            Text = "Контрольная точка";
+            FormBorderStyle = FormBorderStyle.FixedDialog;
+            MaximizeBox = MinimizeBox = false;
+            StartPosition = FormStartPosition.CenterParent;
+            ClientSize = new Size(360, 100);
+            var ok = new Button { Text = "OK", DialogResult = DialogResult.OK, Location = new Point(190, 65) };
+            var cancel = new Button { Text = "Отмена", DialogResult = DialogResult.Cancel, Location = new Point(275, 65) };
+            Controls.AddRange(new Control[] { new Label { Text = "Примечание", Location = new Point(10, 8), AutoSize = true }, _remark, ok, cancel });
+            AcceptButton = ok;
+            CancelButton = cancel;
+        }
+
+        /// <summary>
+        /// The remark entered, or null when cancelled.
+        /// </summary>
+        public static string Execute()
+        {
+            using (var form = new RemarkForm())
+                return form.ShowDialog() == DialogResult.OK ? form._remark.Text : null;
+        }
+    }
+}
