@@ -18,7 +18,7 @@ SHELL = /bin/bash
 # Windows need a display: xvfb-run gives one where there is none.
 GUI = $(if $(DISPLAY),,xvfb-run -a)
 
-.PHONY: all build native server test example-tms example-winforms clean
+.PHONY: all build native server test run run-offline example-tms example-winforms clean
 
 all: build
 
@@ -40,6 +40,9 @@ server:
 build: native
 	$(DOTNET) build TallaNix.sln -nologo -v q
 
+# TallaNix builds its paths with '\'; Mono reads them as '/' with this setting.
+export MONO_IOMAP = all
+
 # Fails when a test fails; the last line counts them as "N passed, N failed".
 test: build
 	$(GUI) $(MONO) $(XUNIT) bin/Tests/Tests.dll -parallel none -noshadow | tee bin/test-output.txt; \
@@ -47,6 +50,14 @@ test: build
 	sed -n 's/.*Total: \([0-9]*\), Errors: \([0-9]*\), Failed: \([0-9]*\), Skipped: \([0-9]*\).*/\1 \2 \3 \4/p' bin/test-output.txt | \
 	  while read t e f k; do echo "xunit: $$((t-e-f-k)) passed, $$((e+f)) failed, $$k skipped"; done; \
 	exit $$rc
+
+# TallaNix online, against the stand-in's default server folder.
+run: build server
+	$(GUI) $(MONO) bin/TallaNix/TallaNix.exe --server=localhost --tms=TMS --connection=stand-in
+
+# TallaNix offline: every file in its data folder.
+run-offline: build
+	$(GUI) $(MONO) bin/TallaNix/TallaNix.exe --offline
 
 example-tms: build server
 	$(MONO) bin/TmsClientExample/TmsClientExample.exe

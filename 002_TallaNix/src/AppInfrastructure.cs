@@ -279,6 +279,12 @@ namespace TallaNix
 
                 EnsureInitialDirectories();
                 EnsureInitialFiles();
+
+                // Other users holding the topology file are shown; the grab is released in Dispose.
+                IList<string> holders;
+                if (!CfShare.TryEditGrab(ServerIdentity, GetGrabTarget(), CurrentUserString, out holders))
+                    MessageBoxUtils.ShowList((System.Collections.IList)holders, "Схема уже открыта для редактирования:");
+                _grabClient = CurrentUserString;
             }
             else {
                 EnsureInitialDirectories();
@@ -868,10 +874,19 @@ namespace TallaNix
             UserSettingsChanged.Raise(null, null);
         }
 
+        private string GetUserSettingsFileName() {
+            return Path.Combine(GetSettingsPath(), "UserSettings.json");
+        }
+
         private void LoadUserSettings() {
+            var fileName = GetUserSettingsFileName();
+            if (File.Exists(fileName))
+                UserSettings = JsonConvert.DeserializeObject<UserSettings>(File.ReadAllText(fileName)) ?? new UserSettings();
         }
 
         internal void SaveUserSettings() {
+            if (IfaceDataPath != null)
+                File.WriteAllText(GetUserSettingsFileName(), JsonConvert.SerializeObject(UserSettings, Formatting.Indented));
         }
 
         /// <summary>

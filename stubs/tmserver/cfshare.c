@@ -88,6 +88,15 @@ static void remote_path(char *out, const char *in)
 		snprintf(out, TMS_PATH, "%s/CfShare/%s", tms_root(), buf);
 }
 
+/* A local path with '\' read as '/', as the Windows library reads it. */
+static void local_path(char *out, const char *in)
+{
+	tms_copy(out, TMS_PATH, in);
+	for (char *p = out; *p; p++)
+		if (*p == '\\')
+			*p = '/';
+}
+
 /* 2 when the file is missing in an existing folder, 3 when its folder is missing too. */
 static uint32_t missing_code(const char *path)
 {
@@ -398,7 +407,9 @@ int cfsFileGet(uint32_t connid, const char *remote, const char *local, uint32_t 
 		return set_err(perr, err, maxerrs, errno_code(full), "file not found");
 	if (!S_ISREG(st.st_mode))
 		return set_err(perr, err, maxerrs, ERROR_ACCESS_DENIED, "not a file");
-	if (local == NULL || copy_file(full, local) != 0)
+	char dest[TMS_PATH];
+	local_path(dest, local ? local : "");
+	if (local == NULL || copy_file(full, dest) != 0)
 		return set_err(perr, err, maxerrs, ERROR_ACCESS_DENIED, "cannot write the local file");
 	if (ft)
 		*ft = mtime_of(&st);
@@ -412,9 +423,11 @@ int cfsFilePut(uint32_t connid, const char *remote, const char *local, uint32_t 
 	if (!check_conn(connid, perr, err, maxerrs))
 		return 0;
 	remote_path(full, remote ? remote : "");
-	if (local == NULL || access(local, R_OK) != 0)
+	char src[TMS_PATH];
+	local_path(src, local ? local : "");
+	if (local == NULL || access(src, R_OK) != 0)
 		return set_err(perr, err, maxerrs, ERROR_FILE_NOT_FOUND, "cannot read the local file");
-	if (copy_file(local, full) != 0)
+	if (copy_file(src, full) != 0)
 		return set_err(perr, err, maxerrs, ERROR_ACCESS_DENIED, "cannot write the remote file");
 	return set_err(perr, err, maxerrs, 0, NULL);
 }

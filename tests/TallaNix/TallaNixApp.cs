@@ -1,0 +1,98 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using TallaNix;
+using TallaNix.Model.Canvas;
+
+namespace Tests.TallaNix
+{
+    /// <summary>
+    /// TallaNix as Program starts it, offline or online against a stand-in server folder, with
+    /// its data folder moved to a temporary one, and its main form loaded (not shown).
+    /// </summary>
+    public sealed class TallaNixApp : IDisposable
+    {
+        public AppInfrastructure Infr { get; private set; }
+        public MainForm Form { get; private set; }
+        public string DataPath { get; private set; }
+
+        public TallaNixApp(params string[] args)
+        {
+            var commandLine = CommandLineArgs.Parse(args.Length == 0 ? new[] { "--offline" } : args);
+            Program.IsOfflineTest = commandLine.IsOfflineTest;
+            Infr = new AppInfrastructure();
+            Infr.Initialize(commandLine);
+            DataPath = Path.Combine(Path.GetTempPath(), "tallanix-" + Guid.NewGuid().ToString("N"));
+            typeof(AppInfrastructure).GetProperty("IfaceDataPath").SetValue(Infr, DataPath);
+            Call("EnsureInitialDirectories");
+            Form = new MainForm();
+            Infr.OnMainFormLoad(Form);
+            AppInfrastructure.InUserMode = true;
+        }
+
+        public Doc Doc
+        {
+            get { return Infr.GetDoc(); }
+        }
+
+        /// <summary>
+        /// The folder where this mode keeps its files: the data folder offline, the replica of the
+        /// TM server's folder online.
+        /// </summary>
+        public string FilesPath
+        {
+            get { return Program.IsOfflineTest ? Infr.GetOfflinePath() : Infr.GetReplicaTmsPath(); }
+        }
+
+        public object Call(string method)
+        {
+            return typeof(AppInfrastructure).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Infr, null);
+        }
+
+        /// <summary>
+        /// Runs action while the message boxes it opens are read and closed; returns their texts.
+        /// </summary>
+        public static string[] CloseDialogsDuring(Action action)
+        {
+            var texts = new System.Collections.Concurrent.ConcurrentQueue<string>();
+            bool done = false;
+            var closer = new Thread(() =>
+            {
+                while (!Volatile.Read(ref done))
+                {
+                    foreach (var form in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
+                        form.BeginInvoke(new Action(() =>
+                        {
+                            texts.Enqueue(string.Join("\n", form.Controls.Cast<Control>().Select(c => c.Text).Where(t => t.Length > 0)));
+                            form.Close();
+                        }));
+                    Thread.Sleep(100);
+                }
+            }) { IsBackground = true };
+            closer.Start();
+            try
+            {
+                action();
+            }
+            finally
+            {
+                Volatile.Write(ref done, true);
+                closer.Join();
+            }
+            return texts.ToArray();
+        }
+
+        public void Dispose()
+        {
+            AppInfrastructure.InUserMode = false;
+            Infr.Dispose();
+            Form.Dispose();
+            Program.IsOfflineTest = false;
+            if (Directory.Exists(DataPath))
+                Directory.Delete(DataPath, true);
+        }
+    }
+}
