@@ -1,0 +1,225 @@
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Northwoods.Go;
+using TallaNix;
+using TallaNix.Model.Canvas;
+using Tests.TmsClient;
+using Xunit;
+
+namespace Tests.TallaNix
+{
+    public class EditingJobsTests
+    {
+        [Fact]
+        public void LinkBetweenTwoKnownVoltagesIsRefused()
+        {
+            using (var app = new TallaNixApp())
+            {
+                var d = Diagram.Build(app.Doc);
+                var other = new SourceNode { Name = "10 кВ", VoltageInVolts = 10000 };
+                var free = new PointNode();
+                app.Doc.Add(other);
+                app.Doc.Add(free);
+                Assert.False(other.Port.IsValidLink(d.Point.TopPort));
+                Assert.True(d.Source.Port.IsValidLink(d.Point.TopPort));
+                Assert.True(other.Port.IsValidLink(free.TopPort));
+                Assert.False(d.Point.LeftPort.IsValidLink(free.TopPort));
+            }
+        }
+
+        [Fact]
+        public void LinkageIsMarkedAndUnmarkedBySpace()
+        {
+            using (var app = new TallaNixApp())
+            {
+                var d = Diagram.Build(app.Doc);
+                var view = app.Form.DocView;
+                app.Infr.ClearModified();
+                view.ShowConductingLinkage(d.SourceToPin);
+                Assert.True(d.SourceToPin.Marked && d.PinToPoint.Marked && d.PointToUnit.Marked);
+                Assert.True(d.PinToPoint.Highlight);
+
+                view.LastInput.Key = Keys.Space;
+                view.Tool.GetType().GetMethod("DoKeyDown").Invoke(view.Tool, null);
+                Assert.False(d.SourceToPin.Marked || d.PinToPoint.Marked || d.PointToUnit.Marked);
+                Assert.False(app.Infr.IsModified);
+            }
+        }
+
+        [Fact]
+        public void UnitedLinkFollowsThePinsLinks()
+        {
+            using (var app = new TallaNixApp())
+            {
+                var d = Diagram.Build(app.Doc);
+                var united = d.SourceToPin.UnitedLink;
+                Assert.Same(united, d.PinToPoint.UnitedLink);
+                Assert.Equal(110000, d.PinToPoint.VoltageInVolts);
+                int id = united.EnsureGlobalId();
+
+                d.PinToPoint.RemoveThis(false);
+                Assert.Empty(app.Doc.UnitedLinkCollection);
+                Assert.Null(d.SourceToPin.UnitedLink);
+                Assert.Equal(id, d.SourceToPin.UnitedGlobalId);
+
+                var again = Diagram.Link(app.Doc, d.Pin.Port2, d.Point.BottomPort);
+                var rebuilt = app.Doc.UnitedLinkCollection.Single();
+                Assert.Same(rebuilt, again.UnitedLink);
+                Assert.Same(rebuilt, d.SourceToPin.UnitedLink);
+                Assert.Equal(2, rebuilt.GetLinkCount());
+            }
+        }
+
+        [Fact]
+        public void PaletteCopyGetsItsOwnIdAndLosesThePaletteColour()
+        {
+            using (var app = new TallaNixApp())
+            {
+                Diagram.Build(app.Doc);
+                var item = new PointNode(true, true) { VoltageInVolts = 110000 };
+                var copy = (PointNode)item.CopyObject(new GoCopyDictionary());
+                app.Doc.Add(copy);
+                Assert.False(copy.IsPalette || copy.Copyable);
+                Assert.True(item.Copyable);
+                Assert.Equal(Color.Black, item.OfType<GoEllipse>().Single().PenColor);
+                Assert.Equal(app.Infr.VoltageCollection.Find(110000).Color, copy.OfType<GoEllipse>().Single().PenColor);
+                Assert.NotSame(item.TopPort, copy.TopPort);
+                Assert.Same(copy, copy.TopPort.Node);
+                Assert.True(copy.EnsureGlobalId() > 501);
+                Assert.NotEqual(copy.EnsureGlobalId(), app.Doc.FindObjects<PointNode>().First().EnsureGlobalId());
+            }
+        }
+
+        [Fact]
+        public void NodeDroppedOnALinkSplitsIt()
+        {
+            using (var app = new TallaNixApp())
+            {
+                var d = Diagram.Build(app.Doc);
+                var pin = new PinNode();
+                var middle = new PointF(d.Point.Center.X + 30, d.Point.Center.Y);
+                d.PointToUnit.CalculateRoute();
+                app.Doc.Add(pin);
+                app.Doc.InsertNodeOnLink(d.PointToUnit, d.PointToUnit.RealLink.GetPoint(2), pin);
+
+                Assert.Same(pin.Port1, d.PointToUnit.ToPort);
+                var tail = pin.Port2.Links.First as LinkBase;
+                Assert.Equal(701, d.Unit.FindPoint(tail.ToPort).GlobalId);
+                Assert.Same(d.PointToUnit.UnitedLink, tail.UnitedLink);
+                Assert.Equal(110000, tail.VoltageInVolts);
+            }
+        }
+
+        [Fact]
+        public void DeletingAPointJoinsItsLinksAndUndoBringsThemBack()
+        {
+            using (var app = new TallaNixApp())
+            {
+                var d = Diagram.Build(app.Doc);
+                var view = app.Form.DocView;
+                var below = new SourceNode { Name = "Ниже" };
+                app.Doc.Add(below);
+                var top = Diagram.Link(app.Doc, d.Pin.Port2, d.Point.TopPort);
+                d.PinToPoint.RemoveThis(false);
+                var bottom = Diagram.Link(app.Doc, d.Point.BottomPort, below.Port);
+                app.Infr.ClearModified();
+
+                view.Selection.Select(d.Point);
+                view.EditDelete();
+                Assert.Null(d.Point.Document);
+                Assert.Same(below.Port, top.ToPort);
+                Assert.Null(bottom.Document);
+                Assert.True(app.Infr.IsModified);
+
+                app.Doc.UndoManager.Undo();
+                Assert.Same(app.Doc, d.Point.Document);
+                Assert.Same(d.Point.TopPort, top.ToPort);
+                Assert.Same(bottom, d.Point.BottomPort.Links.First);
+                app.Doc.UndoManager.Redo();
+                Assert.Null(d.Point.Document);
+            }
+        }
+
+        [Fact]
+        public void MoveIsUndoneAndRedone()
+        {
+            using (var app = new TallaNixApp())
+            {
+                var d = Diagram.Build(app.Doc);
+                var view = app.Form.DocView;
+                var before = d.Point.Location;
+                var route = d.PointToUnit.RealLink.CopyPointsArray();
+                view.StartTransaction();
+                d.Point.Location = new PointF(before.X, before.Y + 40);
+                view.FinishTransaction("move");
+                Assert.NotEqual(route, d.PointToUnit.RealLink.CopyPointsArray());
+
+                app.Doc.UndoManager.Undo();
+                Assert.Equal(before, d.Point.Location);
+                Assert.Equal(route, d.PointToUnit.RealLink.CopyPointsArray());
+                app.Doc.UndoManager.Redo();
+                Assert.Equal(before.Y + 40, d.Point.Location.Y);
+            }
+        }
+
+        [Fact]
+        public void SettingsAreAppliedSavedAndReadBack()
+        {
+            using (var app = new TallaNixApp())
+            {
+                var settings = app.Infr.UserSettings;
+                settings.GridStyle = GoViewGridStyle.Line;
+                settings.GridCellSize = new SizeF(25, 15);
+                app.Infr.UserSettingsChanged.Raise(null, null);
+                Assert.Equal(GoViewGridStyle.Line, app.Form.DocView.BackgroundGrid.Style);
+                Assert.Equal(new SizeF(25, 15), app.Form.DocView.BackgroundGrid.CellSize);
+
+                app.Infr.SaveUserSettings();
+                settings.GridStyle = GoViewGridStyle.None;
+                app.Call("LoadUserSettings");
+                Assert.Equal(GoViewGridStyle.Line, app.Infr.UserSettings.GridStyle);
+                Assert.Equal(new SizeF(25, 15), app.Infr.UserSettings.GridCellSize);
+            }
+        }
+
+        [Fact]
+        public void ColourSchemeCyclesAndRecoloursTheDiagram()
+        {
+            using (var app = new TallaNixApp())
+            {
+                var d = Diagram.Build(app.Doc);
+                var plain = Diagram.Link(app.Doc, d.Point.BottomPort, null);
+                plain.VoltageInVolts = 0;
+                var first = DocSettings.ForeColor;
+                app.Infr.NextColorScheme();
+                Assert.NotEqual(first, DocSettings.ForeColor);
+                Assert.Equal(DocSettings.BackColor, app.Form.DocView.BackColor);
+                Assert.Equal(DocSettings.ForeColor, plain.PenColor);
+                app.Infr.NextColorScheme();
+                Assert.Equal(first, DocSettings.ForeColor);
+                Assert.Equal(first, plain.PenColor);
+            }
+        }
+
+        [Fact]
+        public void OnlineStartTakesTheEditGrabAndExitReleasesIt()
+        {
+            using (var server = new TmServerFolder())
+            {
+                var grabs = Path.Combine(server.Root, ".grab", "srv#TM_SERVER_TMS_Topology.xml");
+                var app = new TallaNixApp("--server=srv", "--tms=TMS", "--connection=stand-in");
+                var user = app.Infr.CurrentUserString;
+                Assert.StartsWith(user + "=", File.ReadAllText(grabs));
+
+                System.Collections.Generic.IList<string> holders;
+                Assert.False(QUANOVAN.Soldario.TmsClient.Wraps.CfShare.TryEditGrab("srv", @"TM_SERVER\TMS\Topology.xml", "other", out holders));
+                Assert.Equal(new[] { user }, holders);
+
+                app.Dispose();
+                Assert.DoesNotContain(user + "=", File.ReadAllText(grabs));
+            }
+        }
+    }
+}
