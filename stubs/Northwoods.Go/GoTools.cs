@@ -326,8 +326,8 @@ namespace Northwoods.Go
 
         public override void DoMouseUp()
         {
-            var to = View.PickPort(LastInput.DocPoint);
             var from = _from;
+            var to = View.PickPort(LastInput.DocPoint) ?? NearestPortOfNodeAt(LastInput.DocPoint, from);
             CurrentPoint = null;
             StopTool();
             if (from == null || to == null || !from.IsValidLink(to))
@@ -340,6 +340,18 @@ namespace Northwoods.Go
             link.CalculateRoute();
             View.FinishTransaction("New Link");
             View.Selection.Select(link);
+        }
+
+        /// <summary>
+        /// Over a node but off its ports: the node's nearest port that accepts a link from from.
+        /// </summary>
+        private GoPort NearestPortOfNodeAt(PointF p, GoPort from)
+        {
+            var node = View.PickObject(true, false, p, true) as GoNode;
+            if (node == null || from == null)
+                return null;
+            return node.Ports.OfType<GoPort>().Where(from.IsValidLink)
+                .OrderBy(port => Math.Abs(port.Center.X - p.X) + Math.Abs(port.Center.Y - p.Y)).FirstOrDefault();
         }
 
         public override void Stop()

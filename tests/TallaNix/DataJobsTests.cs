@@ -19,8 +19,8 @@ namespace Tests.TallaNix
             using (var app = new TallaNixApp())
             {
                 var d = Diagram.Build(app.Doc);
-                int unitedId = d.SourceToPin.UnitedLink.EnsureGlobalId();
                 app.Infr.SaveDoc();
+                int unitedId = d.SourceToPin.UnitedLink.GlobalId;
                 Assert.False(app.Infr.IsModified);
 
                 app.Infr.LoadDoc();

@@ -677,6 +677,9 @@ namespace TallaNix.Model.Canvas
 
         public void ProceedBeforeSave(TallaNix.Io.Saver saver)
         {
+            // United links are written before their links, so their ids must exist before then.
+            foreach (var unitedLink in _unitedLinkCollection)
+                unitedLink.EnsureGlobalId();
         }
 
         #endregion
