@@ -123,6 +123,29 @@ namespace Tests.TallaNix
         }
 
         [Fact]
+        public void MergingOldJsonFilesUpdatesTheCatalogueAndSavesTheDiagram()
+        {
+            using (var app = new TallaNixApp())
+            {
+                var d = Diagram.Build(app.Doc);
+                using (var saver = new Saver(false))
+                    saver.SaveSubstationCatalog(new SubstationCollection(new[] { Diagram.Substation(7, 100, 701, 702) }));
+                var mail = new SchemeInterface { GlobalId = 7, Timestamp = 300, Name = "ПС 7 новая", VoltageLevels = Diagram.Substation(7, 0, 701, 704).VoltageLevels };
+                File.WriteAllText(Path.Combine(app.FilesPath, "scheme7_i.json"), Newtonsoft.Json.JsonConvert.SerializeObject(mail), Encoding.GetEncoding(1251));
+
+                app.Infr.CheckNewDataOld();
+
+                Assert.Empty(Directory.GetFiles(app.FilesPath, "scheme*_i.json"));
+                var sub = app.Infr.GetSubstationCollection(true, true).Find(7);
+                Assert.Equal(300u, sub.Timestamp);
+                Assert.Equal("ПС 7 новая", d.Unit.Name);
+                Assert.NotNull(Diagram.PointOf(d.Unit, 704));
+                Assert.Contains("ПС 7 новая", File.ReadAllText(Path.Combine(app.FilesPath, "gscheme.xml")));
+                Assert.False(app.Infr.IsModified);
+            }
+        }
+
+        [Fact]
         public void SendingBuildsTobCfgAndRefusesADifferentVersion()
         {
             using (var app = new TallaNixApp())
