@@ -254,15 +254,15 @@ namespace Northwoods.Go
         }
 
         /// <summary>
-        /// Keeps the view from scrolling far past the document: the position stays between the
-        /// document's top-left (or the origin) and its bottom-right less the view's extent.
+        /// Keeps the view from scrolling far past the document: at most half a view beyond the
+        /// document's top-left (or the origin) and beyond its bottom-right.
         /// </summary>
         public virtual PointF LimitDocPosition(PointF p)
         {
             var r = ComputeDocumentBounds();
             var extent = DocExtentSize;
-            float minX = Math.Min(r.Left, 0), minY = Math.Min(r.Top, 0);
-            float maxX = Math.Max(minX, r.Right - extent.Width), maxY = Math.Max(minY, r.Bottom - extent.Height);
+            float minX = Math.Min(r.Left, 0) - extent.Width / 2, minY = Math.Min(r.Top, 0) - extent.Height / 2;
+            float maxX = Math.Max(minX, r.Right - extent.Width / 2), maxY = Math.Max(minY, r.Bottom - extent.Height / 2);
             return new PointF(Math.Max(minX, Math.Min(p.X, maxX)), Math.Max(minY, Math.Min(p.Y, maxY)));
         }
 
