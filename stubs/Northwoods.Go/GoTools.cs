@@ -327,7 +327,9 @@ namespace Northwoods.Go
         public override void DoMouseUp()
         {
             var from = _from;
-            var to = View.PickPort(LastInput.DocPoint) ?? NearestPortOfNodeAt(LastInput.DocPoint, from);
+            var to = View.PickPort(LastInput.DocPoint);
+            if (to == null || from == null || !from.IsValidLink(to))
+                to = NearestPortOfNodeAt(LastInput.DocPoint, from) ?? to;
             CurrentPoint = null;
             StopTool();
             if (from == null || to == null || !from.IsValidLink(to))
@@ -347,7 +349,8 @@ namespace Northwoods.Go
         /// </summary>
         private GoPort NearestPortOfNodeAt(PointF p, GoPort from)
         {
-            var node = View.PickObject(true, false, p, true) as GoNode;
+            var picked = View.PickObject(true, false, p, false);
+            var node = picked != null ? picked.TopLevelObject as GoNode : null;
             if (node == null || from == null)
                 return null;
             return node.Ports.OfType<GoPort>().Where(from.IsValidLink)
