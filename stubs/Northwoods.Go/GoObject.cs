@@ -505,20 +505,23 @@ namespace Northwoods.Go
             }
             set { _map[key] = value; }
         }
+    }
 
-        private sealed class ReferenceComparer : IEqualityComparer<object>
+    /// <summary>
+    /// Compares objects by reference, for maps of objects to their copies or ids.
+    /// </summary>
+    internal sealed class ReferenceComparer : IEqualityComparer<object>
+    {
+        public static readonly ReferenceComparer Instance = new ReferenceComparer();
+
+        public new bool Equals(object x, object y)
         {
-            public static readonly ReferenceComparer Instance = new ReferenceComparer();
+            return ReferenceEquals(x, y);
+        }
 
-            public new bool Equals(object x, object y)
-            {
-                return ReferenceEquals(x, y);
-            }
-
-            public int GetHashCode(object obj)
-            {
-                return System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(obj);
-            }
+        public int GetHashCode(object obj)
+        {
+            return System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(obj);
         }
     }
 }

@@ -429,11 +429,7 @@ namespace Northwoods.Go
                 if (node != null)
                     foreach (var link in node.Links.OfType<GoLabeledLink>().ToList())
                         link.Unlink();
-                var link2 = obj as GoLabeledLink;
-                if (link2 != null)
-                    link2.Unlink();
-                else
-                    _document.Remove(obj);
+                _document.Remove(obj);
             }
             FinishTransaction("Delete");
             Selection.Clear();

@@ -58,33 +58,30 @@ namespace Northwoods.Go
     }
 
     /// <summary>
-    /// A snapshot of the links at a port or node, in the order they were attached.
+    /// A snapshot of some items, in order.
     /// </summary>
-    public class GoLinkList : IEnumerable<IGoLink>
+    public class GoReadOnlyList<T> : IEnumerable<T>
     {
-        private readonly List<IGoLink> _links;
+        private readonly List<T> _items;
 
-        internal GoLinkList(IEnumerable<IGoLink> links)
+        internal GoReadOnlyList(IEnumerable<T> items)
         {
-            _links = links.ToList();
+            _items = items.ToList();
         }
 
         public int Count
         {
-            get { return _links.Count; }
+            get { return _items.Count; }
         }
 
-        /// <summary>
-        /// The earliest attached link, or null.
-        /// </summary>
-        public IGoLink First
+        protected T this[int index]
         {
-            get { return _links.Count > 0 ? _links[0] : null; }
+            get { return _items[index]; }
         }
 
-        public IEnumerator<IGoLink> GetEnumerator()
+        public IEnumerator<T> GetEnumerator()
         {
-            return _links.GetEnumerator();
+            return _items.GetEnumerator();
         }
 
         IEnumerator IEnumerable.GetEnumerator()
@@ -94,30 +91,32 @@ namespace Northwoods.Go
     }
 
     /// <summary>
-    /// A snapshot of a node's ports in child order.
+    /// The links at a port or node, in the order they were attached.
     /// </summary>
-    public class GoPortList : IEnumerable<IGoPort>
+    public class GoLinkList : GoReadOnlyList<IGoLink>
     {
-        private readonly List<IGoPort> _ports;
+        internal GoLinkList(IEnumerable<IGoLink> links)
+            : base(links)
+        {
+        }
 
+        /// <summary>
+        /// The earliest attached link, or null.
+        /// </summary>
+        public IGoLink First
+        {
+            get { return Count > 0 ? this[0] : null; }
+        }
+    }
+
+    /// <summary>
+    /// A node's ports in child order.
+    /// </summary>
+    public class GoPortList : GoReadOnlyList<IGoPort>
+    {
         internal GoPortList(IEnumerable<IGoPort> ports)
+            : base(ports)
         {
-            _ports = ports.ToList();
-        }
-
-        public int Count
-        {
-            get { return _ports.Count; }
-        }
-
-        public IEnumerator<IGoPort> GetEnumerator()
-        {
-            return _ports.GetEnumerator();
-        }
-
-        IEnumerator IEnumerable.GetEnumerator()
-        {
-            return GetEnumerator();
         }
     }
 

@@ -12,7 +12,7 @@ namespace Northwoods.Go.Xml
     public class GoXmlWriter
     {
         private readonly Dictionary<Type, GoXmlTransformer> _transformers = new Dictionary<Type, GoXmlTransformer>();
-        private readonly Dictionary<object, string> _shared = new Dictionary<object, string>(new ReferenceComparer());
+        private readonly Dictionary<object, string> _shared = new Dictionary<object, string>(ReferenceComparer.Instance);
         private bool _registered;
 
         public GoXmlWriter()
@@ -120,19 +120,6 @@ namespace Northwoods.Go.Xml
         {
             string id;
             return obj != null && _shared.TryGetValue(obj, out id) ? id : null;
-        }
-
-        private sealed class ReferenceComparer : IEqualityComparer<object>
-        {
-            public new bool Equals(object x, object y)
-            {
-                return ReferenceEquals(x, y);
-            }
-
-            public int GetHashCode(object obj)
-            {
-                return System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(obj);
-            }
         }
     }
 }
