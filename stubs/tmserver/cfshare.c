@@ -1,6 +1,6 @@
 /* Stand-in for the TM server's client library cfshare.dll, built as libcfshare.so.
  * The server's share is the folder <root>/CfShare ($TMSTUB_ROOT): a remote path is read with
- * '\' as '/', and a relative one lies below that folder. cfsGetBasePath gives <root>.
+ * '\' as '/', and a relative one lies below that folder. cfsGetBasePath gives <root>/.
  * Edit grabs are kept as "client=unixtime" lines in <root>/.grab/. Compression hands on to zlib,
  * so it reads only what this stand-in wrote. cfsInitApp gives no application data. */
 #define _GNU_SOURCE
@@ -343,9 +343,11 @@ int cfsGetBasePath(uint32_t connid, char *path, uint32_t cb, int32_t *perr, char
 {
 	if (!check_conn(connid, perr, err, maxerrs))
 		return 0;
-	if (path == NULL || strlen(tms_root()) >= cb)
+	char base[TMS_PATH + 1];
+	snprintf(base, sizeof base, "%s/", tms_root());
+	if (path == NULL || strlen(base) >= cb)
 		return set_err(perr, err, maxerrs, ERROR_INSUFFICIENT_BUFFER, "buffer too small");
-	tms_copy(path, cb, tms_root());
+	tms_copy(path, cb, base);
 	return set_err(perr, err, maxerrs, 0, NULL);
 }
 
