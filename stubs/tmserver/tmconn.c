@@ -2,13 +2,16 @@
  * Points come from the plain text table <root>/points.txt, one point a line:
  *   channel rtu point kind value flags name...
  * kind is CH (a channel's name), RTU (an RTU's name), S (status), A (analog) or C (accumulator).
- * Lines starting with '#' are comments. Commands and set values are written back to the table;
- * registered events are appended to <root>/events.log. Licence and key checks always refuse. */
+ * Lines starting with '#' are comments. Commands and set values are written back to the table,
+ * changing only the value of the row set; registered events are appended to <root>/events.log.
+ * Each of these three answers is also handed to the connection's callback, on the caller's
+ * thread, as the text of the row or event written. Licence and key checks always refuse. */
 #include "tmstub.h"
 
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <sys/stat.h>
 #include <time.h>
 
 #define MAX_CONN 64
@@ -33,14 +36,27 @@ typedef struct {
 	int16_t ch, rtu, point;
 	char text[64];
 } TEvent;
+/* The answer of a list read by type: one a point asked for; name lies in the same block. */
+typedef struct {
+	char *name;
+	uint8_t cp_flags, res1;
+	uint16_t type, ch, rtu, point;
+	uint32_t tm_flags;
+	uint16_t tm_s2, tm_flags2;
+	uint32_t tm_local_ut, tm_remote_ut;
+	uint16_t tm_local_ms, tm_remote_ms;
+} TCommonPoint;
 #pragma pack(pop)
 
 typedef void (*callback_t)(int size, void *buf, void *param);
 
 static int conn_open[MAX_CONN + 1];
+static callback_t conn_cb[MAX_CONN + 1];
+static void *conn_param[MAX_CONN + 1];
 static int conn_last;
 
-/* One line of the point table; raw holds comments and lines that do not parse. */
+/* One line of the point table; raw holds comments and lines that do not parse. The value's text
+ * lies in raw from value_at to value_end. */
 typedef struct {
 	int is_point;
 	int ch, rtu, point;
@@ -49,6 +65,7 @@ typedef struct {
 	long flags;
 	char name[256];
 	char raw[LINE_LEN];
+	int value_at, value_end;
 } row_t;
 
 typedef struct {
@@ -75,13 +92,29 @@ static int table_load(table_t *t)
 		tms_copy(r->raw, sizeof r->raw, line);
 		int used = 0;
 		if (line[0] != '#' &&
-		    sscanf(line, "%d %d %d %7s %lf %li %n", &r->ch, &r->rtu, &r->point, r->kind, &r->value, &r->flags, &used) >= 6) {
+		    sscanf(line, "%d %d %d %7s %n%lf%n %li %n", &r->ch, &r->rtu, &r->point, r->kind, &r->value_at, &r->value,
+			   &r->value_end, &r->flags, &used) >= 6) {
 			r->is_point = 1;
 			tms_copy(r->name, sizeof r->name, line + used);
 		}
 	}
 	fclose(f);
 	return 0;
+}
+
+/* Puts a new value into the row's text, in the fewest digits that read back as the same float. */
+static void row_set_value(row_t *r, double value)
+{
+	char num[32], rest[LINE_LEN];
+	for (int digits = 1; digits <= 17; digits++) {
+		snprintf(num, sizeof num, "%.*g", digits, value);
+		if ((float)strtod(num, NULL) == (float)value)
+			break;
+	}
+	r->value = value;
+	tms_copy(rest, sizeof rest, r->raw + r->value_end);
+	snprintf(r->raw + r->value_at, sizeof r->raw - r->value_at, "%s%s", num, rest);
+	r->value_end = r->value_at + (int)strlen(num);
 }
 
 static void table_save(table_t *t)
@@ -92,13 +125,8 @@ static void table_save(table_t *t)
 	FILE *f = fopen(tmp, "w");
 	if (f == NULL)
 		return;
-	for (int i = 0; i < t->count; i++) {
-		row_t *r = &t->rows[i];
-		if (r->is_point)
-			fprintf(f, "%d %d %d %s %g 0x%lx %s\n", r->ch, r->rtu, r->point, r->kind, r->value, r->flags, r->name);
-		else
-			fprintf(f, "%s\n", r->raw);
-	}
+	for (int i = 0; i < t->count; i++)
+		fprintf(f, "%s\n", t->rows[i].raw);
 	fclose(f);
 	rename(tmp, path);
 }
@@ -135,6 +163,13 @@ static row_t *find(table_t *t, const char *kind, int ch, int rtu, int point)
 
 static int is_open(int cid) { return cid > 0 && cid <= MAX_CONN && conn_open[cid]; }
 
+/* Hands an answer that changed the server's data to the connection's callback. */
+static void answer(int cid, const char *text)
+{
+	if (conn_cb[cid] != NULL && text[0] != 0)
+		conn_cb[cid]((int)strlen(text), (void *)text, conn_param[cid]);
+}
+
 /* ---------------- connection ---------------- */
 
 int tmcConnect(const char *server, const char *pipe, const char *user, callback_t cb, void *param)
@@ -143,6 +178,8 @@ int tmcConnect(const char *server, const char *pipe, const char *user, callback_
 		conn_last = conn_last % MAX_CONN + 1;
 		if (!conn_open[conn_last]) {
 			conn_open[conn_last] = 1;
+			conn_cb[conn_last] = cb;
+			conn_param[conn_last] = param;
 			return conn_last;
 		}
 	}
@@ -243,7 +280,48 @@ void tmcAccumByList(int cid, short n, const TAdrTm *adr, TValuePoint *res, uint3
 	read_values(cid, "C", n, adr, res);
 }
 
-void *tmcTMValuesByListEx(int cid, uint16_t type, uint8_t qflags, uint32_t n, const TAdrTm *adr) { return NULL; }
+/* One block of n TCommonPoint, each name after them in the same block, freed by tmcFreeMemory.
+ * The S2 value is the table's value as a whole number; both times are the table's last change. */
+void *tmcTMValuesByListEx(int cid, uint16_t type, uint8_t qflags, uint32_t n, const TAdrTm *adr)
+{
+	if (!is_open(cid) || adr == NULL || n == 0)
+		return NULL;
+	char path[TMS_PATH];
+	struct stat st;
+	table_path(path);
+	if (stat(path, &st) != 0)
+		memset(&st, 0, sizeof st);
+	table_t t;
+	table_load(&t);
+	row_t **found = calloc(n, sizeof(row_t *));
+	size_t names = 0;
+	for (uint32_t i = 0; i < n; i++) {
+		found[i] = find(&t, kind_of(type), adr[i].ch, adr[i].rtu, adr[i].point);
+		names += (found[i] ? strlen(found[i]->name) : 0) + 1;
+	}
+	TCommonPoint *res = calloc(1, n * sizeof(TCommonPoint) + names);
+	char *text = (char *)(res + n);
+	for (uint32_t i = 0; i < n; i++) {
+		row_t *r = found[i];
+		TCommonPoint *p = &res[i];
+		p->name = text;
+		strcpy(text, r ? r->name : "");
+		text += strlen(text) + 1;
+		p->type = type;
+		p->ch = (uint16_t)adr[i].ch;
+		p->rtu = (uint16_t)adr[i].rtu;
+		p->point = (uint16_t)adr[i].point;
+		p->tm_flags = r ? (uint32_t)r->flags : UNRELIABLE_HDW;
+		if (r == NULL)
+			continue;
+		p->tm_s2 = (uint16_t)(int)r->value;
+		p->tm_local_ut = p->tm_remote_ut = (uint32_t)st.st_mtim.tv_sec;
+		p->tm_local_ms = p->tm_remote_ms = (uint16_t)(st.st_mtim.tv_nsec / 1000000);
+	}
+	free(found);
+	table_free(&t);
+	return res;
+}
 
 /* ---------------- objects ---------------- */
 
@@ -310,8 +388,9 @@ short tmcControlByStatus(int cid, short ch, short rtu, short point, short cmd)
 	table_load(&t);
 	row_t *r = find(&t, "S", ch, rtu, point);
 	if (r) {
-		r->value = cmd ? 1 : 0;
+		row_set_value(r, cmd ? 1 : 0);
 		table_save(&t);
+		answer(cid, r->raw);
 	}
 	table_free(&t);
 	return r ? 1 : 0;
@@ -325,8 +404,9 @@ short tmcSetAnalog(int cid, short ch, short rtu, short point, float value, const
 	table_load(&t);
 	row_t *r = find(&t, "A", ch, rtu, point);
 	if (r) {
-		r->value = value;
+		row_set_value(r, value);
 		table_save(&t);
+		answer(cid, r->raw);
 	}
 	table_free(&t);
 	return r ? 1 : 0;
@@ -334,7 +414,7 @@ short tmcSetAnalog(int cid, short ch, short rtu, short point, float value, const
 
 void tmcRegEvent(int cid, const TEvent *ev)
 {
-	char path[TMS_PATH], now[32], when[25], text[65];
+	char path[TMS_PATH], now[32], when[25], text[65], line[LINE_LEN];
 	if (!is_open(cid) || ev == NULL)
 		return;
 	tms_root_path(path, "events.log");
@@ -349,6 +429,8 @@ void tmcRegEvent(int cid, const TEvent *ev)
 	FILE *f = fopen(path, "a");
 	if (f == NULL)
 		return;
-	fprintf(f, "%s;%u;%d;%d;%d;%s\n", when, ev->id, ev->ch, ev->rtu, ev->point, text);
+	snprintf(line, sizeof line, "%s;%u;%d;%d;%d;%s", when, ev->id, ev->ch, ev->rtu, ev->point, text);
+	fprintf(f, "%s\n", line);
 	fclose(f);
+	answer(cid, line);
 }

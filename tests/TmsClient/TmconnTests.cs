@@ -129,14 +129,46 @@ namespace Tests.TmsClient
 		}
 
 		[Fact]
-		public void SetAnalogStoresTheValueInThePointTable()
+		public void SetAnalogStoresTheExactValueAndLeavesTheOtherRows()
 		{
-			Assert.Equal(1, Tmconn.tmcSetAnalog(Cid, 1, 2, 1, 42.5f, null));
+			var vBefore = File.ReadAllLines(mServer.PointsPath);
+			Assert.Equal(1, Tmconn.tmcSetAnalog(Cid, 1, 2, 1, 123456.78f, null));
 			Assert.Equal(0, Tmconn.tmcSetAnalog(Cid, 1, 2, 99, 1f, null));
 			var vAnalogs = new TAnalogPoint[1];
 			Tmconn.tmcAnalogByList(Cid, 1, new[] { new TAdrTm { Ch = 1, RTU = 2, Point = 1 } }, vAnalogs, 0, 1);
-			Assert.Equal(42.5f, vAnalogs[0].Value);
-			Assert.Contains("1 2 1 A 42.5", File.ReadAllText(mServer.PointsPath));
+			Assert.Equal(123456.78f, vAnalogs[0].Value);
+			var vAfter = File.ReadAllLines(mServer.PointsPath);
+			Assert.Equal(vBefore.Select(l => l.Replace("1 2 1 A 10.5 ", "1 2 1 A 123456.78 ")), vAfter);
+		}
+
+		[Fact]
+		public void CallbackCarriesTheAnswerOfAControlCommand()
+		{
+			var vAnswers = new System.Collections.Generic.List<string>();
+			mConnection.Callback += (s, e) => vAnswers.Add(Encoding.ASCII.GetString(e.Buffer));
+			Assert.Equal(TmCommandReturnCode.Success, Tmconn.ControlByStatus(Cid, 1, 1, 2, 1));
+			Assert.Equal(new[] { "1 1 2 S 1 0 Breaker 2" }, vAnswers);
+		}
+
+		[Fact]
+		public void ValuesByListComeWithNamesAndUnknownOnesAreUnreliable()
+		{
+			var vAddresses = new[] { new TAdrTm { Ch = 1, RTU = 1, Point = 17 }, new TAdrTm { Ch = 1, RTU = 1, Point = 999 } };
+			var vBlock = Tmconn.tmcTMValuesByListEx(Cid, (ushort)TmObjectType.TM_STATUS, 0, 2, vAddresses);
+			Assert.NotEqual(IntPtr.Zero, vBlock);
+			var vPoints = new TCommonPoint[2];
+			for (int i = 0; i < 2; i++)
+				vPoints[i] = (TCommonPoint)System.Runtime.InteropServices.Marshal.PtrToStructure(
+					vBlock + i * System.Runtime.InteropServices.Marshal.SizeOf(typeof(TCommonPoint)), typeof(TCommonPoint));
+			Tmconn.tmcFreeMemory(vBlock);
+
+			Assert.Equal("Breaker 17", vPoints[0].name);
+			Assert.Equal(new ushort[] { (ushort)TmObjectType.TM_STATUS, 1, 1, 17, 1 },
+				new[] { vPoints[0].Type, vPoints[0].Ch, vPoints[0].RTU, vPoints[0].Point, vPoints[0].tm_s2 });
+			Assert.Equal(0u, vPoints[0].TM_Flags);
+			Assert.InRange(DateTimeOffset.FromUnixTimeSeconds(vPoints[0].tm_local_ut).UtcDateTime, DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow);
+			Assert.Equal(999, vPoints[1].Point);
+			Assert.Equal((uint)TagFlags.UNRELIABLE_HDW, vPoints[1].TM_Flags);
 		}
 
 		[Fact]
