@@ -85,6 +85,7 @@ namespace TallaNix
             Controls.Add(tools);
             Controls.Add(menu);
             MainMenuStrip = menu;
+            _docView.DocumentChanged += (s, ea) => UpdateTools();
         }
 
         private static AppInfrastructure Infr
@@ -117,19 +118,22 @@ namespace TallaNix
         }
 
         /// <summary>
-        /// Runs a command; an error is shown in the exception dialog.
+        /// Runs a command; an error is shown in the exception dialog. False when it failed.
         /// </summary>
-        private void Run(Action action)
+        private bool Run(Action action)
         {
+            bool done = false;
             try
             {
                 action();
+                done = true;
             }
             catch (Exception x)
             {
                 ExceptionForm.ProcessException(x);
             }
             UpdateTools();
+            return done;
         }
 
         /// <summary>
@@ -154,12 +158,12 @@ namespace TallaNix
                 Infr.OnMainFormLoad(this);
                 AppInfrastructure.InUserMode = true;
             });
-            _docView.Document.Changed += (s, ea) => UpdateTools();
             _docView.Focus();
         }
 
         /// <summary>
-        /// Asks to save unsaved changes before the window closes.
+        /// Asks to save unsaved changes before the window closes; it stays open when the save
+        /// fails.
         /// </summary>
         protected override void OnFormClosing(FormClosingEventArgs e)
         {
@@ -170,7 +174,7 @@ namespace TallaNix
             if (answer == DialogResult.Cancel)
                 e.Cancel = true;
             else if (answer == DialogResult.Yes)
-                Run(() => Infr.SaveAllData());
+                e.Cancel = !Run(() => Infr.SaveAllData());
         }
 
         private void AddCheckpoint()

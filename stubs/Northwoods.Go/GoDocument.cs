@@ -17,7 +17,11 @@ namespace Northwoods.Go
     {
         public static readonly RectangleF NullRect = new RectangleF();
 
+        /// <summary>Hint of a change of IsModified (old and new value); it is not recorded.</summary>
+        public const int ChangedModified = 110;
+
         private readonly GoLayerCollection _layers;
+        private bool _isModified;
         private GoLayer _linksLayer;
         [NonSerialized] private GoUndoManager _undoManager;
 
@@ -49,7 +53,17 @@ namespace Northwoods.Go
             set { _linksLayer = value ?? _layers.Default; }
         }
 
-        public bool IsModified { get; set; }
+        public bool IsModified
+        {
+            get { return _isModified; }
+            set
+            {
+                if (_isModified == value)
+                    return;
+                _isModified = value;
+                RaiseChanged(ChangedModified, 0, null, 0, !value, NullRect, 0, value, NullRect);
+            }
+        }
 
         /// <summary>
         /// The undo manager; setting it neither clears it nor changes IsModified.
@@ -94,13 +108,13 @@ namespace Northwoods.Go
         }
 
         /// <summary>
-        /// A change of an object that skips the undo manager is neither recorded nor counted as
-        /// a modification.
+        /// A change of an object that skips the undo manager, or of IsModified, is neither
+        /// recorded nor counted as a modification.
         /// </summary>
         protected virtual void OnChanged(GoChangedEventArgs evt)
         {
             var obj = evt.Object as GoObject;
-            if (obj == null || !obj.SkipsUndoManager)
+            if (evt.Hint != ChangedModified && (obj == null || !obj.SkipsUndoManager))
             {
                 IsModified = true;
                 if (_undoManager != null)

@@ -111,6 +111,11 @@ namespace Northwoods.Go
         /// </summary>
         public event EventHandler ViewportChanged;
 
+        /// <summary>
+        /// Raised for every change of the document that the view shows, whichever it is now.
+        /// </summary>
+        public event EventHandler<GoChangedEventArgs> DocumentChanged;
+
         public GoDocument Document
         {
             get { return _document; }
@@ -132,6 +137,9 @@ namespace Northwoods.Go
             if (e.Hint == GoLayer.RemovedObject && Selection.Contains(e.Object as GoObject))
                 Selection.Remove((GoObject)e.Object);
             Invalidate();
+            var handler = DocumentChanged;
+            if (handler != null)
+                handler(this, e);
         }
 
         public virtual void InitializeLayersFromDocument()

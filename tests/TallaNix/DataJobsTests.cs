@@ -221,6 +221,30 @@ namespace Tests.TallaNix
             }
         }
 
+        [Fact]
+        public void AfterAReloadTheWindowSeesEditsAndAFailedSaveKeepsItOpen()
+        {
+            using (var app = new TallaNixApp())
+            {
+                Diagram.Build(app.Doc);
+                app.Infr.SaveAllData();
+                app.Form.MainMenuStrip.Items.OfType<System.Windows.Forms.ToolStripMenuItem>().SelectMany(m => m.DropDownItems.OfType<System.Windows.Forms.ToolStripMenuItem>())
+                    .Single(i => i.Text == "Перечитать схему").PerformClick();
+                Assert.DoesNotContain("*", app.Form.Text);
+                var point = app.Doc.FindObjects<PointNode>().Single();
+                point.Location = new System.Drawing.PointF(point.Location.X, point.Location.Y + 40);
+                Assert.EndsWith(" *", app.Form.Text);
+
+                File.Delete(Path.Combine(app.FilesPath, "gscheme.xml"));
+                Directory.CreateDirectory(Path.Combine(app.FilesPath, "gscheme.xml"));
+                var closing = new System.Windows.Forms.FormClosingEventArgs(System.Windows.Forms.CloseReason.UserClosing, false);
+                var onClosing = typeof(MainForm).GetMethod("OnFormClosing", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+                TallaNixApp.CloseDialogsDuring(() => onClosing.Invoke(app.Form, new object[] { closing }), "Yes");
+                Assert.True(closing.Cancel);
+                Assert.True(app.Infr.IsModified);
+            }
+        }
+
         /// <summary>
         /// A substation file as the server's mail leaves it.
         /// </summary>

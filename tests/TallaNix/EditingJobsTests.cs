@@ -143,6 +143,25 @@ namespace Tests.TallaNix
         }
 
         [Fact]
+        public void RemoveSegmentIsOfferedOnlyWhileTheLinkMayLoseOne()
+        {
+            using (var app = new TallaNixApp())
+            {
+                var d = Diagram.Build(app.Doc);
+                var view = app.Form.DocView;
+                var link = d.PointToUnit;
+                System.Func<ToolStripItem> item = () => view.GetContextMenu(link).Items.Cast<ToolStripItem>().Single(i => i.Text == "Удалить сегмент");
+                Assert.False(item().Enabled);
+
+                view.LastInput.DocPoint = link.RealLink.GetPoint(2);
+                link.InsertPointCommand(view);
+                Assert.True(item().Enabled);
+                link.RemoveSegmentCommand(view);
+                Assert.False(item().Enabled);
+            }
+        }
+
+        [Fact]
         public void MoveIsUndoneAndRedone()
         {
             using (var app = new TallaNixApp())

@@ -53,9 +53,10 @@ namespace Tests.TallaNix
         }
 
         /// <summary>
-        /// Runs action while the message boxes it opens are read and closed; returns their texts.
+        /// Runs action while the message boxes it opens are read and closed, by their button with
+        /// the answer's text where they have one; returns their texts.
         /// </summary>
-        public static string[] CloseDialogsDuring(Action action)
+        public static string[] CloseDialogsDuring(Action action, string answer = null)
         {
             var texts = new System.Collections.Concurrent.ConcurrentQueue<string>();
             bool done = false;
@@ -67,7 +68,9 @@ namespace Tests.TallaNix
                         form.BeginInvoke(new Action(() =>
                         {
                             texts.Enqueue(string.Join("\n", form.Controls.Cast<Control>().Select(c => c.Text).Where(t => t.Length > 0)));
-                            form.Close();
+                            var button = form.Controls.OfType<Button>().FirstOrDefault(b => b.Text.Replace("&", "") == answer);
+                            if (button != null) button.PerformClick();
+                            else form.Close();
                         }));
                     Thread.Sleep(100);
                 }

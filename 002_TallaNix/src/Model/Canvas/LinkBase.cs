@@ -393,7 +393,7 @@ public class LinkBase: GoLabeledLink, INodeDecoration, IServerModelItem, ILink, 
         }
     }
 
-    private bool CanRemovePoint() {
+    internal bool CanRemovePoint() {
         // An orthogonal link keeps at least six points, because its removal takes two points and
         // the end segments are protected.
         return RealLink.PointsCount > (Orthogonal ? 6 : 2);

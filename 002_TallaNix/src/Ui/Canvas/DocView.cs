@@ -100,7 +100,8 @@ namespace TallaNix.Ui.Canvas
         }
 
         /// <summary>
-        /// A link's menu also offers inserting a point, removing a segment and deleting the link.
+        /// A link's menu also offers inserting a point, removing a segment (enabled while the link
+        /// may lose one) and deleting the link.
         /// </summary>
         public override ContextMenuStrip GetContextMenu(GoObject obj)
         {
@@ -110,7 +111,7 @@ namespace TallaNix.Ui.Canvas
                 return menu;
             menu.Items.Add("-");
             menu.Items.Add("Вставить точку", null, (s, e) => link.InsertPointCommand(this));
-            menu.Items.Add("Удалить сегмент", null, (s, e) => link.RemoveSegmentCommand(this));
+            menu.Items.Add("Удалить сегмент", null, (s, e) => link.RemoveSegmentCommand(this)).Enabled = link.CanRemovePoint();
             menu.Items.Add("Удалить связь", null, (s, e) =>
             {
                 Selection.Select(link);
