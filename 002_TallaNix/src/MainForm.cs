@@ -5,6 +5,7 @@ using Northwoods.Go;
 using QUANOVAN.Soldario.WinForms;
 using TallaNix.Forms;
 using TallaNix.Io;
+using TallaNix.Model;
 using TallaNix.Model.Canvas;
 using TallaNix.Properties;
 using TallaNix.Ui;
@@ -53,6 +54,7 @@ namespace TallaNix
             _redoItem = Item(edit, "Повторить", null, Keys.Control | Keys.Y, () => _docView.Doc.UndoManager.Redo());
             Item(edit, "Удалить", null, Keys.None, () => _docView.EditDelete());
             Item(edit, "Найти подстанцию...", Resources.Find16, Keys.Control | Keys.F, FindSubstation);
+            Item(edit, "Добавить подстанцию...", null, Keys.None, AddSubstation);
             Item(edit, "Снять выделение связей", Resources.BulbOff, Keys.None, () => _docView.UnmarkAll());
             edit.DropDownOpening += (s, e) => UpdateTools();
 
@@ -194,10 +196,50 @@ namespace TallaNix
         private void FindSubstation()
         {
             var node = ChoiceNodeForm.Execute();
-            if (node == null)
-                return;
+            if (node != null)
+                ShowNode(node);
+        }
+
+        private void ShowNode(UnitNode node)
+        {
             _docView.ScrollRectangleToVisible(node.Bounds);
             _docView.Selection.Select(node);
+        }
+
+        /// <summary>
+        /// Picks a substation of the catalogue: one not on the diagram is placed in the middle of
+        /// the visible area, as one undo step; a placed one is shown.
+        /// </summary>
+        private void AddSubstation()
+        {
+            Substation sub;
+            using (var dlg = new ChoiceItemForm2<Substation>())
+            {
+                dlg.Width = 600;
+                dlg.GridBuildingHandler = grid =>
+                {
+                    var columns = new[] { "Name", "Наименование", "Id", "ИД", "InDocStatusText", "На схеме", "DataErrorText", "Данные" };
+                    for (int i = 0; i < columns.Length; i += 2)
+                        grid.Columns[grid.Columns.Add(columns[i], columns[i + 1])].DataPropertyName = columns[i];
+                    grid.Columns[0].AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
+                };
+                sub = dlg.Execute("Добавить подстанцию", Infr.GetSubstationCollection(false, true), Point.Empty);
+            }
+            if (sub == null)
+                return;
+            var node = sub.DocNode;
+            if (node == null)
+            {
+                node = new UnitNode();
+                node.Initialize();
+                node.RefreshData(sub);
+                var extent = _docView.DocExtent;
+                node.Center = new PointF(extent.X + extent.Width / 2, extent.Y + extent.Height / 2);
+                _docView.StartTransaction();
+                _docView.Doc.Add(node);
+                _docView.FinishTransaction("Добавить подстанцию");
+            }
+            ShowNode(node);
         }
     }
 }

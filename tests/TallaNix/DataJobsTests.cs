@@ -228,8 +228,7 @@ namespace Tests.TallaNix
             {
                 Diagram.Build(app.Doc);
                 app.Infr.SaveAllData();
-                app.Form.MainMenuStrip.Items.OfType<System.Windows.Forms.ToolStripMenuItem>().SelectMany(m => m.DropDownItems.OfType<System.Windows.Forms.ToolStripMenuItem>())
-                    .Single(i => i.Text == "Перечитать схему").PerformClick();
+                app.Command("Перечитать схему");
                 Assert.DoesNotContain("*", app.Form.Text);
                 var point = app.Doc.FindObjects<PointNode>().Single();
                 point.Location = new System.Drawing.PointF(point.Location.X, point.Location.Y + 40);
@@ -242,6 +241,40 @@ namespace Tests.TallaNix
                 TallaNixApp.CloseDialogsDuring(() => onClosing.Invoke(app.Form, new object[] { closing }), "Yes");
                 Assert.True(closing.Cancel);
                 Assert.True(app.Infr.IsModified);
+            }
+        }
+
+        [Fact]
+        public void ACatalogueSubstationIsPlacedSavedAndReadBack()
+        {
+            using (var app = new TallaNixApp())
+            {
+                Diagram.Build(app.Doc);
+                using (var saver = new Saver(false))
+                    saver.SaveSubstationCatalog(new SubstationCollection(new[] { Diagram.Substation(9, 5, 901, 902), Diagram.Substation(7, 100, 701) }));
+                app.Infr.ClearModified();
+
+                TallaNixApp.CloseDialogsDuring(() => app.Command("Добавить подстанцию..."), "Ок");
+                var view = app.Form.DocView;
+                var placed = app.Doc.FindObjects<UnitNode>().Single(n => n.SubstationId == 9);
+                Assert.Same(placed, view.Selection.Primary);
+                Assert.True(view.DocExtent.Contains(placed.Center));
+                Assert.Same(placed, Diagram.PointOf(placed, 902).Port.Node);
+                Assert.True(app.Infr.IsModified);
+                app.Doc.UndoManager.Undo();
+                Assert.Null(placed.Document);
+                app.Doc.UndoManager.Redo();
+
+                app.Infr.SaveAllData();
+                app.Infr.LoadDoc();
+                var read = app.Doc.FindObjects<UnitNode>().Single(n => n.SubstationId == 9);
+                Assert.Equal(placed.Bounds, read.Bounds);
+                Assert.Equal(2, read.Ports.Count);
+                Assert.Equal("", app.Infr.GetSubstationCollection(false, true).Find(9).InDocStatusText);
+
+                TallaNixApp.CloseDialogsDuring(() => app.Command("Добавить подстанцию..."), "Ок");
+                Assert.Same(read, view.Selection.Primary);
+                Assert.Single(app.Doc.FindObjects<UnitNode>(), n => n.SubstationId == 9);
             }
         }
 

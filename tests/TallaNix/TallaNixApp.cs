@@ -53,6 +53,32 @@ namespace Tests.TallaNix
         }
 
         /// <summary>
+        /// Runs the main menu's command with this text, as a click does.
+        /// </summary>
+        public void Command(string text)
+        {
+            Form.MainMenuStrip.Items.OfType<ToolStripMenuItem>().SelectMany(m => m.DropDownItems.OfType<ToolStripMenuItem>())
+                .Single(i => i.Text == text).PerformClick();
+        }
+
+        /// <summary>
+        /// The texts of a dialog's buttons and tool strip buttons, with their clicks.
+        /// </summary>
+        private static System.Collections.Generic.IEnumerable<Tuple<string, Action>> Buttons(Control parent)
+        {
+            foreach (Control child in parent.Controls)
+            {
+                if (child is Button)
+                    yield return Tuple.Create(child.Text, (Action)((Button)child).PerformClick);
+                if (child is ToolStrip)
+                    foreach (ToolStripItem item in ((ToolStrip)child).Items)
+                        yield return Tuple.Create(item.Text, (Action)item.PerformClick);
+                foreach (var button in Buttons(child))
+                    yield return button;
+            }
+        }
+
+        /// <summary>
         /// Runs action while the message boxes it opens are read and closed, by their button with
         /// the answer's text where they have one; returns their texts.
         /// </summary>
@@ -68,8 +94,8 @@ namespace Tests.TallaNix
                         form.BeginInvoke(new Action(() =>
                         {
                             texts.Enqueue(string.Join("\n", form.Controls.Cast<Control>().Select(c => c.Text).Where(t => t.Length > 0)));
-                            var button = form.Controls.OfType<Button>().FirstOrDefault(b => b.Text.Replace("&", "") == answer);
-                            if (button != null) button.PerformClick();
+                            var button = Buttons(form).FirstOrDefault(b => b.Item1.Replace("&", "") == answer);
+                            if (button != null) button.Item2();
                             else form.Close();
                         }));
                     Thread.Sleep(100);
