@@ -168,8 +168,25 @@ namespace Northwoods.Go
             obj.CalculateRoute();
         }
 
+        /// <summary>
+        /// After a move: reroutes each link that avoids nodes and now runs through a moved object.
+        /// </summary>
         public virtual void DoDelayedRouting(IGoCollection moved)
         {
+            var areas = moved.Select(o => o.Bounds).ToList();
+            foreach (var link in this.OfType<GoLabeledLink>().Where(l => l.AvoidsNodes).ToList())
+            {
+                var pts = link.RealLink.CopyPointsArray();
+                for (int i = 0; i + 1 < pts.Length; i++)
+                {
+                    var segment = RectangleF.FromLTRB(Math.Min(pts[i].X, pts[i + 1].X), Math.Min(pts[i].Y, pts[i + 1].Y), Math.Max(pts[i].X, pts[i + 1].X), Math.Max(pts[i].Y, pts[i + 1].Y));
+                    if (areas.Any(r => r.IntersectsWith(segment)))
+                    {
+                        UpdateRoute(link);
+                        break;
+                    }
+                }
+            }
         }
 
         /// <summary>
@@ -417,13 +434,15 @@ namespace Northwoods.Go
     }
 
     /// <summary>
-    /// Records document changes as edits. Changes made inside a transaction form one edit; a
-    /// change outside any transaction is an edit of its own.
+    /// Records document changes as edits. Changes made inside a transaction form one edit; the
+    /// changes made outside any transaction during one user command form one edit too, which
+    /// ends when the program is idle again or a transaction, undo or redo starts.
     /// </summary>
     public class GoUndoManager
     {
         private readonly List<IGoUndoableEdit> _edits = new List<IGoUndoableEdit>();
         private int _undoIndex = -1;
+        private GoUndoManagerCompoundEdit _outsideEdit;
 
         public GoUndoManagerCompoundEdit CurrentEdit { get; private set; }
 
@@ -453,6 +472,7 @@ namespace Northwoods.Go
 
         public bool StartTransaction()
         {
+            EndOutsideEdit(null, EventArgs.Empty);
             if (TransactionLevel++ == 0)
                 CurrentEdit = new GoUndoManagerCompoundEdit();
             return true;
@@ -493,9 +513,19 @@ namespace Northwoods.Go
                 CurrentEdit.Add(e);
                 return;
             }
-            var single = new GoUndoManagerCompoundEdit { PresentationName = e.ToString() };
-            single.Add(e);
-            Push(single);
+            if (_outsideEdit == null)
+            {
+                _outsideEdit = new GoUndoManagerCompoundEdit { PresentationName = e.ToString() };
+                Push(_outsideEdit);
+                System.Windows.Forms.Application.Idle += EndOutsideEdit;
+            }
+            _outsideEdit.Add(e);
+        }
+
+        private void EndOutsideEdit(object sender, EventArgs e)
+        {
+            System.Windows.Forms.Application.Idle -= EndOutsideEdit;
+            _outsideEdit = null;
         }
 
         private void Push(IGoUndoableEdit edit)
@@ -507,6 +537,7 @@ namespace Northwoods.Go
 
         public virtual void Undo()
         {
+            EndOutsideEdit(null, EventArgs.Empty);
             var edit = EditToUndo;
             if (edit == null)
                 return;
@@ -516,6 +547,7 @@ namespace Northwoods.Go
 
         public virtual void Redo()
         {
+            EndOutsideEdit(null, EventArgs.Empty);
             var edit = EditToRedo;
             if (edit == null)
                 return;
@@ -538,6 +570,7 @@ namespace Northwoods.Go
 
         public virtual void Clear()
         {
+            EndOutsideEdit(null, EventArgs.Empty);
             _edits.Clear();
             _undoIndex = -1;
             CurrentEdit = null;

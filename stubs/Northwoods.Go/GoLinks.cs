@@ -32,6 +32,31 @@ namespace Northwoods.Go
             return _points.ToArray();
         }
 
+        /// <summary>Handle ids of a link's from-end and to-end; a point's handle id is its index.</summary>
+        public const int RelinkableFromHandle = 1024;
+        public const int RelinkableToHandle = 1025;
+
+        /// <summary>
+        /// A handle on each point, made by CreateResizeHandle; on a link the end points get the
+        /// relinking ids. Handles it does not make are not shown.
+        /// </summary>
+        public override void AddSelectionHandles(GoSelection sel, GoObject selectedObj)
+        {
+            sel.RemoveHandle(this);
+            bool link = Parent is IGoLink;
+            for (int i = 0; i < _points.Count; i++)
+                sel.AddHandle(this, CreateResizeHandle(link && i == 0 ? RelinkableFromHandle : link && i == _points.Count - 1 ? RelinkableToHandle : i));
+        }
+
+        /// <summary>
+        /// Where the handle with this id sits, or null when the stroke has no such point.
+        /// </summary>
+        internal PointF? GetHandlePoint(int handleid)
+        {
+            int i = handleid == RelinkableFromHandle ? 0 : handleid == RelinkableToHandle ? _points.Count - 1 : handleid;
+            return i >= 0 && i < _points.Count ? _points[i] : (PointF?)null;
+        }
+
         public void SetPoint(int i, PointF p)
         {
             var pts = CopyPointsArray();
@@ -194,7 +219,8 @@ namespace Northwoods.Go
     {
         /// <summary>
         /// A straight line between the ports' centres or, for an orthogonal link, a route of
-        /// right angles that leaves and enters each port along its spot.
+        /// right angles that leaves and enters each port along its spot; one that avoids nodes
+        /// goes around every object that the document's IsAvoidable accepts.
         /// </summary>
         public virtual void CalculateRoute()
         {
@@ -211,6 +237,12 @@ namespace Northwoods.Go
             }
             PointF a1 = Offset(a, from.FromSpot, from.EndSegmentLength);
             PointF b1 = Offset(b, to.ToSpot, to.EndSegmentLength);
+            var around = owner.AvoidsNodes && owner.Document != null ? GoRouter.Route(owner.Document, a, a1, b1, b) : null;
+            if (around != null)
+            {
+                SetPoints(around);
+                return;
+            }
             float midX = (a1.X + b1.X) / 2;
             SetPoints(new[] { a, a1, new PointF(midX, a1.Y), new PointF(midX, b1.Y), b1, b });
         }
@@ -248,6 +280,18 @@ namespace Northwoods.Go
         public const int ChangedFromPort = 1003;
         public const int ChangedToPort = 1004;
 
+        /// <summary>Subhints of changes of the link's properties (old and new value).</summary>
+        public const int ChangedOrthogonal = 1022;
+        public const int ChangedAvoidsNodes = 1023;
+        public const int ChangedStyle = 1024;
+        public const int ChangedHighlightPenWidth = 1025;
+        public const int ChangedHighlightPenColor = 1026;
+        public const int ChangedHighlight = 1027;
+
+        private bool _orthogonal, _avoidsNodes, _highlight;
+        private GoStrokeStyle _style;
+        private float _highlightPenWidth;
+        private Color _highlightPenColor;
         private GoLink _realLink;
         [NonSerialized] private IGoPort _fromPort;
         [NonSerialized] private IGoPort _toPort;
@@ -295,8 +339,8 @@ namespace Northwoods.Go
             if (value is GoPort && !_detached)
                 ((GoPort)value).AddLink(this);
             Changed(subhint, 0, old, NullRect, 0, value, NullRect);
-            if (!Initializing && Document != null && _fromPort != null && _toPort != null)
-                CalculateRoute();
+            if (!Initializing && !IsUndoing && Document != null && _fromPort != null && _toPort != null)
+                Document.UpdateRoute(this);
         }
 
         public IGoNode FromNode
@@ -336,6 +380,26 @@ namespace Northwoods.Go
             if (to != null) to.RemoveLink(this);
         }
 
+        /// <summary>
+        /// Runs check with the link off both ports, then puts it back where it was on each.
+        /// </summary>
+        internal T WhileDetached<T>(Func<T> check)
+        {
+            var from = _fromPort as GoPort;
+            var to = _toPort as GoPort;
+            int atFrom = from != null ? from.RemoveLink(this) : -1;
+            int atTo = to != null ? to.RemoveLink(this) : -1;
+            try
+            {
+                return check();
+            }
+            finally
+            {
+                if (atFrom >= 0) from.AddLink(this, atFrom);
+                if (atTo >= 0) to.AddLink(this, atTo);
+            }
+        }
+
         internal void AttachToPorts()
         {
             _detached = false;
@@ -350,20 +414,47 @@ namespace Northwoods.Go
             _realLink.CalculateRoute();
         }
 
+        /// <summary>
+        /// A port that moved reroutes the link through the document.
+        /// </summary>
         public virtual void OnPortChanged(IGoPort port, int subhint, int oldI, object oldVal, RectangleF oldRect, int newI, object newVal, RectangleF newRect)
         {
-            if (!Initializing)
+            if (Initializing || IsUndoing)
+                return;
+            if (Document != null)
+                Document.UpdateRoute(this);
+            else
                 CalculateRoute();
         }
 
         public override void ChangeValue(GoChangedEventArgs e, bool undo)
         {
-            if (e.SubHint == ChangedFromPort)
-                FromPort = (IGoPort)e.GetValue(undo);
-            else if (e.SubHint == ChangedToPort)
-                ToPort = (IGoPort)e.GetValue(undo);
-            else
-                base.ChangeValue(e, undo);
+            var value = e.GetValue(undo);
+            switch (e.SubHint)
+            {
+                case ChangedFromPort: FromPort = (IGoPort)value; break;
+                case ChangedToPort: ToPort = (IGoPort)value; break;
+                case ChangedOrthogonal: Orthogonal = (bool)value; break;
+                case ChangedAvoidsNodes: AvoidsNodes = (bool)value; break;
+                case ChangedStyle: Style = (GoStrokeStyle)value; break;
+                case ChangedHighlightPenWidth: HighlightPenWidth = (float)value; break;
+                case ChangedHighlightPenColor: HighlightPenColor = (Color)value; break;
+                case ChangedHighlight: Highlight = (bool)value; break;
+                default: base.ChangeValue(e, undo); break;
+            }
+        }
+
+        /// <summary>
+        /// The handles are the real link's.
+        /// </summary>
+        public override void AddSelectionHandles(GoSelection sel, GoObject selectedObj)
+        {
+            _realLink.AddSelectionHandles(sel, this);
+        }
+
+        public override void RemoveSelectionHandles(GoSelection sel)
+        {
+            _realLink.RemoveSelectionHandles(sel);
         }
 
         public override GoObject CopyObject(GoCopyDictionary env)
@@ -380,22 +471,41 @@ namespace Northwoods.Go
             return _realLink.ContainsPoint(p);
         }
 
-        public bool Orthogonal { get; set; }
-        public bool AvoidsNodes { get; set; }
-        public GoStrokeStyle Style { get; set; }
-        public float HighlightPenWidth { get; set; }
-        public Color HighlightPenColor { get; set; }
+        public bool Orthogonal
+        {
+            get { return _orthogonal; }
+            set { SetValue(ref _orthogonal, value, ChangedOrthogonal); }
+        }
+
+        public bool AvoidsNodes
+        {
+            get { return _avoidsNodes; }
+            set { SetValue(ref _avoidsNodes, value, ChangedAvoidsNodes); }
+        }
+
+        public GoStrokeStyle Style
+        {
+            get { return _style; }
+            set { SetValue(ref _style, value, ChangedStyle); }
+        }
+
+        public float HighlightPenWidth
+        {
+            get { return _highlightPenWidth; }
+            set { SetValue(ref _highlightPenWidth, value, ChangedHighlightPenWidth); }
+        }
+
+        public Color HighlightPenColor
+        {
+            get { return _highlightPenColor; }
+            set { SetValue(ref _highlightPenColor, value, ChangedHighlightPenColor); }
+        }
 
         public bool Highlight
         {
             get { return _highlight; }
-            set
-            {
-                _highlight = value;
-                InvalidateViews();
-            }
+            set { SetValue(ref _highlight, value, ChangedHighlight); }
         }
-        private bool _highlight;
 
         public float PenWidth
         {

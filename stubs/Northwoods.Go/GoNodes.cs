@@ -12,7 +12,20 @@ namespace Northwoods.Go
     [Serializable]
     public class GoPort : GoObject, IGoPort
     {
+        /// <summary>Subhints of changes of the port's properties (old and new value).</summary>
+        public const int ChangedFromSpot = 1015;
+        public const int ChangedToSpot = 1016;
+        public const int ChangedStyle = 1017;
+        public const int ChangedIsValidFrom = 1018;
+        public const int ChangedIsValidTo = 1019;
+        public const int ChangedIsValidSingleLink = 1020;
+        public const int ChangedEndSegmentLength = 1021;
+
         [NonSerialized] private List<IGoLink> _links = new List<IGoLink>();
+        private int _fromSpot, _toSpot;
+        private GoPortStyle _style;
+        private bool _isValidFrom, _isValidTo, _isValidSingleLink;
+        private float _endSegmentLength;
 
         public GoPort()
         {
@@ -50,24 +63,83 @@ namespace Northwoods.Go
             get { return _links.Count; }
         }
 
-        internal void AddLink(IGoLink link)
+        /// <summary>
+        /// Attaches the link last, or at index when one is given.
+        /// </summary>
+        internal void AddLink(IGoLink link, int index = -1)
         {
             if (!_links.Contains(link))
-                _links.Add(link);
+                _links.Insert(index >= 0 ? Math.Min(index, _links.Count) : _links.Count, link);
         }
 
-        internal void RemoveLink(IGoLink link)
+        /// <summary>
+        /// Detaches the link; returns where it was, or -1.
+        /// </summary>
+        internal int RemoveLink(IGoLink link)
         {
-            _links.Remove(link);
+            int index = _links.IndexOf(link);
+            if (index >= 0)
+                _links.RemoveAt(index);
+            return index;
         }
 
-        public int FromSpot { get; set; }
-        public int ToSpot { get; set; }
-        public GoPortStyle Style { get; set; }
-        public bool IsValidFrom { get; set; }
-        public bool IsValidTo { get; set; }
-        public bool IsValidSingleLink { get; set; }
-        public float EndSegmentLength { get; set; }
+        public int FromSpot
+        {
+            get { return _fromSpot; }
+            set { SetValue(ref _fromSpot, value, ChangedFromSpot); }
+        }
+
+        public int ToSpot
+        {
+            get { return _toSpot; }
+            set { SetValue(ref _toSpot, value, ChangedToSpot); }
+        }
+
+        public GoPortStyle Style
+        {
+            get { return _style; }
+            set { SetValue(ref _style, value, ChangedStyle); }
+        }
+
+        public bool IsValidFrom
+        {
+            get { return _isValidFrom; }
+            set { SetValue(ref _isValidFrom, value, ChangedIsValidFrom); }
+        }
+
+        public bool IsValidTo
+        {
+            get { return _isValidTo; }
+            set { SetValue(ref _isValidTo, value, ChangedIsValidTo); }
+        }
+
+        public bool IsValidSingleLink
+        {
+            get { return _isValidSingleLink; }
+            set { SetValue(ref _isValidSingleLink, value, ChangedIsValidSingleLink); }
+        }
+
+        public float EndSegmentLength
+        {
+            get { return _endSegmentLength; }
+            set { SetValue(ref _endSegmentLength, value, ChangedEndSegmentLength); }
+        }
+
+        public override void ChangeValue(GoChangedEventArgs e, bool undo)
+        {
+            var value = e.GetValue(undo);
+            switch (e.SubHint)
+            {
+                case ChangedFromSpot: FromSpot = (int)value; break;
+                case ChangedToSpot: ToSpot = (int)value; break;
+                case ChangedStyle: Style = (GoPortStyle)value; break;
+                case ChangedIsValidFrom: IsValidFrom = (bool)value; break;
+                case ChangedIsValidTo: IsValidTo = (bool)value; break;
+                case ChangedIsValidSingleLink: IsValidSingleLink = (bool)value; break;
+                case ChangedEndSegmentLength: EndSegmentLength = (float)value; break;
+                default: base.ChangeValue(e, undo); break;
+            }
+        }
 
         /// <summary>
         /// A link may go from this port to toPort when this port starts links, the other ends
@@ -135,9 +207,13 @@ namespace Northwoods.Go
     [Serializable]
     public class GoBasicNode : GoNode
     {
+        /// <summary>Subhint of a change of PickableBackground (old and new value).</summary>
+        public const int ChangedPickableBackground = 1028;
+
         private GoPort _port;
         private GoShape _shape;
         private GoText _label;
+        private bool _pickableBackground;
 
         public GoBasicNode()
         {
@@ -168,7 +244,19 @@ namespace Northwoods.Go
             get { return _label; }
         }
 
-        public bool PickableBackground { get; set; }
+        public bool PickableBackground
+        {
+            get { return _pickableBackground; }
+            set { SetValue(ref _pickableBackground, value, ChangedPickableBackground); }
+        }
+
+        public override void ChangeValue(GoChangedEventArgs e, bool undo)
+        {
+            if (e.SubHint == ChangedPickableBackground)
+                PickableBackground = (bool)e.GetValue(undo);
+            else
+                base.ChangeValue(e, undo);
+        }
 
         /// <summary>
         /// The label's text; setting a text makes the label, below the shape.
@@ -223,6 +311,14 @@ namespace Northwoods.Go
     [Serializable]
     public class GoShape : GoObject
     {
+        /// <summary>Subhints of changes of the pen and brush (old and new value).</summary>
+        public const int ChangedPenColor = 1010;
+        public const int ChangedBrushColor = 1011;
+        public const int ChangedPenWidth = 1012;
+
+        private Color _penColor, _brushColor;
+        private float _penWidth;
+
         public GoShape()
         {
             PenColor = Color.Black;
@@ -230,9 +326,35 @@ namespace Northwoods.Go
             PenWidth = 1;
         }
 
-        public Color PenColor { get; set; }
-        public Color BrushColor { get; set; }
-        public float PenWidth { get; set; }
+        public Color PenColor
+        {
+            get { return _penColor; }
+            set { SetValue(ref _penColor, value, ChangedPenColor); }
+        }
+
+        public Color BrushColor
+        {
+            get { return _brushColor; }
+            set { SetValue(ref _brushColor, value, ChangedBrushColor); }
+        }
+
+        public float PenWidth
+        {
+            get { return _penWidth; }
+            set { SetValue(ref _penWidth, value, ChangedPenWidth); }
+        }
+
+        public override void ChangeValue(GoChangedEventArgs e, bool undo)
+        {
+            var value = e.GetValue(undo);
+            switch (e.SubHint)
+            {
+                case ChangedPenColor: PenColor = (Color)value; break;
+                case ChangedBrushColor: BrushColor = (Color)value; break;
+                case ChangedPenWidth: PenWidth = (float)value; break;
+                default: base.ChangeValue(e, undo); break;
+            }
+        }
 
         public override void Paint(Graphics g, GoView view)
         {
@@ -303,24 +425,43 @@ namespace Northwoods.Go
     [Serializable]
     public class GoText : GoObject
     {
+        /// <summary>Subhints of changes of the text and its colour (old and new value).</summary>
+        public const int ChangedText = 1013;
+        public const int ChangedTextColor = 1014;
+
         private static readonly Font TextFont = new Font(FontFamily.GenericSansSerif, 8f);
         private string _text = "";
+        private Color _textColor;
 
         public GoText()
         {
             TextColor = Color.Black;
         }
 
-        public Color TextColor { get; set; }
+        public Color TextColor
+        {
+            get { return _textColor; }
+            set { SetValue(ref _textColor, value, ChangedTextColor); }
+        }
 
         public string Text
         {
             get { return _text; }
             set
             {
-                _text = value ?? "";
+                SetValue(ref _text, value ?? "", ChangedText);
                 Size = new SizeF(Math.Max(1, _text.Length * 6f), 12f);
             }
+        }
+
+        public override void ChangeValue(GoChangedEventArgs e, bool undo)
+        {
+            if (e.SubHint == ChangedText)
+                Text = (string)e.GetValue(undo);
+            else if (e.SubHint == ChangedTextColor)
+                TextColor = (Color)e.GetValue(undo);
+            else
+                base.ChangeValue(e, undo);
         }
 
         public override void Paint(Graphics g, GoView view)

@@ -30,7 +30,15 @@ namespace Northwoods.Go
         /// <summary>Subhint of a change of Bounds (old and new rectangles).</summary>
         public const int ChangedBounds = 1001;
 
+        /// <summary>Subhints of changes of the flags (old and new value).</summary>
+        public const int ChangedCopyable = 1005;
+        public const int ChangedSelectable = 1006;
+        public const int ChangedResizable = 1007;
+        public const int ChangedReshapable = 1008;
+        public const int ChangedAutoRescales = 1009;
+
         private RectangleF _bounds;
+        private bool _copyable, _selectable, _resizable, _reshapable, _autoRescales;
         [NonSerialized] private GoGroup _parent;
         [NonSerialized] private GoLayer _layer;
 
@@ -49,11 +57,36 @@ namespace Northwoods.Go
             get { return this; }
         }
 
-        public bool Copyable { get; set; }
-        public bool Selectable { get; set; }
-        public bool Resizable { get; set; }
-        public bool Reshapable { get; set; }
-        public bool AutoRescales { get; set; }
+        public bool Copyable
+        {
+            get { return _copyable; }
+            set { SetValue(ref _copyable, value, ChangedCopyable); }
+        }
+
+        public bool Selectable
+        {
+            get { return _selectable; }
+            set { SetValue(ref _selectable, value, ChangedSelectable); }
+        }
+
+        public bool Resizable
+        {
+            get { return _resizable; }
+            set { SetValue(ref _resizable, value, ChangedResizable); }
+        }
+
+        public bool Reshapable
+        {
+            get { return _reshapable; }
+            set { SetValue(ref _reshapable, value, ChangedReshapable); }
+        }
+
+        public bool AutoRescales
+        {
+            get { return _autoRescales; }
+            set { SetValue(ref _autoRescales, value, ChangedAutoRescales); }
+        }
+
         public bool Initializing { get; set; }
         public bool SuspendsUpdates { get; set; }
         public bool SkipsUndoManager { get; set; }
@@ -244,6 +277,31 @@ namespace Northwoods.Go
         }
 
         /// <summary>
+        /// Sets a property's field and reports a real change under the property's subhint, with
+        /// the old and new value; ChangeValue puts either back.
+        /// </summary>
+        protected void SetValue<T>(ref T field, T value, int subhint)
+        {
+            var old = field;
+            if (EqualityComparer<T>.Default.Equals(old, value))
+                return;
+            field = value;
+            Changed(subhint, 0, old, NullRect, 0, value, NullRect);
+        }
+
+        /// <summary>
+        /// Whether the document is putting back recorded changes, which already hold the routes.
+        /// </summary>
+        internal bool IsUndoing
+        {
+            get
+            {
+                var doc = Document;
+                return doc != null && doc.UndoManager != null && doc.UndoManager.IsUndoing;
+            }
+        }
+
+        /// <summary>
         /// Reports a change to the document, unless updates are suspended.
         /// </summary>
         public virtual void Changed(int subhint, int oldI, object oldVal, RectangleF oldRect, int newI, object newVal, RectangleF newRect)
@@ -260,8 +318,16 @@ namespace Northwoods.Go
         /// </summary>
         public virtual void ChangeValue(GoChangedEventArgs e, bool undo)
         {
-            if (e.SubHint == ChangedBounds)
-                Bounds = e.GetRect(undo);
+            var value = e.GetValue(undo);
+            switch (e.SubHint)
+            {
+                case ChangedBounds: Bounds = e.GetRect(undo); break;
+                case ChangedCopyable: Copyable = (bool)value; break;
+                case ChangedSelectable: Selectable = (bool)value; break;
+                case ChangedResizable: Resizable = (bool)value; break;
+                case ChangedReshapable: Reshapable = (bool)value; break;
+                case ChangedAutoRescales: AutoRescales = (bool)value; break;
+            }
         }
 
         #endregion
@@ -318,14 +384,15 @@ namespace Northwoods.Go
 
         public virtual IGoHandle CreateResizeHandle(int handleid)
         {
-            return new GoHandle(this);
+            return new GoHandle(this) { HandleID = handleid };
         }
 
         #endregion
     }
 
     /// <summary>
-    /// The simple selection handle of the stand-in: it marks the selected object's bounds.
+    /// The selection handle of the stand-in: a bounding handle marks the object's bounds, a
+    /// resize handle of a stroke sits on the point its id names.
     /// </summary>
     public class GoHandle : IGoHandle
     {
@@ -335,6 +402,8 @@ namespace Northwoods.Go
         }
 
         public GoObject SelectedObject { get; private set; }
+
+        public int HandleID { get; internal set; }
     }
 
     /// <summary>

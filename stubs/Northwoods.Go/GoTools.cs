@@ -28,7 +28,7 @@ namespace Northwoods.Go
     public class GoSelection : IGoCollection
     {
         private readonly List<GoObject> _objects = new List<GoObject>();
-        private readonly Dictionary<GoObject, IGoHandle> _handles = new Dictionary<GoObject, IGoHandle>();
+        private readonly Dictionary<GoObject, List<IGoHandle>> _handles = new Dictionary<GoObject, List<IGoHandle>>();
 
         public GoSelection(GoView view)
         {
@@ -92,8 +92,12 @@ namespace Northwoods.Go
 
         internal void AddHandle(GoObject obj, IGoHandle handle)
         {
-            if (handle != null)
-                _handles[obj] = handle;
+            if (handle == null)
+                return;
+            if (!_handles.ContainsKey(obj))
+                _handles[obj] = new List<IGoHandle>();
+            _handles[obj].Add(handle);
+            View.Invalidate();
         }
 
         internal void RemoveHandle(GoObject obj)
@@ -101,9 +105,22 @@ namespace Northwoods.Go
             _handles.Remove(obj);
         }
 
-        internal IEnumerable<GoObject> HandledObjects
+        /// <summary>
+        /// Each handle with the object it belongs to.
+        /// </summary>
+        internal IEnumerable<KeyValuePair<GoObject, IGoHandle>> Handles
         {
-            get { return _handles.Keys.ToList(); }
+            get { return _handles.SelectMany(h => h.Value.Select(v => new KeyValuePair<GoObject, IGoHandle>(h.Key, v))).ToList(); }
+        }
+
+        /// <summary>
+        /// Where a stroke's handle sits, or null for a bounding handle.
+        /// </summary>
+        internal static PointF? HandlePoint(GoObject obj, IGoHandle handle)
+        {
+            var stroke = obj as GoStroke;
+            var goHandle = handle as GoHandle;
+            return stroke != null && goHandle != null && goHandle.SelectedObject == stroke ? stroke.GetHandlePoint(goHandle.HandleID) : null;
         }
 
         public IEnumerator<GoObject> GetEnumerator()
@@ -270,13 +287,10 @@ namespace Northwoods.Go
             StopTool();
             for (var o = picked; o != null; o = o.Parent)
             {
-                var selectable = o;
-                while (!selectable.Selectable && selectable.Parent != null)
-                    selectable = selectable.Parent;
                 var menu = View.GetContextMenu(o);
                 if (menu != null)
                 {
-                    View.Selection.Select(selectable);
+                    View.Selection.Select(GoView.SelectableAncestor(o));
                     menu.Show(View, LastInput.ViewPoint);
                     return;
                 }
@@ -327,12 +341,10 @@ namespace Northwoods.Go
         public override void DoMouseUp()
         {
             var from = _from;
-            var to = View.PickPort(LastInput.DocPoint);
-            if (to == null || from == null || !from.IsValidLink(to))
-                to = NearestPortOfNodeAt(LastInput.DocPoint, from) ?? to;
+            var to = from != null ? View.PickPortAccepting(LastInput.DocPoint, from.IsValidLink) : null;
             CurrentPoint = null;
             StopTool();
-            if (from == null || to == null || !from.IsValidLink(to))
+            if (to == null)
                 return;
             var link = (GoLabeledLink)Activator.CreateInstance(View.NewLinkClass);
             View.StartTransaction();
@@ -344,17 +356,108 @@ namespace Northwoods.Go
             View.Selection.Select(link);
         }
 
-        /// <summary>
-        /// Over a node but off its ports: the node's nearest port that accepts a link from from.
-        /// </summary>
-        private GoPort NearestPortOfNodeAt(PointF p, GoPort from)
+        public override void Stop()
         {
-            var picked = View.PickObject(true, false, p, false);
-            var node = picked != null ? picked.TopLevelObject as GoNode : null;
-            if (node == null || from == null)
-                return null;
-            return node.Ports.OfType<GoPort>().Where(from.IsValidLink)
-                .OrderBy(port => Math.Abs(port.Center.X - p.X) + Math.Abs(port.Center.Y - p.Y)).FirstOrDefault();
+            CurrentPoint = null;
+            View.Invalidate();
+        }
+    }
+
+    /// <summary>
+    /// Dragging a handle of a selected link: an end handle dropped on a port that the link may
+    /// go to relinks that end, as one undo step; an interior point's handle moves the point.
+    /// </summary>
+    internal class GoToolHandle : GoTool
+    {
+        private GoStroke _stroke;
+        private int _handleId;
+
+        public GoToolHandle(GoView view)
+            : base(view)
+        {
+        }
+
+        public PointF? CurrentPoint { get; private set; }
+
+        /// <summary>
+        /// The point the dragged line starts from: the fixed end, or the point before.
+        /// </summary>
+        public PointF? AnchorPoint
+        {
+            get
+            {
+                if (_stroke == null || CurrentPoint == null)
+                    return null;
+                int id = _handleId == GoStroke.RelinkableFromHandle ? GoStroke.RelinkableToHandle : _handleId == GoStroke.RelinkableToHandle ? GoStroke.RelinkableFromHandle : _handleId - 1;
+                return _stroke.GetHandlePoint(id);
+            }
+        }
+
+        private KeyValuePair<GoObject, IGoHandle> HandleAt(PointF p)
+        {
+            float reach = 4 / View.DocScale;
+            return Selection.Handles.FirstOrDefault(h =>
+            {
+                var at = GoSelection.HandlePoint(h.Key, h.Value);
+                return at.HasValue && Math.Abs(at.Value.X - p.X) <= reach && Math.Abs(at.Value.Y - p.Y) <= reach;
+            });
+        }
+
+        public override bool CanStart()
+        {
+            return LastInput.Buttons == MouseButtons.Left && !LastInput.Alt && HandleAt(LastInput.DocPoint).Key != null;
+        }
+
+        public override void Start()
+        {
+            var handle = HandleAt(LastInput.DocPoint);
+            _stroke = handle.Key as GoStroke;
+            _handleId = ((GoHandle)handle.Value).HandleID;
+            CurrentPoint = LastInput.DocPoint;
+        }
+
+        public override void DoMouseMove()
+        {
+            CurrentPoint = LastInput.DocPoint;
+            View.Invalidate();
+        }
+
+        public override void DoMouseUp()
+        {
+            var stroke = _stroke;
+            var p = LastInput.DocPoint;
+            StopTool();
+            var link = stroke != null ? stroke.Parent as GoLabeledLink : null;
+            if (_handleId == GoStroke.RelinkableFromHandle || _handleId == GoStroke.RelinkableToHandle)
+            {
+                if (link != null)
+                    Relink(link, _handleId == GoStroke.RelinkableFromHandle, p);
+            }
+            else if (stroke != null && stroke.GetHandlePoint(_handleId).HasValue)
+            {
+                View.StartTransaction();
+                stroke.SetPoint(_handleId, p);
+                View.FinishTransaction("Move Point");
+            }
+        }
+
+        /// <summary>
+        /// Checks the new end against the other with the link off both ports, so the link itself
+        /// does not count.
+        /// </summary>
+        private void Relink(GoLabeledLink link, bool fromEnd, PointF p)
+        {
+            var port = link.WhileDetached(() => View.PickPortAccepting(p, candidate => fromEnd
+                ? candidate.IsValidLink(link.ToPort)
+                : link.FromPort is GoPort && ((GoPort)link.FromPort).IsValidLink(candidate)));
+            if (port == null || port == (fromEnd ? link.FromPort : link.ToPort))
+                return;
+            View.StartTransaction();
+            if (fromEnd)
+                link.FromPort = port;
+            else
+                link.ToPort = port;
+            View.FinishTransaction("Relink");
         }
 
         public override void Stop()
@@ -365,7 +468,8 @@ namespace Northwoods.Go
     }
 
     /// <summary>
-    /// Pressing on a selectable object selects it; dragging moves the selected nodes.
+    /// Pressing on a selectable object selects it; dragging moves the selected nodes, and then
+    /// the document reroutes the links they now lie on.
     /// </summary>
     internal class GoToolDragging : GoTool
     {
@@ -423,7 +527,10 @@ namespace Northwoods.Go
         public override void DoMouseUp()
         {
             if (_moved)
+            {
+                View.Document.DoDelayedRouting(Selection);
                 View.FinishTransaction("Move Selection");
+            }
             _moved = false;
             StopTool();
         }

@@ -10,21 +10,48 @@ using System.Windows.Forms;
 namespace Northwoods.Go
 {
     /// <summary>
-    /// The background grid of a view.
+    /// The background grid of a view; a change of how it looks repaints the view.
     /// </summary>
     public class GoGrid
     {
-        public GoGrid()
+        private readonly GoView _view;
+        private GoViewGridStyle _style;
+        private PointF _origin;
+        private SizeF _cellSize;
+        private Color _color;
+
+        internal GoGrid(GoView view)
         {
+            _view = view;
             CellSize = new SizeF(20, 20);
             Color = Color.LightGray;
         }
 
-        public GoViewGridStyle Style { get; set; }
         public GoViewSnapStyle SnapDrag { get; set; }
-        public PointF Origin { get; set; }
-        public SizeF CellSize { get; set; }
-        public Color Color { get; set; }
+
+        public GoViewGridStyle Style
+        {
+            get { return _style; }
+            set { _style = value; _view.Invalidate(); }
+        }
+
+        public PointF Origin
+        {
+            get { return _origin; }
+            set { _origin = value; _view.Invalidate(); }
+        }
+
+        public SizeF CellSize
+        {
+            get { return _cellSize; }
+            set { _cellSize = value; _view.Invalidate(); }
+        }
+
+        public Color Color
+        {
+            get { return _color; }
+            set { _color = value; _view.Invalidate(); }
+        }
 
         /// <summary>
         /// The grid point nearest p.
@@ -80,17 +107,19 @@ namespace Northwoods.Go
         private GoTool _tool;
         private GoTool _defaultTool;
         private readonly GoToolLinkingNew _linkingTool;
+        private readonly GoToolHandle _handleTool;
 
         public GoView()
         {
             SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.UserPaint | ControlStyles.Selectable | ControlStyles.ResizeRedraw, true);
             BackColor = Color.White;
             LastInput = new GoInputEventArgs();
-            BackgroundGrid = new GoGrid();
+            BackgroundGrid = new GoGrid(this);
             NewLinkClass = typeof(GoLabeledLink);
             Selection = CreateSelection();
             _linkingTool = new GoToolLinkingNew(this);
-            MouseDownTools = new List<IGoTool> { new GoToolContext(this), _linkingTool, new GoToolDragging(this) };
+            _handleTool = new GoToolHandle(this);
+            MouseDownTools = new List<IGoTool> { new GoToolContext(this), _handleTool, _linkingTool, new GoToolDragging(this) };
             _defaultTool = new GoToolManager(this);
             _tool = _defaultTool;
             Document = new GoDocument();
@@ -351,7 +380,7 @@ namespace Northwoods.Go
 
         /// <summary>
         /// The top-most object at the document point: the deepest part, or with selectableOnly
-        /// its nearest selectable ancestor.
+        /// its top-most selectable ancestor (a node, a labeled link).
         /// </summary>
         public GoObject PickObject(bool doc, bool view, PointF p, bool selectableOnly)
         {
@@ -367,11 +396,23 @@ namespace Northwoods.Go
                     continue;
                 if (!selectableOnly)
                     return picked;
-                for (var o = picked; o != null; o = o.Parent)
-                    if (o.Selectable)
-                        return o;
+                var selectable = SelectableAncestor(picked);
+                if (selectable != null)
+                    return selectable;
             }
             return null;
+        }
+
+        /// <summary>
+        /// The top-most selectable one of obj and its ancestors, or null.
+        /// </summary>
+        internal static GoObject SelectableAncestor(GoObject obj)
+        {
+            GoObject selectable = null;
+            for (var o = obj; o != null; o = o.Parent)
+                if (o.Selectable)
+                    selectable = o;
+            return selectable;
         }
 
         /// <summary>
@@ -394,6 +435,23 @@ namespace Northwoods.Go
                 }
             }
             return best;
+        }
+
+        /// <summary>
+        /// The port at the point when it is accepted, else the nearest accepted port of the node
+        /// under the point; or null.
+        /// </summary>
+        internal GoPort PickPortAccepting(PointF p, Func<GoPort, bool> accepts)
+        {
+            var port = PickPort(p);
+            if (port != null && accepts(port))
+                return port;
+            var picked = PickObject(true, false, p, false);
+            var node = picked != null ? picked.TopLevelObject as GoNode : null;
+            if (node == null)
+                return null;
+            return node.Ports.OfType<GoPort>().Where(accepts)
+                .OrderBy(q => Math.Abs(q.Center.X - p.X) + Math.Abs(q.Center.Y - p.Y)).FirstOrDefault();
         }
 
         /// <summary>
@@ -557,16 +615,34 @@ namespace Northwoods.Go
 
         protected virtual void PaintDecorations(Graphics g)
         {
+            float size = 6 / _docScale;
             using (var pen = new Pen(Color.DodgerBlue, 1 / _docScale) { DashStyle = DashStyle.Dash })
-                foreach (var obj in Selection.HandledObjects)
+                foreach (var handle in Selection.Handles)
                 {
-                    var b = obj.Bounds;
+                    var at = GoSelection.HandlePoint(handle.Key, handle.Value);
+                    if (at.HasValue)
+                    {
+                        g.FillRectangle(Brushes.DodgerBlue, at.Value.X - size / 2, at.Value.Y - size / 2, size, size);
+                        continue;
+                    }
+                    var b = handle.Key.Bounds;
                     b.Inflate(3, 3);
                     g.DrawRectangle(pen, b.X, b.Y, b.Width, b.Height);
                 }
-            if (_tool == _linkingTool && _linkingTool.CurrentPoint.HasValue && _linkingTool.FromPort != null)
+            PointF? from = null, to = null;
+            if (_tool == _linkingTool && _linkingTool.FromPort != null)
+            {
+                from = _linkingTool.FromPort.Center;
+                to = _linkingTool.CurrentPoint;
+            }
+            else if (_tool == _handleTool)
+            {
+                from = _handleTool.AnchorPoint;
+                to = _handleTool.CurrentPoint;
+            }
+            if (from.HasValue && to.HasValue)
                 using (var pen = new Pen(Color.Gray, 1 / _docScale))
-                    g.DrawLine(pen, _linkingTool.FromPort.Center, _linkingTool.CurrentPoint.Value);
+                    g.DrawLine(pen, from.Value, to.Value);
         }
 
         #endregion

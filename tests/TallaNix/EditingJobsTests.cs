@@ -162,6 +162,137 @@ namespace Tests.TallaNix
         }
 
         [Fact]
+        public void AClickSelectsTheWholeLinkOrPinAndDeleteRemovesIt()
+        {
+            using (var app = new TallaNixApp())
+            {
+                var d = Diagram.Build(app.Doc);
+                var view = app.Form.DocView;
+                var link = d.PointToUnit;
+                var route = link.RealLink.CopyPointsArray();
+                var middle = Middle(link, 2);
+                app.Drag(MouseButtons.Left, middle, new PointF(middle.X + 30, middle.Y + 30));
+                Assert.Same(link, view.Selection.Primary);
+                Assert.Equal(route, link.RealLink.CopyPointsArray());
+
+                app.Key(Keys.Delete);
+                Assert.Null(link.Document);
+                app.Key(Keys.Control | Keys.Z);
+                Assert.Same(app.Doc, link.Document);
+                Assert.Same(link, d.Point.RightPort.Links.First);
+
+                app.Drag(MouseButtons.Left, d.Pin.Center);
+                Assert.Same(d.Pin, view.Selection.Primary);
+                app.Key(Keys.Delete);
+                Assert.Null(d.Pin.Document);
+            }
+        }
+
+        [Fact]
+        public void DraggingALinksEndHandleRelinksItWhereTheVoltageAllows()
+        {
+            using (var app = new TallaNixApp())
+            {
+                var d = Diagram.Build(app.Doc);
+                var other = new SourceNode { Name = "10 кВ", VoltageInVolts = 10000 };
+                other.Location = new PointF(300, 300);
+                var free = new PointNode();
+                free.Location = new PointF(200, 300);
+                app.Doc.Add(other);
+                app.Doc.Add(free);
+                var link = d.PointToUnit;
+                app.Drag(MouseButtons.Left, Middle(link, 2));
+                var end = link.RealLink.GetPoint(link.RealLink.PointsCount - 1);
+
+                app.Drag(MouseButtons.Left, end, other.Port.Center);
+                Assert.Same(Diagram.PointOf(d.Unit, 701).Port, link.ToPort);
+                app.Drag(MouseButtons.Left, end, free.TopPort.Center);
+                Assert.Same(free.TopPort, link.ToPort);
+                Assert.Same(link, free.TopPort.Links.First);
+                Assert.Equal(free.TopPort.Center, link.RealLink.GetPoint(link.RealLink.PointsCount - 1));
+
+                app.Key(Keys.Control | Keys.Z);
+                Assert.Same(Diagram.PointOf(d.Unit, 701).Port, link.ToPort);
+                Assert.Equal(end, link.RealLink.GetPoint(link.RealLink.PointsCount - 1));
+            }
+        }
+
+        [Fact]
+        public void OrthogonalLinksGoAroundNodesAlsoAfterAMove()
+        {
+            using (var app = new TallaNixApp())
+            {
+                var d = Diagram.Build(app.Doc);
+                var far = new PointNode();
+                far.Location = new PointF(430, 200);
+                app.Doc.Add(far);
+                var around = Diagram.Link(app.Doc, Diagram.PointOf(d.Unit, 702).Port, far.TopPort);
+                Assert.False(Crosses(around, d.Unit.Bounds));
+                Assert.Equal(far.TopPort.Center, around.RealLink.GetPoint(around.RealLink.PointsCount - 1));
+
+                var target = Middle(around, around.RealLink.PointsCount / 2);
+                var grab = new PointF(d.Source.Left + 3, d.Source.Center.Y);
+                app.Drag(MouseButtons.Left, grab, new PointF(grab.X + target.X - d.Source.Center.X, grab.Y + target.Y - d.Source.Center.Y));
+                Assert.True(d.Source.Bounds.Contains(target));
+                Assert.False(Crosses(around, d.Source.Bounds));
+            }
+        }
+
+        [Fact]
+        public void SwappingALinksDirectionIsOneUndoStep()
+        {
+            using (var app = new TallaNixApp())
+            {
+                var d = Diagram.Build(app.Doc);
+                System.Windows.Forms.Application.RaiseIdle(System.EventArgs.Empty);
+                var link = d.PointToUnit;
+                var from = link.FromPort;
+                var to = link.ToPort;
+                link.GetContextMenuStrip(app.Form.DocView).Items.Cast<ToolStripItem>().Single(i => i.Text == "Поменять направление связи").PerformClick();
+                Assert.Same(to, link.FromPort);
+
+                app.Key(Keys.Control | Keys.Z);
+                Assert.Same(from, link.FromPort);
+                Assert.Same(to, link.ToPort);
+                Assert.Same(d.Unit, app.Doc.FindObjects<UnitNode>().Single());
+            }
+        }
+
+        [Fact]
+        public void APortChangeMarksTheDiagramModifiedInTheWindowAndIsUndone()
+        {
+            using (var app = new TallaNixApp())
+            {
+                var d = Diagram.Build(app.Doc);
+                var port = Diagram.PointOf(d.Unit, 702).Port;
+                app.Infr.ClearModified();
+                Assert.DoesNotContain("*", app.Form.Text);
+
+                port.EndSegmentLength = 30;
+                Assert.EndsWith(" *", app.Form.Text);
+                app.Key(Keys.Control | Keys.Z);
+                Assert.Equal(10f, port.EndSegmentLength);
+            }
+        }
+
+        private static PointF Middle(LinkBase link, int segment)
+        {
+            PointF a = link.RealLink.GetPoint(segment), b = link.RealLink.GetPoint(segment + 1);
+            return new PointF((a.X + b.X) / 2, (a.Y + b.Y) / 2);
+        }
+
+        /// <summary>
+        /// Whether a segment of the link runs through the inside of r.
+        /// </summary>
+        private static bool Crosses(LinkBase link, RectangleF r)
+        {
+            r.Inflate(-1, -1);
+            var pts = link.RealLink.CopyPointsArray();
+            return pts.Zip(pts.Skip(1), (a, b) => RectangleF.FromLTRB(System.Math.Min(a.X, b.X), System.Math.Min(a.Y, b.Y), System.Math.Max(a.X, b.X), System.Math.Max(a.Y, b.Y)))
+                .Any(s => s.Left <= r.Right && r.Left <= s.Right && s.Top <= r.Bottom && r.Top <= s.Bottom);
+        }
+
+        [Fact]
         public void MoveIsUndoneAndRedone()
         {
             using (var app = new TallaNixApp())

@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -50,6 +51,36 @@ namespace Tests.TallaNix
         public object Call(string method)
         {
             return typeof(AppInfrastructure).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Infr, null);
+        }
+
+        /// <summary>
+        /// Presses the button on the view at the first document point, moves through the others
+        /// and releases it at the last, as a user does; then the program is idle.
+        /// </summary>
+        public void Drag(MouseButtons button, params PointF[] docPoints)
+        {
+            var view = Form.DocView;
+            Func<PointF, MouseEventArgs> at = p => new MouseEventArgs(button, 1,
+                (int)Math.Round((p.X - view.DocPosition.X) * view.DocScale), (int)Math.Round((p.Y - view.DocPosition.Y) * view.DocScale), 0);
+            Input("OnMouseDown", at(docPoints[0]));
+            foreach (var p in docPoints.Skip(1))
+                Input("OnMouseMove", at(p));
+            Input("OnMouseUp", at(docPoints.Last()));
+            Application.RaiseIdle(EventArgs.Empty);
+        }
+
+        /// <summary>
+        /// A key pressed on the view, with its modifiers; then the program is idle.
+        /// </summary>
+        public void Key(Keys keys)
+        {
+            Input("OnKeyDown", new KeyEventArgs(keys));
+            Application.RaiseIdle(EventArgs.Empty);
+        }
+
+        private void Input(string handler, EventArgs e)
+        {
+            typeof(Control).GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Form.DocView, new object[] { e });
         }
 
         /// <summary>
