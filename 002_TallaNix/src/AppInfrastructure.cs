@@ -135,6 +135,11 @@ namespace TallaNix
             private set { _binDir = value; }
         }
 
+        /// <summary>
+        /// The folder that holds the data folder: the common application data folder.
+        /// </summary>
+        internal static string DataRoot = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+
         private string _ifaceDataPath;
         public string IfaceDataPath {
             get { return _ifaceDataPath; }
@@ -258,7 +263,7 @@ namespace TallaNix
 
             BinDir = AppDomain.CurrentDomain.BaseDirectory;
 
-            var dataRoot = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+            var dataRoot = DataRoot;
             var ifaceDataPath = Path.Combine(dataRoot, "InterfaceQUANOVAN");
 
             IfaceDataPath = ifaceDataPath;
@@ -885,8 +890,7 @@ namespace TallaNix
         }
 
         internal void SaveUserSettings() {
-            if (IfaceDataPath != null)
-                File.WriteAllText(GetUserSettingsFileName(), JsonConvert.SerializeObject(UserSettings, Formatting.Indented));
+            File.WriteAllText(GetUserSettingsFileName(), JsonConvert.SerializeObject(UserSettings, Formatting.Indented));
         }
 
         /// <summary>

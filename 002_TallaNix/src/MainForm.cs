@@ -100,11 +100,6 @@ namespace TallaNix
             get { return _docView; }
         }
 
-        public GoPalette Palette
-        {
-            get { return _palette; }
-        }
-
         private ToolStripMenuItem Item(ToolStripMenuItem parent, string text, Image image, Keys keys, Action action)
         {
             var item = new ToolStripMenuItem(text, image, (s, e) => Run(action)) { ShortcutKeys = keys };

@@ -47,11 +47,6 @@ namespace TallaNix
         private static int _scheme;
         private static Pen _forePen = new Pen(Schemes[0].ForeColor);
 
-        public static int ColorScheme
-        {
-            get { return _scheme; }
-        }
-
         public static Color BackColor
         {
             get { return Schemes[_scheme].BackColor; }

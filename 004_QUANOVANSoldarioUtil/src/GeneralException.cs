@@ -41,18 +41,11 @@ namespace QUANOVAN.Soldario.Util
 	/// </summary>
 	public class ConnectException : GeneralException
 	{
-		private readonly bool mIsFatal;
-
-		/// <param name="pIsFatal">true when the connection is gone and will not come back by itself</param>
+		/// <param name="pIsFatal">true when the connection is gone and will not come back by itself;
+		/// nothing reads it</param>
 		public ConnectException(string pMessage, bool pIsFatal)
 			: base(pMessage)
 		{
-			mIsFatal = pIsFatal;
-		}
-
-		public bool IsFatal
-		{
-			get { return mIsFatal; }
 		}
 	}
 }

@@ -265,11 +265,6 @@ namespace Northwoods.Go
 
         public object Identifier { get; set; }
 
-        public int Count
-        {
-            get { return _objects.Count; }
-        }
-
         public void Add(GoObject obj)
         {
             Insert(_objects.Count, obj);

@@ -71,11 +71,6 @@ namespace Northwoods.Go
             SetPoints(pts.ToArray());
         }
 
-        public void AddPoint(PointF p)
-        {
-            InsertPoint(_points.Count, p);
-        }
-
         public void RemovePoint(int i)
         {
             var pts = _points.ToList();

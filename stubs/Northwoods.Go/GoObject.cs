@@ -17,7 +17,6 @@ namespace Northwoods.Go
         public static readonly RectangleF NullRect = new RectangleF();
 
         public const int NoSpot = 0;
-        public const int Middle = 1;
         public const int TopLeft = 2;
         public const int TopRight = 4;
         public const int BottomRight = 8;
@@ -414,11 +413,6 @@ namespace Northwoods.Go
     {
         private List<GoObject> _children = new List<GoObject>();
         [NonSerialized] private bool _movingChildren;
-
-        public int Count
-        {
-            get { return _children.Count; }
-        }
 
         public void Add(GoObject child)
         {

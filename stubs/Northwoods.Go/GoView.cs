@@ -318,11 +318,6 @@ namespace Northwoods.Go
             return new RectangleF(ConvertViewToDoc(r.Location), ConvertViewToDoc(r.Size));
         }
 
-        public Point ConvertDocToView(PointF p)
-        {
-            return new Point((int)Math.Round((p.X - _docPosition.X) * _docScale), (int)Math.Round((p.Y - _docPosition.Y) * _docScale));
-        }
-
         /// <summary>
         /// The union of every object's bounds, or an empty rectangle at the origin.
         /// </summary>
@@ -694,11 +689,6 @@ namespace Northwoods.Go
                 }
                 Observed_Changed(this, EventArgs.Empty);
             }
-        }
-
-        public GoOverviewRectangle OverviewRect
-        {
-            get { return _rectangle; }
         }
 
         public virtual GoOverviewRectangle CreateOverviewRectangle(GoView observed)

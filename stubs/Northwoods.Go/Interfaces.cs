@@ -158,13 +158,3 @@ namespace Northwoods.Go
         ArrowScroll = 8,
     }
 }
-
-namespace Northwoods.Go.Draw
-{
-    /// <summary>
-    /// The drawing add-on is not part of the stand-in; this type only lets the namespace exist.
-    /// </summary>
-    public static class GoDrawPlaceholder
-    {
-    }
-}

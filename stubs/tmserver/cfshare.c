@@ -220,36 +220,29 @@ uint32_t mk_uxtime(int year, int month, int day, int hour, int minute, int secon
 
 void strac_SetConsoleDebug(int debug) { console_debug = debug; }
 
-void d_printf(const char *format, ...)
-{
-	if (!console_debug || format == NULL)
-		return;
-	va_list ap;
-	va_start(ap, format);
-	vfprintf(stderr, format, ap);
-	va_end(ap);
-}
-
-void e_printf(const char *format, ...)
+/* The print calls: d_ is debug output, shown only when console debug is on; e_ goes to stderr,
+ * m_ to stdout. */
+static void print_to(FILE *f, const char *format, va_list ap)
 {
 	if (format == NULL)
 		return;
-	va_list ap;
-	va_start(ap, format);
-	vfprintf(stderr, format, ap);
-	va_end(ap);
+	vfprintf(f, format, ap);
+	fflush(f);
 }
 
-void m_printf(const char *format, ...)
-{
-	if (format == NULL)
-		return;
-	va_list ap;
-	va_start(ap, format);
-	vfprintf(stdout, format, ap);
-	va_end(ap);
-	fflush(stdout);
-}
+#define PRINT_CALL(name, stream, shown) \
+	void name(const char *format, ...) \
+	{ \
+		va_list ap; \
+		va_start(ap, format); \
+		if (shown) \
+			print_to(stream, format, ap); \
+		va_end(ap); \
+	}
+
+PRINT_CALL(d_printf, stderr, console_debug)
+PRINT_CALL(e_printf, stderr, 1)
+PRINT_CALL(m_printf, stdout, 1)
 
 /* There is no process monitor or trace server here. */
 int cfsPmonLocalRegisterProcess(int argc, char **argv, uint32_t *start_evt, uint32_t *stop_evt) { return 0; }

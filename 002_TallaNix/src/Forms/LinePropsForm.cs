@@ -21,11 +21,7 @@ namespace TallaNix.Forms
 
         private LinePropsForm()
         {
-            Text = "Свойства линии";
-            FormBorderStyle = FormBorderStyle.FixedDialog;
-            MaximizeBox = MinimizeBox = false;
-            StartPosition = FormStartPosition.CenterParent;
-            ClientSize = new Size(360, 190);
+            this.SetUpDialog("Свойства линии", new Size(360, 190));
 
             var table = new TableLayoutPanel { Dock = DockStyle.Top, Height = 140, ColumnCount = 2, Padding = new Padding(8) };
             table.Controls.Add(new Label { Text = "Название", AutoSize = true }, 0, 0);
@@ -36,12 +32,7 @@ namespace TallaNix.Forms
             table.Controls.Add(_length, 1, 2);
             table.Controls.Add(new Label { Text = "Напряжение", AutoSize = true }, 0, 3);
             table.Controls.Add(_voltage, 1, 3);
-
-            var ok = new Button { Text = "OK", DialogResult = DialogResult.OK, Location = new Point(180, 150) };
-            var cancel = new Button { Text = "Отмена", DialogResult = DialogResult.Cancel, Location = new Point(265, 150) };
-            Controls.AddRange(new Control[] { table, ok, cancel });
-            AcceptButton = ok;
-            CancelButton = cancel;
+            Controls.Add(table);
         }
 
         public static void Execute(LinkBase link)

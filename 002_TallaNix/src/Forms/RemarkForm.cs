@@ -12,16 +12,8 @@ namespace TallaNix.Forms
 
         private RemarkForm()
         {
-            Text = "Контрольная точка";
-            FormBorderStyle = FormBorderStyle.FixedDialog;
-            MaximizeBox = MinimizeBox = false;
-            StartPosition = FormStartPosition.CenterParent;
-            ClientSize = new Size(360, 100);
-            var ok = new Button { Text = "OK", DialogResult = DialogResult.OK, Location = new Point(190, 65) };
-            var cancel = new Button { Text = "Отмена", DialogResult = DialogResult.Cancel, Location = new Point(275, 65) };
-            Controls.AddRange(new Control[] { new Label { Text = "Примечание", Location = new Point(10, 8), AutoSize = true }, _remark, ok, cancel });
-            AcceptButton = ok;
-            CancelButton = cancel;
+            this.SetUpDialog("Контрольная точка", new Size(360, 100));
+            Controls.AddRange(new Control[] { new Label { Text = "Примечание", Location = new Point(10, 8), AutoSize = true }, _remark });
         }
 
         /// <summary>

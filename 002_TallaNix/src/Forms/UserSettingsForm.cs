@@ -18,11 +18,7 @@ namespace TallaNix.Forms
 
         private UserSettingsForm()
         {
-            Text = "Настройки";
-            FormBorderStyle = FormBorderStyle.FixedDialog;
-            MaximizeBox = MinimizeBox = false;
-            StartPosition = FormStartPosition.CenterParent;
-            ClientSize = new Size(330, 170);
+            this.SetUpDialog("Настройки", new Size(330, 170));
             _style.Items.AddRange(new object[] { GoViewGridStyle.None, GoViewGridStyle.Dot, GoViewGridStyle.Cross, GoViewGridStyle.Line });
 
             var table = new TableLayoutPanel { Dock = DockStyle.Top, Height = 120, ColumnCount = 3, Padding = new Padding(8) };
@@ -35,12 +31,7 @@ namespace TallaNix.Forms
             table.Controls.Add(new Label { Text = "Ячейка (Ш, В)", AutoSize = true }, 0, 2);
             table.Controls.Add(_cellWidth, 1, 2);
             table.Controls.Add(_cellHeight, 2, 2);
-
-            var ok = new Button { Text = "OK", DialogResult = DialogResult.OK, Location = new Point(150, 130) };
-            var cancel = new Button { Text = "Отмена", DialogResult = DialogResult.Cancel, Location = new Point(235, 130) };
-            Controls.AddRange(new Control[] { table, ok, cancel });
-            AcceptButton = ok;
-            CancelButton = cancel;
+            Controls.Add(table);
         }
 
         private static NumericUpDown Number(int min, int max)

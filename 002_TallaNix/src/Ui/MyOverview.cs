@@ -1,7 +1,6 @@
 using System.Drawing;
 using System.Windows.Forms;
 using Northwoods.Go;
-using Northwoods.Go.Draw;
 
 namespace TallaNix.Ui
     {

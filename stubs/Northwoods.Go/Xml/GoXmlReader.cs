@@ -6,14 +6,12 @@ namespace Northwoods.Go.Xml
     /// <summary>
     /// Reads a document written by GoXmlWriter. Each element named by a registered transformer is
     /// an object: Allocate, ConsumeAttributes, ConsumeBody and ConsumeObjectFinish run in turn,
-    /// then ProcessObject; other elements are entered. References to objects not yet read are
-    /// delivered through UpdateReference at the end.
+    /// then ProcessObject; other elements are entered.
     /// </summary>
     public class GoXmlReader
     {
         private readonly Dictionary<string, GoXmlTransformer> _transformers = new Dictionary<string, GoXmlTransformer>();
         private readonly Dictionary<string, object> _shared = new Dictionary<string, object>();
-        private readonly List<DelayedReference> _delayed = new List<DelayedReference>();
         private bool _registered;
 
         public object RootObject { get; set; }
@@ -38,7 +36,6 @@ namespace Northwoods.Go.Xml
                 _registered = true;
             }
             _shared.Clear();
-            _delayed.Clear();
             while (r.Read())
             {
                 GoXmlTransformer t;
@@ -50,12 +47,6 @@ namespace Northwoods.Go.Xml
                 t.ConsumeBody(obj);
                 t.ConsumeObjectFinish(obj);
                 ProcessObject(obj);
-            }
-            foreach (var d in _delayed)
-            {
-                var referred = FindShared(d.RefId);
-                if (referred != null)
-                    d.Transformer.UpdateReference(d.Object, d.Property, referred);
             }
             return RootObject;
         }
@@ -76,23 +67,6 @@ namespace Northwoods.Go.Xml
         {
             object obj;
             return id != null && _shared.TryGetValue(id, out obj) ? obj : null;
-        }
-
-        /// <summary>
-        /// Asks for obj's property to be set, through t.UpdateReference, to the object with the
-        /// given id once everything is read.
-        /// </summary>
-        public void AddDelayedRef(GoXmlTransformer t, object obj, string prop, string refId)
-        {
-            _delayed.Add(new DelayedReference { Transformer = t, Object = obj, Property = prop, RefId = refId });
-        }
-
-        private sealed class DelayedReference
-        {
-            public GoXmlTransformer Transformer;
-            public object Object;
-            public string Property;
-            public string RefId;
         }
     }
 }

@@ -159,7 +159,8 @@ namespace Northwoods.Go.Xml
         }
 
         /// <summary>
-        /// Called when an object named by a delayed reference has been read.
+        /// Called when an object named by a delayed reference has been read; the stand-in's
+        /// reader has no delayed references.
         /// </summary>
         public virtual void UpdateReference(object obj, string prop, object referred)
         {

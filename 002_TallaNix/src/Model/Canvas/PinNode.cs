@@ -23,11 +23,6 @@ namespace TallaNix.Model.Canvas
         private int _voltageInVolts;
         private Voltage _voltage;
 
-        public PinNode()
-            : this(true, true)
-        {
-        }
-
         public PinNode(bool addDefaultLabel, bool addDefaultPorts, bool isPalette = false)
         {
             _addDefaultLabel = addDefaultLabel;

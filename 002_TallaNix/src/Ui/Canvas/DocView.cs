@@ -54,15 +54,21 @@ namespace TallaNix.Ui.Canvas
             BackgroundGrid.Color = DocSettings.GridColor;
             if (!initial)
                 foreach (var obj in Doc)
-                {
-                    var viewObject = obj as IViewObject;
-                    if (viewObject != null)
-                        viewObject.RefreshView();
-                    var point = obj as PointNode;
-                    if (point != null)
-                        point.ProceedDataPropsCore();
-                }
+                    RefreshObject(obj);
             Invalidate();
+        }
+
+        /// <summary>
+        /// Takes the object's colours anew from its voltage and the settings.
+        /// </summary>
+        private static void RefreshObject(GoObject obj)
+        {
+            var viewObject = obj as IViewObject;
+            if (viewObject != null)
+                viewObject.RefreshView();
+            var point = obj as PointNode;
+            if (point != null)
+                point.ProceedDataPropsCore();
         }
 
         /// <summary>
@@ -127,12 +133,7 @@ namespace TallaNix.Ui.Canvas
         private void OnExternalObjectsDropped(object sender, GoInputEventArgs e)
         {
             var dropped = Selection.Primary;
-            var viewObject = dropped as IViewObject;
-            if (viewObject != null)
-                viewObject.RefreshView();
-            var point = dropped as PointNode;
-            if (point != null)
-                point.ProceedDataPropsCore();
+            RefreshObject(dropped);
             var node = dropped as GoNode;
             if (!(dropped is PointNode) && !(dropped is PinNode))
                 return;
