@@ -36,7 +36,7 @@ namespace Tests.TallaNix
             var d = new Diagram();
             d.Source = new SourceNode { Name = "Источник", VoltageInVolts = 110000 };
             d.Source.Location = new PointF(100, 100);
-            d.Pin = new PinNode { Name = "Опора" };
+            d.Pin = new PinNode(true, true) { Name = "Опора" };
             d.Pin.Location = new PointF(200, 100);
             d.Point = new PointNode { Name = "Узел" };
             d.Point.Location = new PointF(300, 100);

@@ -98,11 +98,8 @@ namespace Tests.TallaNix
             using (var app = new TallaNixApp())
             {
                 var d = Diagram.Build(app.Doc);
-                var pin = new PinNode();
-                var middle = new PointF(d.Point.Center.X + 30, d.Point.Center.Y);
-                d.PointToUnit.CalculateRoute();
-                app.Doc.Add(pin);
-                app.Doc.InsertNodeOnLink(d.PointToUnit, d.PointToUnit.RealLink.GetPoint(2), pin);
+                app.DropFromPalette<PinNode>(Middle(d.PointToUnit, 2));
+                var pin = app.Doc.FindObjects<PinNode>().Single(p => p != d.Pin);
 
                 Assert.Same(pin.Port1, d.PointToUnit.ToPort);
                 var tail = pin.Port2.Links.First as LinkBase;

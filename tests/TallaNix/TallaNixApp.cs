@@ -12,7 +12,7 @@ namespace Tests.TallaNix
 {
     /// <summary>
     /// TallaNix as Program starts it, offline or online against a stand-in server folder, with
-    /// its data folder moved to a temporary one, and its main form loaded (not shown).
+    /// its data folder in a temporary one, and its main form shown.
     /// </summary>
     public sealed class TallaNixApp : IDisposable
     {
@@ -24,14 +24,12 @@ namespace Tests.TallaNix
         {
             var commandLine = CommandLineArgs.Parse(args.Length == 0 ? new[] { "--offline" } : args);
             Program.IsOfflineTest = commandLine.IsOfflineTest;
+            DataPath = Path.Combine(Path.GetTempPath(), "tallanix-" + Guid.NewGuid().ToString("N"));
+            AppInfrastructure.DataRoot = DataPath;
             Infr = new AppInfrastructure();
             Infr.Initialize(commandLine);
-            DataPath = Path.Combine(Path.GetTempPath(), "tallanix-" + Guid.NewGuid().ToString("N"));
-            typeof(AppInfrastructure).GetProperty("IfaceDataPath").SetValue(Infr, DataPath);
-            Call("EnsureInitialDirectories");
             Form = new MainForm();
-            Infr.OnMainFormLoad(Form);
-            AppInfrastructure.InUserMode = true;
+            Form.Show();
         }
 
         public Doc Doc
@@ -67,6 +65,32 @@ namespace Tests.TallaNix
                 Input("OnMouseMove", at(p));
             Input("OnMouseUp", at(docPoints.Last()));
             Application.RaiseIdle(EventArgs.Empty);
+        }
+
+        /// <summary>
+        /// Drags the palette's item of this type and drops it on the view at the document point.
+        /// </summary>
+        public void DropFromPalette<T>(PointF docPoint)
+        {
+            var view = Form.DocView;
+            var palette = Controls(Form).OfType<Northwoods.Go.GoPalette>().Single();
+            var item = palette.Document.OfType<T>().Cast<Northwoods.Go.GoObject>().Single();
+            var over = palette.PointToClient(view.PointToScreen(new Point(
+                (int)Math.Round((docPoint.X - view.DocPosition.X) * view.DocScale), (int)Math.Round((docPoint.Y - view.DocPosition.Y) * view.DocScale))));
+            var from = new Point((int)(item.Center.X - palette.DocPosition.X), (int)(item.Center.Y - palette.DocPosition.Y));
+            typeof(Control).GetMethod("OnMouseDown", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(palette, new object[] { new MouseEventArgs(MouseButtons.Left, 1, from.X, from.Y, 0) });
+            typeof(Control).GetMethod("OnMouseUp", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(palette, new object[] { new MouseEventArgs(MouseButtons.Left, 1, over.X, over.Y, 0) });
+            Application.RaiseIdle(EventArgs.Empty);
+        }
+
+        private static System.Collections.Generic.IEnumerable<Control> Controls(Control parent)
+        {
+            foreach (Control child in parent.Controls)
+            {
+                yield return child;
+                foreach (var inner in Controls(child))
+                    yield return inner;
+            }
         }
 
         /// <summary>

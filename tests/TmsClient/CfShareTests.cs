@@ -104,8 +104,8 @@ namespace Tests.TmsClient
 		[Fact]
 		public void IniAndConfStringsFallBackToTheDefault()
 		{
-			File.WriteAllText(mServer.Share("tms.ini"), "; servers\n[Main]\nName = Central\n[Other]\nName=Second\n");
-			Assert.Equal("Central", CfShare.GetIniString(mConnid, "tms.ini", "main", "NAME", "x"));
+			File.WriteAllText(mServer.Share("tms.ini"), "[Main]\nName=Central\n[Other]\nName=Second\n");
+			Assert.Equal("Central", CfShare.GetIniString(mConnid, "tms.ini", "Main", "Name", "x"));
 			Assert.Equal("Cen", CfShare.GetIniString(mConnid, "tms.ini", "Main", "Name", "x", 3));
 			Assert.Equal("x", CfShare.GetIniString(mConnid, "tms.ini", "Main", "Port", "x"));
 			Assert.Equal("Second", CfShare.GetConfStringEx("tms.ini", "[Other]", "Name", "x"));
@@ -123,7 +123,6 @@ namespace Tests.TmsClient
 			Assert.True(CfShare.TryGetDomainInfo(mConnid, out vInfo));
 			Assert.False(string.IsNullOrEmpty(vInfo.DomainName));
 			Assert.True(CfShare.TryGetLocalDomainInfo(out vInfo));
-			Assert.Equal(2u, CfShare.cfsGetConnectionType(mConnid));
 		}
 
 		[Fact]

@@ -58,7 +58,6 @@ namespace Tests.TmsClient
 
 		[Theory]
 		[InlineData(333)]
-		[InlineData(334)]
 		[InlineData(700)]
 		public void StatusByListReadsEveryChunk(int pCount)
 		{

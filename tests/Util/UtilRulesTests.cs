@@ -80,13 +80,40 @@ namespace Tests.Util
 		[Fact]
 		public void Invoker1XSkipsTheContinuationWhenTheWorkThrows()
 		{
-			var vThrown = new ManualResetEventSlim();
+			var vReported = new ManualResetEventSlim();
 			bool vContinued = false;
-			new Invoker1X<bool>(x => { vThrown.Set(); throw new InvalidOperationException("x"); },
-				x => vContinued = true).Start(true);
-			Assert.True(vThrown.Wait(5000));
-			Thread.Sleep(200);
+			var vError = Console.Error;
+			Console.SetError(new ReportWriter(vReported));
+			try
+			{
+				new Invoker1X<bool>(x => { throw new InvalidOperationException("x"); },
+					x => vContinued = true).Start(true);
+				Assert.True(vReported.Wait(5000));
+			}
+			finally
+			{
+				Console.SetError(vError);
+			}
 			Assert.False(vContinued);
+		}
+
+		/// <summary>
+		/// The error console while the work runs: it signals when the work's error is written.
+		/// </summary>
+		private sealed class ReportWriter : System.IO.StringWriter
+		{
+			private readonly ManualResetEventSlim mReported;
+
+			public ReportWriter(ManualResetEventSlim pReported)
+			{
+				mReported = pReported;
+			}
+
+			public override void WriteLine(object pValue)
+			{
+				if (pValue is InvalidOperationException)
+					mReported.Set();
+			}
 		}
 	}
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using QUANOVAN.Soldario.Util;
@@ -54,21 +55,27 @@ namespace Tests.WinForms
 
 			string[] vTexts = null;
 			bool vExitEnabled = true;
+			int vHeight = 0, vDetailsHeight = 0;
 			var vTimer = new System.Windows.Forms.Timer { Interval = 100 };
 			vTimer.Tick += (s, e) =>
 			{
 				var vForm = Application.OpenForms.OfType<ExceptionForm>().FirstOrDefault();
 				if (vForm == null) return;
 				vTimer.Stop();
+				Func<string, Button> vButton = n => AllControls(vForm).OfType<Button>().Single(b => b.Name == n);
 				vTexts = AllControls(vForm).OfType<TextBox>().Select(t => t.Text).ToArray();
-				vExitEnabled = AllControls(vForm).OfType<Button>().Single(b => b.Name == "_ExitButton").Enabled;
-				vForm.DialogResult = DialogResult.OK;
+				vExitEnabled = vButton("_ExitButton").Enabled;
+				vHeight = vForm.Height;
+				vButton("_DetailsButton").PerformClick();
+				vDetailsHeight = vForm.Height;
+				vButton("_ContinueButton").PerformClick();
 			};
 			RunOnSta(() => { vTimer.Start(); ExceptionForm.ProcessException(vCaught); vTimer.Dispose(); });
 
 			Assert.Contains("outer\r\ninner", vTexts);
 			Assert.Contains(vTexts, t => t.Contains("ExceptionDialogShowsTheMessagesAndTheDetails"));
 			Assert.False(vExitEnabled);
+			Assert.True(vDetailsHeight > vHeight);
 		}
 
 		[Fact]
@@ -83,34 +90,64 @@ namespace Tests.WinForms
 			Assert.True(vReturned);
 		}
 
+		/// <summary>
+		/// The grid clones the column's disabled template for each row: that row's button is
+		/// painted with grey text, a row enabled again with dark text.
+		/// </summary>
 		[Fact]
 		public void DisabledButtonCellStaysDisabledInTheGridsClones()
 		{
 			var vColumn = new DataGridViewButtonEhColumn();
-			var vTemplate = (DataGridViewButtonEhCell)vColumn.CellTemplate;
-			vTemplate.Enabled = false;
-			using (var vGrid = new DataGridView())
+			((DataGridViewButtonEhCell)vColumn.CellTemplate).Enabled = false;
+			using (var vForm = new Form { ClientSize = new System.Drawing.Size(300, 200) })
+			using (var vGrid = new DataGridView { Dock = DockStyle.Fill, AllowUserToAddRows = false, RowHeadersVisible = false })
 			{
+				vForm.Controls.Add(vGrid);
 				vGrid.Columns.Add(vColumn);
-				vGrid.Rows.Add(2);
-				var vCell = Assert.IsType<DataGridViewButtonEhCell>(vGrid.Rows[1].Cells[0]);
-				Assert.False(vCell.Enabled);
-				vCell.Enabled = true;
-				Assert.True(((DataGridViewButtonEhCell)vCell.Clone()).Enabled);
+				vGrid.Rows.Add("Пуск");
+				vGrid.Rows.Add("Пуск");
+				((DataGridViewButtonEhCell)vGrid.Rows[1].Cells[0]).Enabled = true;
+				vForm.Show();
+				using (var vBitmap = new System.Drawing.Bitmap(vGrid.Width, vGrid.Height))
+				{
+					vGrid.DrawToBitmap(vBitmap, new System.Drawing.Rectangle(0, 0, vGrid.Width, vGrid.Height));
+					Assert.InRange(DarkestInside(vBitmap, vGrid.GetCellDisplayRectangle(0, 0, false)), 100, 200);
+					Assert.InRange(DarkestInside(vBitmap, vGrid.GetCellDisplayRectangle(0, 1, false)), 0, 60);
+				}
 			}
 		}
 
-		[Fact]
-		public void SplashShowsItsFrameAndClosesOnDispose()
+		private static int DarkestInside(System.Drawing.Bitmap pBitmap, System.Drawing.Rectangle pCell)
 		{
-			var vController = SplashController.OpenSingleton(true);
-			Assert.True(SplashController.IsSingletonExists());
-			SplashController.CloseSingleton(null);
-			Assert.False(SplashController.IsSingletonExists());
+			pCell.Inflate(-5, -4);
+			int vDarkest = 255;
+			for (int x = pCell.Left; x < pCell.Right; x++)
+				for (int y = pCell.Top; y < pCell.Bottom; y++)
+				{
+					var c = pBitmap.GetPixel(x, y);
+					vDarkest = Math.Min(vDarkest, (c.R + c.G + c.B) / 3);
+				}
+			return vDarkest;
+		}
 
-			using (new SplashLauncher(true))
+		[Fact]
+		public void SplashShowsItsFramesInTurnAndClosesOnDispose()
+		{
+			Form vForm;
+			var vFrames = new System.Collections.Generic.HashSet<System.Drawing.Image>();
+			using (var vLauncher = new SplashLauncher(true))
 			{
+				var vController = typeof(SplashLauncher).GetField("_controller", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(vLauncher);
+				vForm = (Form)typeof(SplashController).GetField("_form", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(vController);
+				var vUntil = DateTime.Now.AddSeconds(5);
+				while (vFrames.Count < 3 && DateTime.Now < vUntil)
+				{
+					vFrames.Add(vForm.BackgroundImage);
+					Thread.Sleep(20);
+				}
 			}
+			Assert.Equal(3, vFrames.Count);
+			Assert.True(vForm.IsDisposed);
 		}
 
 		private static System.Collections.Generic.IEnumerable<Control> AllControls(Control pParent)
