@@ -302,7 +302,7 @@ namespace Northwoods.Go
     /// Dragging from a port that starts links to another port draws a new link of the view's
     /// link class, when the first port accepts the second.
     /// </summary>
-    internal class GoToolLinkingNew : GoTool
+    internal class GoToolLinkingNew : GoToolDraggingLine
     {
         private GoPort _from;
 
@@ -311,11 +311,9 @@ namespace Northwoods.Go
         {
         }
 
-        public PointF? CurrentPoint { get; private set; }
-
-        public GoPort FromPort
+        public override PointF? AnchorPoint
         {
-            get { return _from; }
+            get { return _from != null ? _from.Center : (PointF?)null; }
         }
 
         public override bool CanStart()
@@ -329,20 +327,13 @@ namespace Northwoods.Go
         public override void Start()
         {
             _from = View.PickPort(LastInput.DocPoint);
-            CurrentPoint = LastInput.DocPoint;
-        }
-
-        public override void DoMouseMove()
-        {
-            CurrentPoint = LastInput.DocPoint;
-            View.Invalidate();
+            base.Start();
         }
 
         public override void DoMouseUp()
         {
             var from = _from;
             var to = from != null ? View.PickPortAccepting(LastInput.DocPoint, from.IsValidLink) : null;
-            CurrentPoint = null;
             StopTool();
             if (to == null)
                 return;
@@ -354,6 +345,32 @@ namespace Northwoods.Go
             link.CalculateRoute();
             View.FinishTransaction("New Link");
             View.Selection.Select(link);
+        }
+    }
+
+    /// <summary>
+    /// A tool that draws a line from its anchor to the pointer while the mouse is dragged.
+    /// </summary>
+    internal abstract class GoToolDraggingLine : GoTool
+    {
+        protected GoToolDraggingLine(GoView view)
+            : base(view)
+        {
+        }
+
+        public PointF? CurrentPoint { get; private set; }
+
+        public abstract PointF? AnchorPoint { get; }
+
+        public override void Start()
+        {
+            CurrentPoint = LastInput.DocPoint;
+        }
+
+        public override void DoMouseMove()
+        {
+            CurrentPoint = LastInput.DocPoint;
+            View.Invalidate();
         }
 
         public override void Stop()
@@ -367,7 +384,7 @@ namespace Northwoods.Go
     /// Dragging a handle of a selected link: an end handle dropped on a port that the link may
     /// go to relinks that end, as one undo step; an interior point's handle moves the point.
     /// </summary>
-    internal class GoToolHandle : GoTool
+    internal class GoToolHandle : GoToolDraggingLine
     {
         private GoStroke _stroke;
         private int _handleId;
@@ -377,16 +394,14 @@ namespace Northwoods.Go
         {
         }
 
-        public PointF? CurrentPoint { get; private set; }
-
         /// <summary>
         /// The point the dragged line starts from: the fixed end, or the point before.
         /// </summary>
-        public PointF? AnchorPoint
+        public override PointF? AnchorPoint
         {
             get
             {
-                if (_stroke == null || CurrentPoint == null)
+                if (_stroke == null)
                     return null;
                 int id = _handleId == GoStroke.RelinkableFromHandle ? GoStroke.RelinkableToHandle : _handleId == GoStroke.RelinkableToHandle ? GoStroke.RelinkableFromHandle : _handleId - 1;
                 return _stroke.GetHandlePoint(id);
@@ -413,13 +428,7 @@ namespace Northwoods.Go
             var handle = HandleAt(LastInput.DocPoint);
             _stroke = handle.Key as GoStroke;
             _handleId = ((GoHandle)handle.Value).HandleID;
-            CurrentPoint = LastInput.DocPoint;
-        }
-
-        public override void DoMouseMove()
-        {
-            CurrentPoint = LastInput.DocPoint;
-            View.Invalidate();
+            base.Start();
         }
 
         public override void DoMouseUp()
@@ -458,12 +467,6 @@ namespace Northwoods.Go
             else
                 link.ToPort = port;
             View.FinishTransaction("Relink");
-        }
-
-        public override void Stop()
-        {
-            CurrentPoint = null;
-            View.Invalidate();
         }
     }
 

@@ -106,8 +106,6 @@ namespace Northwoods.Go
         private float _docScale = 1f;
         private GoTool _tool;
         private GoTool _defaultTool;
-        private readonly GoToolLinkingNew _linkingTool;
-        private readonly GoToolHandle _handleTool;
 
         public GoView()
         {
@@ -117,9 +115,7 @@ namespace Northwoods.Go
             BackgroundGrid = new GoGrid(this);
             NewLinkClass = typeof(GoLabeledLink);
             Selection = CreateSelection();
-            _linkingTool = new GoToolLinkingNew(this);
-            _handleTool = new GoToolHandle(this);
-            MouseDownTools = new List<IGoTool> { new GoToolContext(this), _handleTool, _linkingTool, new GoToolDragging(this) };
+            MouseDownTools = new List<IGoTool> { new GoToolContext(this), new GoToolHandle(this), new GoToolLinkingNew(this), new GoToolDragging(this) };
             _defaultTool = new GoToolManager(this);
             _tool = _defaultTool;
             Document = new GoDocument();
@@ -624,20 +620,10 @@ namespace Northwoods.Go
                     b.Inflate(3, 3);
                     g.DrawRectangle(pen, b.X, b.Y, b.Width, b.Height);
                 }
-            PointF? from = null, to = null;
-            if (_tool == _linkingTool && _linkingTool.FromPort != null)
-            {
-                from = _linkingTool.FromPort.Center;
-                to = _linkingTool.CurrentPoint;
-            }
-            else if (_tool == _handleTool)
-            {
-                from = _handleTool.AnchorPoint;
-                to = _handleTool.CurrentPoint;
-            }
-            if (from.HasValue && to.HasValue)
+            var line = _tool as GoToolDraggingLine;
+            if (line != null && line.AnchorPoint.HasValue && line.CurrentPoint.HasValue)
                 using (var pen = new Pen(Color.Gray, 1 / _docScale))
-                    g.DrawLine(pen, from.Value, to.Value);
+                    g.DrawLine(pen, line.AnchorPoint.Value, line.CurrentPoint.Value);
         }
 
         #endregion

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
+using Northwoods.Go;
 using TallaNix;
 using TallaNix.Model.Canvas;
 
@@ -58,13 +59,11 @@ namespace Tests.TallaNix
         public void Drag(MouseButtons button, params PointF[] docPoints)
         {
             var view = Form.DocView;
-            Func<PointF, MouseEventArgs> at = p => new MouseEventArgs(button, 1,
-                (int)Math.Round((p.X - view.DocPosition.X) * view.DocScale), (int)Math.Round((p.Y - view.DocPosition.Y) * view.DocScale), 0);
-            Input("OnMouseDown", at(docPoints[0]));
+            Func<PointF, MouseEventArgs> at = p => Mouse(button, ViewPoint(view, p));
+            Input(view, "OnMouseDown", at(docPoints[0]));
             foreach (var p in docPoints.Skip(1))
-                Input("OnMouseMove", at(p));
-            Input("OnMouseUp", at(docPoints.Last()));
-            Application.RaiseIdle(EventArgs.Empty);
+                Input(view, "OnMouseMove", at(p));
+            Input(view, "OnMouseUp", at(docPoints.Last()));
         }
 
         /// <summary>
@@ -73,24 +72,10 @@ namespace Tests.TallaNix
         public void DropFromPalette<T>(PointF docPoint)
         {
             var view = Form.DocView;
-            var palette = Controls(Form).OfType<Northwoods.Go.GoPalette>().Single();
-            var item = palette.Document.OfType<T>().Cast<Northwoods.Go.GoObject>().Single();
-            var over = palette.PointToClient(view.PointToScreen(new Point(
-                (int)Math.Round((docPoint.X - view.DocPosition.X) * view.DocScale), (int)Math.Round((docPoint.Y - view.DocPosition.Y) * view.DocScale))));
-            var from = new Point((int)(item.Center.X - palette.DocPosition.X), (int)(item.Center.Y - palette.DocPosition.Y));
-            typeof(Control).GetMethod("OnMouseDown", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(palette, new object[] { new MouseEventArgs(MouseButtons.Left, 1, from.X, from.Y, 0) });
-            typeof(Control).GetMethod("OnMouseUp", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(palette, new object[] { new MouseEventArgs(MouseButtons.Left, 1, over.X, over.Y, 0) });
-            Application.RaiseIdle(EventArgs.Empty);
-        }
-
-        private static System.Collections.Generic.IEnumerable<Control> Controls(Control parent)
-        {
-            foreach (Control child in parent.Controls)
-            {
-                yield return child;
-                foreach (var inner in Controls(child))
-                    yield return inner;
-            }
+            var palette = Tests.WinForms.WinFormsJobsTests.AllControls(Form).OfType<GoPalette>().Single();
+            var item = palette.Document.OfType<T>().Cast<GoObject>().Single();
+            Input(palette, "OnMouseDown", Mouse(MouseButtons.Left, ViewPoint(palette, item.Center)));
+            Input(palette, "OnMouseUp", Mouse(MouseButtons.Left, palette.PointToClient(view.PointToScreen(ViewPoint(view, docPoint)))));
         }
 
         /// <summary>
@@ -98,13 +83,26 @@ namespace Tests.TallaNix
         /// </summary>
         public void Key(Keys keys)
         {
-            Input("OnKeyDown", new KeyEventArgs(keys));
-            Application.RaiseIdle(EventArgs.Empty);
+            Input(Form.DocView, "OnKeyDown", new KeyEventArgs(keys));
         }
 
-        private void Input(string handler, EventArgs e)
+        private static Point ViewPoint(GoView view, PointF docPoint)
         {
-            typeof(Control).GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Form.DocView, new object[] { e });
+            return new Point((int)Math.Round((docPoint.X - view.DocPosition.X) * view.DocScale), (int)Math.Round((docPoint.Y - view.DocPosition.Y) * view.DocScale));
+        }
+
+        private static MouseEventArgs Mouse(MouseButtons button, Point viewPoint)
+        {
+            return new MouseEventArgs(button, 1, viewPoint.X, viewPoint.Y, 0);
+        }
+
+        /// <summary>
+        /// Hands the input to the control as its window would; then the program is idle.
+        /// </summary>
+        private static void Input(Control control, string handler, EventArgs e)
+        {
+            typeof(Control).GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, new object[] { e });
+            Application.RaiseIdle(EventArgs.Empty);
         }
 
         /// <summary>
@@ -121,15 +119,13 @@ namespace Tests.TallaNix
         /// </summary>
         private static System.Collections.Generic.IEnumerable<Tuple<string, Action>> Buttons(Control parent)
         {
-            foreach (Control child in parent.Controls)
+            foreach (var child in Tests.WinForms.WinFormsJobsTests.AllControls(parent))
             {
                 if (child is Button)
                     yield return Tuple.Create(child.Text, (Action)((Button)child).PerformClick);
                 if (child is ToolStrip)
                     foreach (ToolStripItem item in ((ToolStrip)child).Items)
                         yield return Tuple.Create(item.Text, (Action)item.PerformClick);
-                foreach (var button in Buttons(child))
-                    yield return button;
             }
         }
 

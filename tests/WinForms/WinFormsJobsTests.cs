@@ -150,7 +150,7 @@ namespace Tests.WinForms
 			Assert.True(vForm.IsDisposed);
 		}
 
-		private static System.Collections.Generic.IEnumerable<Control> AllControls(Control pParent)
+		internal static System.Collections.Generic.IEnumerable<Control> AllControls(Control pParent)
 		{
 			foreach (Control vChild in pParent.Controls)
 			{
