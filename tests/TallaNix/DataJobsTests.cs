@@ -92,6 +92,19 @@ namespace Tests.TallaNix
         }
 
         [Fact]
+        public void ACheckpointRemarkIsTypedIntoItsDialog()
+        {
+            using (var app = new TallaNixApp())
+            {
+                Diagram.Build(app.Doc);
+                TallaNixApp.CloseDialogsDuring(() => app.Command("Создать контрольную точку..."), keys: new[] { "a b", "{ENTER}" });
+                var list = (System.Collections.Generic.List<CheckpointInfo>)typeof(CheckpointManager)
+                    .GetField("_lastpoints", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(app.Infr.CheckpointManager);
+                Assert.Equal("a b", list.Single().Remark);
+            }
+        }
+
+        [Fact]
         public void MergingNewSubstationFilesUpdatesTheCatalogueAndTheNode()
         {
             using (var app = new TallaNixApp())

@@ -131,12 +131,15 @@ namespace Tests.TallaNix
 
         /// <summary>
         /// Runs action while the message boxes it opens are read and closed, by their button with
-        /// the answer's text where they have one; returns their texts.
+        /// the answer's text where they have one; each of the keys is typed into them first, one
+        /// after another as a user types, and one still open after them is closed; returns their
+        /// texts.
         /// </summary>
-        public static string[] CloseDialogsDuring(Action action, string answer = null)
+        public static string[] CloseDialogsDuring(Action action, string answer = null, params string[] keys)
         {
             var texts = new System.Collections.Concurrent.ConcurrentQueue<string>();
             bool done = false;
+            var typed = new System.Collections.Generic.Dictionary<Form, int>();
             var closer = new Thread(() =>
             {
                 while (!Volatile.Read(ref done))
@@ -145,6 +148,14 @@ namespace Tests.TallaNix
                         form.BeginInvoke(new Action(() =>
                         {
                             texts.Enqueue(string.Join("\n", form.Controls.Cast<Control>().Select(c => c.Text).Where(t => t.Length > 0)));
+                            int count;
+                            typed.TryGetValue(form, out count);
+                            if (count < keys.Length)
+                            {
+                                typed[form] = count + 1;
+                                Type(form, keys[count]);
+                                return;
+                            }
                             var button = Buttons(form).FirstOrDefault(b => b.Item1.Replace("&", "") == answer);
                             if (button != null) button.Item2();
                             else form.Close();
@@ -163,6 +174,22 @@ namespace Tests.TallaNix
                 closer.Join();
             }
             return texts.ToArray();
+        }
+
+        /// <summary>
+        /// Types the keys, written as for SendKeys, into the form as the keyboard does: to its
+        /// focused control. SendKeys types into the active window, which Xvfb without a window
+        /// manager never sets, so its parsed keys go into Mono's input queue for this form, where the
+        /// dialog's own loop reads them. That loop reads every queued key before the characters
+        /// they type, so a key that closes the dialog is typed on its own.
+        /// </summary>
+        private static void Type(Form form, string keys)
+        {
+            const BindingFlags staticMember = BindingFlags.Static | BindingFlags.NonPublic;
+            typeof(SendKeys).GetMethod("Parse", staticMember).Invoke(null, new object[] { keys });
+            var queue = typeof(SendKeys).GetField("keys", staticMember).GetValue(null);
+            typeof(Form).Assembly.GetType("System.Windows.Forms.XplatUI").GetMethod("SendInput", staticMember).Invoke(null, new[] { form.Handle, queue });
+            ((System.Collections.Queue)queue).Clear();
         }
 
         public void Dispose()
