@@ -276,16 +276,12 @@ namespace Northwoods.Go
         public const int ChangedToPort = 1004;
 
         /// <summary>Subhints of changes of the link's properties (old and new value).</summary>
-        public const int ChangedOrthogonal = 1022;
-        public const int ChangedAvoidsNodes = 1023;
         public const int ChangedStyle = 1024;
-        public const int ChangedHighlightPenWidth = 1025;
         public const int ChangedHighlightPenColor = 1026;
         public const int ChangedHighlight = 1027;
 
-        private bool _orthogonal, _avoidsNodes, _highlight;
+        private bool _highlight;
         private GoStrokeStyle _style;
-        private float _highlightPenWidth;
         private Color _highlightPenColor;
         private GoLink _realLink;
         [NonSerialized] private IGoPort _fromPort;
@@ -429,10 +425,7 @@ namespace Northwoods.Go
             {
                 case ChangedFromPort: FromPort = (IGoPort)value; break;
                 case ChangedToPort: ToPort = (IGoPort)value; break;
-                case ChangedOrthogonal: Orthogonal = (bool)value; break;
-                case ChangedAvoidsNodes: AvoidsNodes = (bool)value; break;
                 case ChangedStyle: Style = (GoStrokeStyle)value; break;
-                case ChangedHighlightPenWidth: HighlightPenWidth = (float)value; break;
                 case ChangedHighlightPenColor: HighlightPenColor = (Color)value; break;
                 case ChangedHighlight: Highlight = (bool)value; break;
                 default: base.ChangeValue(e, undo); break;
@@ -466,17 +459,8 @@ namespace Northwoods.Go
             return _realLink.ContainsPoint(p);
         }
 
-        public bool Orthogonal
-        {
-            get { return _orthogonal; }
-            set { SetValue(ref _orthogonal, value, ChangedOrthogonal); }
-        }
-
-        public bool AvoidsNodes
-        {
-            get { return _avoidsNodes; }
-            set { SetValue(ref _avoidsNodes, value, ChangedAvoidsNodes); }
-        }
+        public bool Orthogonal { get; set; }
+        public bool AvoidsNodes { get; set; }
 
         public GoStrokeStyle Style
         {
@@ -484,11 +468,7 @@ namespace Northwoods.Go
             set { SetValue(ref _style, value, ChangedStyle); }
         }
 
-        public float HighlightPenWidth
-        {
-            get { return _highlightPenWidth; }
-            set { SetValue(ref _highlightPenWidth, value, ChangedHighlightPenWidth); }
-        }
+        public float HighlightPenWidth { get; set; }
 
         public Color HighlightPenColor
         {

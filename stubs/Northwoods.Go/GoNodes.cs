@@ -18,13 +18,12 @@ namespace Northwoods.Go
         public const int ChangedStyle = 1017;
         public const int ChangedIsValidFrom = 1018;
         public const int ChangedIsValidTo = 1019;
-        public const int ChangedIsValidSingleLink = 1020;
         public const int ChangedEndSegmentLength = 1021;
 
         [NonSerialized] private List<IGoLink> _links = new List<IGoLink>();
         private int _fromSpot, _toSpot;
         private GoPortStyle _style;
-        private bool _isValidFrom, _isValidTo, _isValidSingleLink;
+        private bool _isValidFrom, _isValidTo;
         private float _endSegmentLength;
 
         public GoPort()
@@ -113,11 +112,7 @@ namespace Northwoods.Go
             set { SetValue(ref _isValidTo, value, ChangedIsValidTo); }
         }
 
-        public bool IsValidSingleLink
-        {
-            get { return _isValidSingleLink; }
-            set { SetValue(ref _isValidSingleLink, value, ChangedIsValidSingleLink); }
-        }
+        public bool IsValidSingleLink { get; set; }
 
         public float EndSegmentLength
         {
@@ -135,7 +130,6 @@ namespace Northwoods.Go
                 case ChangedStyle: Style = (GoPortStyle)value; break;
                 case ChangedIsValidFrom: IsValidFrom = (bool)value; break;
                 case ChangedIsValidTo: IsValidTo = (bool)value; break;
-                case ChangedIsValidSingleLink: IsValidSingleLink = (bool)value; break;
                 case ChangedEndSegmentLength: EndSegmentLength = (float)value; break;
                 default: base.ChangeValue(e, undo); break;
             }
@@ -207,13 +201,9 @@ namespace Northwoods.Go
     [Serializable]
     public class GoBasicNode : GoNode
     {
-        /// <summary>Subhint of a change of PickableBackground (old and new value).</summary>
-        public const int ChangedPickableBackground = 1028;
-
         private GoPort _port;
         private GoShape _shape;
         private GoText _label;
-        private bool _pickableBackground;
 
         public GoBasicNode()
         {
@@ -244,19 +234,7 @@ namespace Northwoods.Go
             get { return _label; }
         }
 
-        public bool PickableBackground
-        {
-            get { return _pickableBackground; }
-            set { SetValue(ref _pickableBackground, value, ChangedPickableBackground); }
-        }
-
-        public override void ChangeValue(GoChangedEventArgs e, bool undo)
-        {
-            if (e.SubHint == ChangedPickableBackground)
-                PickableBackground = (bool)e.GetValue(undo);
-            else
-                base.ChangeValue(e, undo);
-        }
+        public bool PickableBackground { get; set; }
 
         /// <summary>
         /// The label's text; setting a text makes the label, below the shape.

@@ -34,10 +34,9 @@ namespace Northwoods.Go
         public const int ChangedSelectable = 1006;
         public const int ChangedResizable = 1007;
         public const int ChangedReshapable = 1008;
-        public const int ChangedAutoRescales = 1009;
 
         private RectangleF _bounds;
-        private bool _copyable, _selectable, _resizable, _reshapable, _autoRescales;
+        private bool _copyable, _selectable, _resizable, _reshapable;
         [NonSerialized] private GoGroup _parent;
         [NonSerialized] private GoLayer _layer;
 
@@ -80,12 +79,7 @@ namespace Northwoods.Go
             set { SetValue(ref _reshapable, value, ChangedReshapable); }
         }
 
-        public bool AutoRescales
-        {
-            get { return _autoRescales; }
-            set { SetValue(ref _autoRescales, value, ChangedAutoRescales); }
-        }
-
+        public bool AutoRescales { get; set; }
         public bool Initializing { get; set; }
         public bool SuspendsUpdates { get; set; }
         public bool SkipsUndoManager { get; set; }
@@ -325,7 +319,6 @@ namespace Northwoods.Go
                 case ChangedSelectable: Selectable = (bool)value; break;
                 case ChangedResizable: Resizable = (bool)value; break;
                 case ChangedReshapable: Reshapable = (bool)value; break;
-                case ChangedAutoRescales: AutoRescales = (bool)value; break;
             }
         }
 

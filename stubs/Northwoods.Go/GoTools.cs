@@ -381,8 +381,8 @@ namespace Northwoods.Go
     }
 
     /// <summary>
-    /// Dragging a handle of a selected link: an end handle dropped on a port that the link may
-    /// go to relinks that end, as one undo step; an interior point's handle moves the point.
+    /// Dragging an end handle of a selected link: dropped on a port that the link may go to, it
+    /// relinks that end, as one undo step.
     /// </summary>
     internal class GoToolHandle : GoToolDraggingLine
     {
@@ -395,7 +395,7 @@ namespace Northwoods.Go
         }
 
         /// <summary>
-        /// The point the dragged line starts from: the fixed end, or the point before.
+        /// The point the dragged line starts from: the fixed end.
         /// </summary>
         public override PointF? AnchorPoint
         {
@@ -403,8 +403,7 @@ namespace Northwoods.Go
             {
                 if (_stroke == null)
                     return null;
-                int id = _handleId == GoStroke.RelinkableFromHandle ? GoStroke.RelinkableToHandle : _handleId == GoStroke.RelinkableToHandle ? GoStroke.RelinkableFromHandle : _handleId - 1;
-                return _stroke.GetHandlePoint(id);
+                return _stroke.GetHandlePoint(_handleId == GoStroke.RelinkableFromHandle ? GoStroke.RelinkableToHandle : GoStroke.RelinkableFromHandle);
             }
         }
 
@@ -433,21 +432,10 @@ namespace Northwoods.Go
 
         public override void DoMouseUp()
         {
-            var stroke = _stroke;
-            var p = LastInput.DocPoint;
+            var link = _stroke != null ? _stroke.Parent as GoLabeledLink : null;
             StopTool();
-            var link = stroke != null ? stroke.Parent as GoLabeledLink : null;
-            if (_handleId == GoStroke.RelinkableFromHandle || _handleId == GoStroke.RelinkableToHandle)
-            {
-                if (link != null)
-                    Relink(link, _handleId == GoStroke.RelinkableFromHandle, p);
-            }
-            else if (stroke != null && stroke.GetHandlePoint(_handleId).HasValue)
-            {
-                View.StartTransaction();
-                stroke.SetPoint(_handleId, p);
-                View.FinishTransaction("Move Point");
-            }
+            if (link != null && (_handleId == GoStroke.RelinkableFromHandle || _handleId == GoStroke.RelinkableToHandle))
+                Relink(link, _handleId == GoStroke.RelinkableFromHandle, LastInput.DocPoint);
         }
 
         /// <summary>
