@@ -271,7 +271,8 @@ namespace Tests.TallaNix
                 var view = app.Form.DocView;
                 var placed = app.Doc.FindObjects<UnitNode>().Single(n => n.SubstationId == 9);
                 Assert.Same(placed, view.Selection.Primary);
-                Assert.True(view.DocExtent.Contains(placed.Center));
+                Assert.Equal(view.DocExtent.X + view.DocExtent.Width / 2, placed.Center.X, 2);
+                Assert.Equal(view.DocExtent.Y + view.DocExtent.Height / 2, placed.Center.Y, 2);
                 Assert.Same(placed, Diagram.PointOf(placed, 902).Port.Node);
                 Assert.True(app.Infr.IsModified);
                 app.Doc.UndoManager.Undo();

@@ -256,7 +256,7 @@ namespace Tests.TallaNix
         }
 
         [Fact]
-        public void APortChangeMarksTheDiagramModifiedInTheWindowAndIsUndone()
+        public void ALeadInLengthAppliedInTheSideDialogMarksTheDiagramModifiedInTheWindowAndIsUndone()
         {
             using (var app = new TallaNixApp())
             {
@@ -265,7 +265,9 @@ namespace Tests.TallaNix
                 app.Infr.ClearModified();
                 Assert.DoesNotContain("*", app.Form.Text);
 
-                port.EndSegmentLength = 30;
+                app.Form.DocView.Selection.Select(d.Unit);
+                TallaNixApp.CloseDialogsDuring(() => app.Key(Keys.F2), "Применить", "{DOWN}{RIGHT}{RIGHT}{RIGHT}", "30", "{ENTER}");
+                Assert.Equal(30f, port.EndSegmentLength);
                 Assert.EndsWith(" *", app.Form.Text);
                 app.Key(Keys.Control | Keys.Z);
                 Assert.Equal(10f, port.EndSegmentLength);

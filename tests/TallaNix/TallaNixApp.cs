@@ -130,16 +130,16 @@ namespace Tests.TallaNix
         }
 
         /// <summary>
-        /// Runs action while the message boxes it opens are read and closed, by their button with
-        /// the answer's text where they have one; each of the keys is typed into them first, one
-        /// after another as a user types, and one still open after them is closed; returns their
-        /// texts.
+        /// Runs action while the message boxes it opens are read and closed: each of the keys is
+        /// typed into them, one after another as a user types, then their button with the answer's
+        /// text is pressed where they have one, and one still open after that is closed; returns
+        /// their texts.
         /// </summary>
         public static string[] CloseDialogsDuring(Action action, string answer = null, params string[] keys)
         {
             var texts = new System.Collections.Concurrent.ConcurrentQueue<string>();
             bool done = false;
-            var typed = new System.Collections.Generic.Dictionary<Form, int>();
+            var visits = new System.Collections.Generic.Dictionary<Form, int>();
             var closer = new Thread(() =>
             {
                 while (!Volatile.Read(ref done))
@@ -147,16 +147,17 @@ namespace Tests.TallaNix
                     foreach (var form in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
                         form.BeginInvoke(new Action(() =>
                         {
-                            texts.Enqueue(string.Join("\n", form.Controls.Cast<Control>().Select(c => c.Text).Where(t => t.Length > 0)));
-                            int count;
-                            typed.TryGetValue(form, out count);
-                            if (count < keys.Length)
+                            int visit;
+                            visits.TryGetValue(form, out visit);
+                            visits[form] = visit + 1;
+                            if (visit == 0)
+                                texts.Enqueue(string.Join("\n", form.Controls.Cast<Control>().Select(c => c.Text).Where(t => t.Length > 0)));
+                            if (visit < keys.Length)
                             {
-                                typed[form] = count + 1;
-                                Type(form, keys[count]);
+                                Type(form, keys[visit]);
                                 return;
                             }
-                            var button = Buttons(form).FirstOrDefault(b => b.Item1.Replace("&", "") == answer);
+                            var button = visit == keys.Length ? Buttons(form).FirstOrDefault(b => b.Item1.Replace("&", "") == answer) : null;
                             if (button != null) button.Item2();
                             else form.Close();
                         }));

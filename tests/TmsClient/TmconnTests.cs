@@ -152,11 +152,11 @@ namespace Tests.TmsClient
 		[Fact]
 		public void ValuesByListComeWithNamesAndUnknownOnesAreUnreliable()
 		{
-			var vAddresses = new[] { new TAdrTm { Ch = 1, RTU = 1, Point = 17 }, new TAdrTm { Ch = 1, RTU = 1, Point = 999 } };
-			var vBlock = Tmconn.tmcTMValuesByListEx(Cid, (ushort)TmObjectType.TM_STATUS, 0, 2, vAddresses);
+			var vAddresses = new[] { new TAdrTm { Ch = 1, RTU = 1, Point = 17 }, new TAdrTm { Ch = 1, RTU = 1, Point = 999 }, new TAdrTm { Ch = 1, RTU = 1, Point = 18 } };
+			var vBlock = Tmconn.tmcTMValuesByListEx(Cid, (ushort)TmObjectType.TM_STATUS, 0, 3, vAddresses);
 			Assert.NotEqual(IntPtr.Zero, vBlock);
-			var vPoints = new TCommonPoint[2];
-			for (int i = 0; i < 2; i++)
+			var vPoints = new TCommonPoint[3];
+			for (int i = 0; i < 3; i++)
 				vPoints[i] = (TCommonPoint)System.Runtime.InteropServices.Marshal.PtrToStructure(
 					vBlock + i * System.Runtime.InteropServices.Marshal.SizeOf(typeof(TCommonPoint)), typeof(TCommonPoint));
 			Tmconn.tmcFreeMemory(vBlock);
@@ -168,6 +168,7 @@ namespace Tests.TmsClient
 			Assert.InRange(DateTimeOffset.FromUnixTimeSeconds(vPoints[0].tm_local_ut).UtcDateTime, DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow);
 			Assert.Equal(999, vPoints[1].Point);
 			Assert.Equal((uint)TagFlags.UNRELIABLE_HDW, vPoints[1].TM_Flags);
+			Assert.Equal(new ushort[] { 18, 0 }, new[] { vPoints[2].Point, vPoints[2].tm_s2 });
 		}
 
 		[Fact]
