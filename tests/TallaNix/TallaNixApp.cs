@@ -145,6 +145,8 @@ namespace Tests.TallaNix
                 while (!Volatile.Read(ref done))
                 {
                     foreach (var form in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
+                    {
+                        var handled = new ManualResetEventSlim();
                         form.BeginInvoke(new Action(() =>
                         {
                             int visit;
@@ -152,15 +154,20 @@ namespace Tests.TallaNix
                             visits[form] = visit + 1;
                             if (visit == 0)
                                 texts.Enqueue(string.Join("\n", form.Controls.Cast<Control>().Select(c => c.Text).Where(t => t.Length > 0)));
-                            if (visit < keys.Length)
-                            {
-                                Type(form, keys[visit]);
-                                return;
-                            }
                             var button = visit == keys.Length ? Buttons(form).FirstOrDefault(b => b.Item1.Replace("&", "") == answer) : null;
-                            if (button != null) button.Item2();
-                            else form.Close();
+                            if (visit < keys.Length)
+                                Type(form, keys[visit]);
+                            else if (button != null)
+                                button.Item2();
+                            else
+                                form.Close();
+                            EventHandler idle = null;
+                            idle = (s, e) => { Application.Idle -= idle; handled.Set(); };
+                            Application.Idle += idle;
                         }));
+                        // The next visit waits until the program has handled this one's input.
+                        while (!handled.Wait(50) && !Volatile.Read(ref done)) { }
+                    }
                     Thread.Sleep(100);
                 }
             }) { IsBackground = true };
