@@ -163,7 +163,7 @@ namespace Tests.TallaNix
         {
             using (var app = new TallaNixApp())
             {
-                Diagram.Build(app.Doc);
+                Diagram.Build(app.Doc).Source.Name = "Источник {x} \"A&B\"";
                 using (var saver = new Saver(false))
                     saver.SaveSubstationCatalog(new SubstationCollection(new[] { Diagram.Substation(7, 100, 701), Diagram.Substation(8, 5, 801) }));
                 var unionPath = Path.Combine(app.FilesPath, Utils.GetSubstationUnionFileName());
@@ -173,7 +173,7 @@ namespace Tests.TallaNix
 
                 var tob = File.ReadAllLines(Path.Combine(app.FilesPath, Utils.GetServerUpdateFileName()));
                 Assert.Equal("<cmd v=\"[65535:65000:1]`allchanged=1\" />", tob[2]);
-                Assert.Contains(tob, l => l.StartsWith("<cmd v=\"[65535:65010:") && l.Contains("n1=Источник`vl=110000"));
+                Assert.Contains(System.Xml.Linq.XDocument.Parse(string.Join("\n", tob)).Root.Elements("cmd"), c => c.Attribute("v").Value.Contains("n1=Источник {x} \"A&B\"`vl=110000"));
                 Assert.Contains(tob, l => l.StartsWith("<cmd v=\"[65535:65002:") && l.Contains("fr=") && l.Contains("to=7:701"));
                 Assert.Contains("<cmd v=\"[1:2:3]`sub7\" />", tob);
                 Assert.False(app.Infr.IsModified);

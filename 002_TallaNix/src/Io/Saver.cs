@@ -4,6 +4,7 @@ using System.Linq;
 using System.Xml;
 using System.IO;
 using System.Globalization;
+using System.Security;
 using System.Text;
 using System.Windows.Forms;
 using TallaNix.Model;
@@ -255,7 +256,7 @@ namespace TallaNix.Io
             using (var writer = new StreamWriter(filePath1, false, Encoding.UTF8))
             {
                 // The package is assembled as raw text. Property values are joined into the
-                // attribute unescaped, so they must not contain quotes or angle brackets.
+                // attribute escaped as XML text.
                 writer.WriteLine("<?xml version=\"1.0\" encoding=\"utf-8\"?>");
                 writer.WriteLine("<InterfaceQUANOVANConfig>");
                 // 65535:65000:1 - ITEM_UNION_CHANGE_WHERE
@@ -276,8 +277,8 @@ namespace TallaNix.Io
                     if (props == null || props.Length == 0)
                         continue;
                     var line = String.Join("`", props);
-                    line = String.Format("[{0}:{1}:{2}]`" + line, 65535, item.ItemType, item.ItemId);
-                    writer.WriteLine("<cmd v=\"" + line + "\" />");
+                    line = String.Format("[{0}:{1}:{2}]`{3}", 65535, item.ItemType, item.ItemId, line);
+                    writer.WriteLine("<cmd v=\"" + SecurityElement.Escape(line) + "\" />");
                 }
 
                 foreach (var item in doc.UnitedLinkCollection)
@@ -292,8 +293,8 @@ namespace TallaNix.Io
                     if (props == null || props.Length == 0)
                         continue;
                     var line = String.Join("`", props);
-                    line = String.Format("[{0}:{1}:{2}]`" + line, 65535, item2.ItemType, item2.ItemId);
-                    writer.WriteLine("<cmd v=\"" + line + "\" />");
+                    line = String.Format("[{0}:{1}:{2}]`{3}", 65535, item2.ItemType, item2.ItemId, line);
+                    writer.WriteLine("<cmd v=\"" + SecurityElement.Escape(line) + "\" />");
                 }
 
                 // Copies the cmd lines of each scheme whose stored timestamp matches the local
@@ -463,8 +464,8 @@ namespace TallaNix.Io
                     if (props == null || props.Length == 0)
                         continue;
                     var line = String.Join("`", props);
-                    line = String.Format("[{0}:{1}:{2}]`" + line, 65535, item.ItemType, item.ItemId);
-                    writer.WriteLine("<cmd v=\"" + line + "\" />");
+                    line = String.Format("[{0}:{1}:{2}]`{3}", 65535, item.ItemType, item.ItemId, line);
+                    writer.WriteLine("<cmd v=\"" + SecurityElement.Escape(line) + "\" />");
                 }
 
                 foreach (var item in doc.UnitedLinkCollection)
@@ -479,8 +480,8 @@ namespace TallaNix.Io
                     if (props == null || props.Length == 0)
                         continue;
                     var line = String.Join("`", props);
-                    line = String.Format("[{0}:{1}:{2}]`" + line, 65535, item2.ItemType, item2.ItemId);
-                    writer.WriteLine("<cmd v=\"" + line + "\" />");
+                    line = String.Format("[{0}:{1}:{2}]`{3}", 65535, item2.ItemType, item2.ItemId, line);
+                    writer.WriteLine("<cmd v=\"" + SecurityElement.Escape(line) + "\" />");
                 }
 
                 while (true)
