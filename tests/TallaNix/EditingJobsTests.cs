@@ -69,6 +69,15 @@ namespace Tests.TallaNix
                 Assert.Same(rebuilt, again.UnitedLink);
                 Assert.Same(rebuilt, d.SourceToPin.UnitedLink);
                 Assert.Equal(2, rebuilt.GetLinkCount());
+
+                var a = new PinNode(true, true);
+                var b = new PinNode(true, true);
+                app.Doc.Add(a);
+                app.Doc.Add(b);
+                var ab = Diagram.Link(app.Doc, a.Port2, b.Port1);
+                var ring = Diagram.Link(app.Doc, b.Port2, a.Port1);
+                Assert.Same(ab.UnitedLink, ring.UnitedLink);
+                Assert.Equal(2, ring.UnitedLink.GetLinkCount());
             }
         }
 
@@ -106,6 +115,14 @@ namespace Tests.TallaNix
                 Assert.Equal(701, d.Unit.FindPoint(tail.ToPort).GlobalId);
                 Assert.Same(d.PointToUnit.UnitedLink, tail.UnitedLink);
                 Assert.Equal(110000, tail.VoltageInVolts);
+
+                // The link cut off the pin keeps the group's id, and the group goes.
+                int id = d.SourceToPin.UnitedLink.EnsureGlobalId();
+                app.DropFromPalette<PointNode>(Middle(d.SourceToPin, 1));
+                Assert.Null(d.SourceToPin.UnitedLink);
+                Assert.Equal(id, d.SourceToPin.UnitedGlobalId);
+                Assert.DoesNotContain(app.Doc.UnitedLinkCollection, u => u.GlobalId == id);
+                Assert.NotNull(d.PinToPoint.UnitedLink);
             }
         }
 

@@ -420,6 +420,8 @@ namespace TallaNix.Model.Canvas
                     someLink.UnitedLink = null;
                     someLink.UnitedGlobalId = ul.GlobalId;
                     someLink.SelfRoamingData = ul.RoamingData;
+                    // The identity is the link's now, so the group goes.
+                    UnitedLinkCollection.RemoveUnitedLink(ul);
                 }
                 return;
             }
@@ -498,7 +500,8 @@ namespace TallaNix.Model.Canvas
         /// <summary>
         /// Passes through pins: from a pin port it jumps to the pin's other port, follows only that
         /// port's first link, and continues from the link's far port. It returns the first port
-        /// that is not a pin port, or a pin side with no LinkBase link.
+        /// that is not a pin port, a pin side with no LinkBase link, or the pin port where a ring
+        /// of links closes on one already collected.
         /// </summary>
         private static IGoPort CollectLinksForUnitedLinkTillEnd(List<LinkBase> resultLinks, IGoPort startPort)
         {
@@ -508,7 +511,7 @@ namespace TallaNix.Model.Canvas
                 port = port.GetOtherPort();
 
                 LinkBase link = port.Links.First as LinkBase;
-                if (link != null)
+                if (link != null && !resultLinks.Contains(link))
                 {
                     resultLinks.Add(link);
                     startPort = link.GetOtherPort(port);
