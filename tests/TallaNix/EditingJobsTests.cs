@@ -278,6 +278,7 @@ namespace Tests.TallaNix
             using (var app = new TallaNixApp())
             {
                 var d = Diagram.Build(app.Doc);
+                d.Unit.RefreshData(Diagram.Substation(7, 100, 701, 702, 703));
                 var port = Diagram.PointOf(d.Unit, 702).Port;
                 app.Infr.ClearModified();
                 Assert.DoesNotContain("*", app.Form.Text);
@@ -288,7 +289,27 @@ namespace Tests.TallaNix
                 Assert.EndsWith(" *", app.Form.Text);
                 app.Key(Keys.Control | Keys.Z);
                 Assert.Equal(10f, port.EndSegmentLength);
+
+                // 703 goes above 702, then 701 to the bottom side.
+                TallaNixApp.CloseDialogsDuring(() => app.Key(Keys.F2), "Применить", "{DOWN}{DOWN}", "Переместить вверх", "{UP}{UP}2", "{ENTER}");
+                Assert.Equal(new[] { 703, 702 }, PointsOn(d.Unit, UnitZone.Top));
+                Assert.Equal(new[] { 701 }, PointsOn(d.Unit, UnitZone.Bottom));
+                Assert.True(Diagram.PointOf(d.Unit, 703).Port.Center.X < port.Center.X);
+                Assert.Equal(d.Unit.Bottom, Diagram.PointOf(d.Unit, 701).Port.Center.Y);
+                app.Key(Keys.Control | Keys.Z);
+                Assert.Equal(new[] { 701, 702, 703 }, PointsOn(d.Unit, UnitZone.Top));
+                Assert.Equal(d.Unit.Top, Diagram.PointOf(d.Unit, 701).Port.Center.Y);
             }
+        }
+
+        private static int[] PointsOn(UnitNode unit, int side)
+        {
+            var e = unit.GetPointEnumerator(null);
+            var ids = new System.Collections.Generic.List<int>();
+            while (e.MoveNext())
+                if (e.Current.Zone.Side == side)
+                    ids.Add(e.Current.GlobalId);
+            return ids.ToArray();
         }
 
         private static PointF Middle(LinkBase link, int segment)

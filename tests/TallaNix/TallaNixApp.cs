@@ -131,9 +131,9 @@ namespace Tests.TallaNix
 
         /// <summary>
         /// Runs action while the message boxes it opens are read and closed: each of the keys is
-        /// typed into them, one after another as a user types, then their button with the answer's
-        /// text is pressed where they have one, and one still open after that is closed; returns
-        /// their texts.
+        /// typed into them, one after another as a user types, or pressed where it is the text of
+        /// one of their buttons, then their button with the answer's text is pressed where they
+        /// have one, and one still open after that is closed; returns their texts.
         /// </summary>
         public static string[] CloseDialogsDuring(Action action, string answer = null, params string[] keys)
         {
@@ -154,8 +154,8 @@ namespace Tests.TallaNix
                             visits[form] = visit + 1;
                             if (visit == 0)
                                 texts.Enqueue(string.Join("\n", form.Controls.Cast<Control>().Select(c => c.Text).Where(t => t.Length > 0)));
-                            var button = visit == keys.Length ? Buttons(form).FirstOrDefault(b => b.Item1.Replace("&", "") == answer) : null;
-                            if (visit < keys.Length)
+                            var button = Buttons(form).FirstOrDefault(b => b.Item1.Replace("&", "") == (visit < keys.Length ? keys[visit] : visit == keys.Length ? answer : null));
+                            if (visit < keys.Length && button == null)
                                 Type(form, keys[visit]);
                             else if (button != null)
                                 button.Item2();

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Windows.Forms;
 using QUANOVAN.Soldario.Util.ComponentModel;
 using TallaNix.Model.Canvas;
@@ -219,6 +220,10 @@ namespace TallaNix.Forms
 		private void applyToolStripButton_Click(object sender, EventArgs e)
 		{
 			// Set ports properties
+
+			// The grid's order and sides go to the node first, so the links below are rerouted
+			// from where their ports now are.
+			_node.ArrangePoints(_items.Select(i => i.Point).ToList(), _items.Select(i => i.Side).ToList());
 
 			foreach (Item i in _items)
 			{

@@ -67,6 +67,11 @@ namespace TallaNix.Model.Canvas
     [Serializable]
     public class UnitNode : GoNode, INode, IIdNameAware, IViewObject
     {
+        /// <summary>
+        /// Subhint of a change of the zones' points and their positions (old and new arrangement).
+        /// </summary>
+        public const int ChangedArrangement = 10201;
+
         private const float PointSpacing = 24f;
         private const float PortSize = 6f;
 
@@ -209,13 +214,94 @@ namespace TallaNix.Model.Canvas
                 point.Port = port;
                 if (point.TmpEndSegmentLength != 0)
                     port.EndSegmentLength = point.TmpEndSegmentLength;
-                port.FromSpot = port.ToSpot = new[] { TopSpot, RightSpot, BottomSpot, LeftSpot }[Math.Max(0, Math.Min(3, point.Zone.Side))];
                 Add(port);
-                var size = point.Size.IsEmpty ? new SizeF(PortSize, PortSize) : point.Size;
-                port.Bounds = new RectangleF(Position.X + point.PortPosition.X - size.Width / 2, Position.Y + point.PortPosition.Y - size.Height / 2, size.Width, size.Height);
+                PlacePort(point);
             }
             Initializing = false;
             ProceedDataPropsCore();
+        }
+
+        /// <summary>
+        /// Turns the point's port to its zone's side and puts it at the point's position.
+        /// </summary>
+        private void PlacePort(UnitZonePoint point)
+        {
+            var port = point.Port;
+            port.FromSpot = port.ToSpot = new[] { TopSpot, RightSpot, BottomSpot, LeftSpot }[Math.Max(0, Math.Min(3, point.Zone.Side))];
+            var size = point.Size.IsEmpty ? new SizeF(PortSize, PortSize) : point.Size;
+            port.Bounds = new RectangleF(Position.X + point.PortPosition.X - size.Width / 2, Position.Y + point.PortPosition.Y - size.Height / 2, size.Width, size.Height);
+        }
+
+        /// <summary>
+        /// Puts the points in this order, each on its side: a point goes to the end of its side's
+        /// zone, which is made when the node has none, and a zone left empty goes. The ports of the
+        /// zones that change are spread again along their sides. Undo puts it all back.
+        /// </summary>
+        public void ArrangePoints(IList<UnitZonePoint> points, IList<int> sides)
+        {
+            var old = GetArrangement();
+            var lists = _zones.ToDictionary(z => z.Key, z => (z.Value.Points ?? new UnitZonePoint[0]).Except(points).ToList());
+            for (int i = 0; i < points.Count; i++)
+            {
+                if (!lists.ContainsKey(sides[i]))
+                    lists[sides[i]] = new List<UnitZonePoint>();
+                lists[sides[i]].Add(points[i]);
+            }
+
+            var placed = new List<UnitZonePoint>();
+            foreach (var entry in lists)
+            {
+                UnitZone zone;
+                _zones.TryGetValue(entry.Key, out zone);
+                if (zone != null && (zone.Points ?? new UnitZonePoint[0]).SequenceEqual(entry.Value))
+                    continue;
+                if (entry.Value.Count == 0)
+                {
+                    _zones.Remove(entry.Key);
+                    continue;
+                }
+                zone = zone ?? new UnitZone { Side = entry.Key };
+                zone.Points = entry.Value.ToArray();
+                SetZone(zone);
+                foreach (var p in zone.Points)
+                    p.PortPosition = PointF.Empty;
+                placed.AddRange(zone.Points);
+            }
+            if (placed.Count == 0)
+                return;
+
+            CalculatePortPositions(false);
+            foreach (var p in placed)
+                PlacePort(p);
+            Changed(ChangedArrangement, 0, old, NullRect, 0, GetArrangement(), NullRect);
+        }
+
+        /// <summary>
+        /// Each zone with its points and their positions, as SetArrangement puts them back.
+        /// </summary>
+        private Tuple<UnitZone, UnitZonePoint[], PointF[]>[] GetArrangement()
+        {
+            return _zones.Values.Select(z => Tuple.Create(z, z.Points, z.Points == null ? null : z.Points.Select(p => p.PortPosition).ToArray())).ToArray();
+        }
+
+        private void SetArrangement(Tuple<UnitZone, UnitZonePoint[], PointF[]>[] arrangement)
+        {
+            _zones.Clear();
+            foreach (var entry in arrangement)
+            {
+                entry.Item1.Points = entry.Item2;
+                SetZone(entry.Item1);
+                for (int i = 0; entry.Item2 != null && i < entry.Item2.Length; i++)
+                    entry.Item2[i].PortPosition = entry.Item3[i];
+            }
+        }
+
+        public override void ChangeValue(GoChangedEventArgs e, bool undo)
+        {
+            if (e.SubHint == ChangedArrangement)
+                SetArrangement((Tuple<UnitZone, UnitZonePoint[], PointF[]>[])e.GetValue(undo));
+            else
+                base.ChangeValue(e, undo);
         }
 
         /// <summary>
