@@ -39,6 +39,7 @@ namespace TallaNix
                 {
                 // Only the owner may release; releasing an unowned mutex throws.
                 if (_isMutexOwned) _mutex.ReleaseMutex();
+                _mutex.Close();
                 _mutex = null;
                 }
             }

@@ -159,6 +159,8 @@ namespace TallaNix
 		public static DataTable CreateLineTypeTable(bool withNone)
 		{
 			DataTable tb = EnumFns.CreateEnumTable<LineType>(typeof(byte), EnumTranslator.Instance.GetName);
+			// None is 0, the first value, so its row is the first.
+			if (!withNone) tb.Rows.RemoveAt(0);
 			return tb;
 		}
 
@@ -166,12 +168,11 @@ namespace TallaNix
 		{
 			number = 0;
 			index = -1;
-			// Only the first run of digits counts; uint.Parse throws OverflowException above
-			// 4294967295.
+			// Only the first run of digits counts; one above 4294967295 is no number.
 			Regex re = new Regex(@"\d+");
 			Match m = re.Match(text);
 			if (!m.Success) return false;
-			number = uint.Parse(m.Value);
+			if (!uint.TryParse(m.Value, out number)) return false;
 			index = m.Index;
 			return true;
 		}
@@ -181,7 +182,8 @@ namespace TallaNix
 			Regex re = new Regex(@"\d+");
 			Match m = re.Match(text);
 			if (!m.Success) return 0;
-			return uint.Parse(m.Value);
+			uint number;
+			return uint.TryParse(m.Value, out number) ? number : 0;
 		}
 	}
 

@@ -225,7 +225,7 @@ namespace TallaNix.Io {
             target.Name = reader.Value;
             break;
           case "ver":
-            target.Timestamp = (UInt32)XmlFns.ToInt(reader.Value, 0);
+            target.Timestamp = XmlFns.Parse(reader.Value, 0u);
             break;
           case "needsend":
             target.NeedSend = XmlFns.DigitToBool(reader.Value, false);
@@ -304,6 +304,8 @@ namespace TallaNix.Io {
             // The path is kept so WriteSubstationUnion can copy the cmd lines from the same file
             // later.
             mailSub.TempPath = substationFile;
+            // A later file of the same substation replaces the earlier one in the union file.
+            mailSubList.RemoveAll(it=>it.GlobalId==mailSub.GlobalId);
             mailSubList.Add(mailSub);
 
             // Known substations are updated in place (CopyTo with false); unknown ones are created
@@ -487,7 +489,7 @@ namespace TallaNix.Io {
         string attribName = reader.Name;
         switch(attribName.ToLower()) {
           case "timestamp":
-            timestamp = (uint)XmlFns.ToInt(reader.Value, 0);
+            timestamp = XmlFns.Parse(reader.Value, 0u);
             break;
         }
       }

@@ -6,6 +6,7 @@ using System.Xml;
 using System.Drawing;
 
 using TallaNix.Model.Canvas;
+using QUANOVAN.Soldario.Util.Xml;
 
 
 namespace TallaNix.Io
@@ -117,9 +118,8 @@ namespace TallaNix.Io
             node.Size     = SizeFAttr( "size", new SizeF( 10, 10 ) );
             node.SubstationId  = Int32Attr( "sid", 0 );
             node.Name     = StringAttr( "name", null );
-            // The timestamp was written as an unsigned value but is read as Int32 and cast back,
-            // so values above Int32.MaxValue depend on how Int32Attr parses them.
-            node.UsedTimestamp = (uint)Int32Attr( "usedVer", 0 );
+            // The timestamp was written as an unsigned value and is read back as one.
+            node.UsedTimestamp = XmlFns.Parse( StringAttr( "usedVer", null ), 0u );
             node.HiVoltageSide = Int32Attr( "hi", 0 );
 
             UnitZoneBase zone = new UnitZoneBase() { BoundsInBorder = RectangleFAttr( "middleZone", RectangleF.Empty ) };

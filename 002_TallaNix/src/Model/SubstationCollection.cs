@@ -18,11 +18,13 @@ namespace TallaNix.Model {
 			var h = new Hashtable(items.Count);
 			foreach (Substation it in items) {
 				int key = it.GlobalId;
-				// When ids repeat, the first item wins and the later ones are left out of the list
-				// too.
-				if (h.ContainsKey(key))
-					continue;
-				h.Add(key, it);
+				// When nonzero ids repeat, the first item wins and the later ones are left out of
+				// the list too. Id 0 is not indexed, as in AddSubstation.
+				if (key != 0) {
+					if (h.ContainsKey(key))
+						continue;
+					h.Add(key, it);
+				}
 				base.Add(it);
 			}
 			_hashtable = h;
@@ -56,6 +58,7 @@ namespace TallaNix.Model {
 			// Set first, so EnsureDocNodes skips later calls even when the early return below is
 			// taken.
 			_docNodesGot = true;
+			LostDocNodes = null;
 			List<UnitNode> lostNodes = new List<UnitNode>();
 			var app = AppInfrastructure.Instance;
 			Doc doc = app.GetDoc();

@@ -170,10 +170,12 @@ namespace TallaNix.Model
         {
             foreach (var linkRef in _links)
             {
-                if (!linkRef.IsAlive)
+                // Value is read once, as the link may be collected between two reads.
+                var link = linkRef.Value;
+                if (link == null)
                     continue;
 
-                var voltage = linkRef.Value.Voltage;
+                var voltage = link.Voltage;
                 if (voltage != null)
                     return voltage;
             }
@@ -223,10 +225,10 @@ namespace TallaNix.Model
             // With fewer than two, End2 (or both ends) becomes null.
             foreach (var linkRef in _links)
             {
-                if (!linkRef.IsAlive)
+                var link = linkRef.Value;
+                if (link == null)
                     continue;
 
-                var link = linkRef.Value;
                 if (!(link.FromPort is Canvas.PinNode.Port))
                 {
                     var port = link.FromPort;

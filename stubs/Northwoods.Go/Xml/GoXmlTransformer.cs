@@ -176,15 +176,11 @@ namespace Northwoods.Go.Xml
             return XmlReader.GetAttribute(name) ?? def;
         }
 
-        /// <summary>
-        /// Reads the number as a long and keeps its low 32 bits, so unsigned values come back
-        /// through a cast to uint.
-        /// </summary>
         public int Int32Attr(string name, int def)
         {
-            long v;
+            int v;
             var s = XmlReader.GetAttribute(name);
-            return s != null && long.TryParse(s, NumberStyles.Integer, Invariant, out v) ? unchecked((int)v) : def;
+            return s != null && int.TryParse(s, NumberStyles.Integer, Invariant, out v) ? v : def;
         }
 
         public bool BooleanAttr(string name, bool def)

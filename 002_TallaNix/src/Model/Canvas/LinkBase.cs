@@ -275,6 +275,7 @@ public class LinkBase: GoLabeledLink, INodeDecoration, IServerModelItem, ILink, 
     public void RemoveThis(bool suppressCustomEvents) {
         SuppressCustomEvents = suppressCustomEvents;
         Unlink();
+        SuppressCustomEvents = false;
     }
 
     public override void OnPortChanged(IGoPort port, int subhint, int oldI, object oldVal, RectangleF oldRect, int newI, object newVal, RectangleF newRect) {
