@@ -19,8 +19,8 @@ namespace QUANOVAN.Soldario.WinForms {
       if (pException is GeneralException && ((GeneralException)pException).Code == GeneralExceptionCode.TimeoutExceded)
         return;
 
-      var form = new ExceptionForm(pException, pExitEnabled, pContinueEnabled);
-      form.ShowDialog();
+      using (var form = new ExceptionForm(pException, pExitEnabled, pContinueEnabled))
+        form.ShowDialog();
     }
     
     private bool mDetailMode;

@@ -148,6 +148,22 @@ namespace Tests.WinForms
 			}
 			Assert.Equal(3, vFrames.Count);
 			Assert.True(vForm.IsDisposed);
+
+			// Shown again after it closed, the splash fades in once more.
+			var vFormField = typeof(SplashController).GetField("_form", BindingFlags.Instance | BindingFlags.NonPublic);
+			using (var vController = new SplashController())
+			{
+				vController.ShowForm();
+				vController.CloseForm(null);
+				var vUntil = DateTime.Now.AddSeconds(5);
+				while (vFormField.GetValue(vController) != null && DateTime.Now < vUntil)
+					Thread.Sleep(20);
+				Assert.True(System.Threading.Tasks.Task.Run(() => vController.ShowForm()).Wait(5000));
+				Thread.Sleep(500);
+				var vAgain = (Form)vFormField.GetValue(vController);
+				Assert.True(vAgain != null && vAgain.Opacity > 0);
+				vController.CloseForm(null);
+			}
 		}
 
 		internal static System.Collections.Generic.IEnumerable<Control> AllControls(Control pParent)

@@ -230,9 +230,8 @@ namespace QUANOVAN.Soldario.WinForms.Splash
                         mi();
                 }
                 // A negative step switches the timer to fade-out: with the default 0.2, opacity
-                // drops from 1.0 to 0 in five ticks, about half a second. _opacityIncrement also
-                // stays negative afterwards.
-                _currOpacityIncrement = _opacityIncrement = -_opacityDecrement;
+                // drops from 1.0 to 0 in five ticks, about half a second.
+                _currOpacityIncrement = -_opacityDecrement;
             }
         }
         

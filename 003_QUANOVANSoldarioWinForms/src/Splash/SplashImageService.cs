@@ -96,12 +96,14 @@ namespace QUANOVAN.Soldario.WinForms.Splash
       // 01 to 12. For example, index 0 gives Images.z01.bmp.
       var stream = assembly.GetManifestResourceStream(GetType(), string.Concat("Images.z", format, ".bmp"));
       image = Image.FromStream(stream);
-      stream.Close();
-      stream.Dispose();
 
       // Save
       var bitmap = new Bitmap(image);
-      // A copy is cached with white turned transparent, so the stream can be released.
+      // A copy is cached with white turned transparent; the image read from the stream needs the
+      // stream until it is copied, then both are released.
+      image.Dispose();
+      stream.Close();
+      stream.Dispose();
       bitmap.MakeTransparent(Color.White);
       _images[index] = bitmap;
 
