@@ -196,11 +196,11 @@ namespace TallaNix.Model
             anyLink = null;
 
             var count = 0;
-            foreach (var linkRef in _links.Where(linkRef => linkRef.IsAlive))
+            foreach (var link in _links.Select(linkRef => linkRef.Value).Where(link => link != null))
             {
                 count++;
                 if (anyLink == null)
-                    anyLink = linkRef.Value;
+                    anyLink = link;
             }
             return count;
         }
