@@ -82,24 +82,24 @@ namespace QUANOVAN.Soldario.TmsClient.Misc {
         }
 
         public void EnsureConnected() {
-            int owned;
+            int state;
 
             // On a first connect a nonzero state throws at once; the id stays set, so Close is
             // still needed to reset it.
             if (mCid == 0) {
                 Open();
 
-                owned = Tmconn.tmcConnState(mCid);
-                if (owned != 0)
+                state = Tmconn.tmcConnState(mCid);
+                if (state != 0)
                     throw new ConnectException("No connection to server TM", true);
             }
             else {
-                owned = Tmconn.tmcConnState(mCid);
-                if (owned != 0) {
+                state = Tmconn.tmcConnState(mCid);
+                if (state != 0) {
                     // On an existing connection a nonzero state is tolerated while the reconnect
                     // count is nonzero; only a count of 0 throws.
-                    int c = Tmconn.tmcReconnectCount(mCid);
-                    if (c == 0)
+                    int reconnectCount = Tmconn.tmcReconnectCount(mCid);
+                    if (reconnectCount == 0)
                         throw new ConnectException("No connection to server TM", true);
                 }
             }

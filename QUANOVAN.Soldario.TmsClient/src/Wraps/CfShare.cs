@@ -334,12 +334,7 @@ namespace QUANOVAN.Soldario.TmsClient.Wraps {
 
 			// A return of zero means the connection failed; no error text is requested because a
 			// null buffer and zero length are passed.
-			UInt32 retVal = cfsConnect(serverName, out errCode, null, 0);
-			if (retVal == 0)
-			{
-				return 0;
-			}
-			return retVal;
+			return cfsConnect(serverName, out errCode, null, 0);
 		}
 
 		/// <summary>
@@ -676,7 +671,6 @@ namespace QUANOVAN.Soldario.TmsClient.Wraps {
 			fileTime = new Win32.FILETIME();
 			errString = null;
 			IntPtr errString_p = IntPtr.Zero;
-			IntPtr strbuff = IntPtr.Zero;
 			Int32 maxerrs = 0;
 
 			try
@@ -699,7 +693,6 @@ namespace QUANOVAN.Soldario.TmsClient.Wraps {
 			finally
 			{
 				if (errString_p != IntPtr.Zero) Marshal.FreeCoTaskMem(errString_p);
-				if (strbuff != IntPtr.Zero) Marshal.FreeCoTaskMem(strbuff);
 			}
 		}
 
@@ -988,8 +981,7 @@ namespace QUANOVAN.Soldario.TmsClient.Wraps {
 			try
 			{
 				if (ret == IntPtr.Zero) return null;
-				var retSt = Marshal.PtrToStringAnsi(ret);
-				return retSt;
+				return Marshal.PtrToStringAnsi(ret);
 			}
 			finally
 			{

@@ -367,35 +367,35 @@ namespace QUANOVAN.Soldario.TmsClient.Wraps
 		private static void StatusByList(int cid, TAdrTm[] adrArray, TStatusPoint[] resultArray, uint unixTime, int startIndex, int endIndex)
 		{
 			int count = endIndex - startIndex + 1;
-			TAdrTm[] el1Array = new TAdrTm[count];
-			Array.Copy(adrArray, startIndex, el1Array, 0, count);
-			IntPtr el2Array = Marshal.AllocCoTaskMem(Marshal.SizeOf(typeof(TStatusPoint)) * count);
+			TAdrTm[] chunkAdrArray = new TAdrTm[count];
+			Array.Copy(adrArray, startIndex, chunkAdrArray, 0, count);
+			IntPtr chunkResults = Marshal.AllocCoTaskMem(Marshal.SizeOf(typeof(TStatusPoint)) * count);
 			try
 			{
-				IntPtr el2Array_item = el2Array;
+				IntPtr chunkResultItem = chunkResults;
 				for (int i = 0; i < count; ++i)
 				{
 					// The existing result entries are marshalled in before the call because the
 					// native side takes the buffer as in/out.
-					Marshal.StructureToPtr(resultArray[startIndex + i], el2Array_item, false);
-					el2Array_item = el2Array_item + Marshal.SizeOf(typeof(TStatusPoint));
+					Marshal.StructureToPtr(resultArray[startIndex + i], chunkResultItem, false);
+					chunkResultItem = chunkResultItem + Marshal.SizeOf(typeof(TStatusPoint));
 				}
 
-				tmcStatusByListEx(cid, (short)count, el1Array, el2Array, unixTime);
+				tmcStatusByListEx(cid, (short)count, chunkAdrArray, chunkResults, unixTime);
 
-				el2Array_item = el2Array;
+				chunkResultItem = chunkResults;
 				for (int i = 0; i < count; ++i)
 				{
-					resultArray[startIndex + i] = (TStatusPoint)Marshal.PtrToStructure(el2Array_item, typeof(TStatusPoint));
+					resultArray[startIndex + i] = (TStatusPoint)Marshal.PtrToStructure(chunkResultItem, typeof(TStatusPoint));
 					// Frees any unmanaged fields that PtrToStructure left behind in the block,
 					// before the block itself is released in finally.
-					Marshal.DestroyStructure(el2Array_item, typeof(TStatusPoint));
-					el2Array_item = el2Array_item + Marshal.SizeOf(typeof(TStatusPoint));
+					Marshal.DestroyStructure(chunkResultItem, typeof(TStatusPoint));
+					chunkResultItem = chunkResultItem + Marshal.SizeOf(typeof(TStatusPoint));
 				}
 			}
 			finally
 			{
-				Marshal.FreeCoTaskMem(el2Array);
+				Marshal.FreeCoTaskMem(chunkResults);
 			}
 		}
 		
@@ -420,7 +420,7 @@ namespace QUANOVAN.Soldario.TmsClient.Wraps
 		{
 			StringBuilder bufSb = new StringBuilder(100);
 			// The buffer length passed to the native call must match the StringBuilder capacity.
-			int result = tmcGetObjectName(cid, object_type, Ch, RTU, Point, bufSb, 100);
+			tmcGetObjectName(cid, object_type, Ch, RTU, Point, bufSb, 100);
 			return bufSb.ToString();
 		}
 
