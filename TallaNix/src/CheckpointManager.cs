@@ -126,7 +126,7 @@ namespace TallaNix
 		    }
 
 		    CheckpointInfo point;
-		    using (var dlg = new ChoiceItemForm2<CheckpointInfo>())
+		    using (var dlg = new ChoiceItemForm<CheckpointInfo>())
 		    {
 		        dlg.Width = 600;
                 dlg.GridBuildingHandler = grid =>

@@ -208,7 +208,7 @@ namespace TallaNix
         private void AddSubstation()
         {
             Substation sub;
-            using (var dlg = new ChoiceItemForm2<Substation>())
+            using (var dlg = new ChoiceItemForm<Substation>())
             {
                 dlg.Width = 600;
                 dlg.GridBuildingHandler = grid =>

@@ -20,7 +20,7 @@ namespace TallaNix.Forms
 			this.dataGridView = new System.Windows.Forms.DataGridView();
 			this.contextMenuStrip1 = new System.Windows.Forms.ContextMenuStrip(this.components);
 			this.toolStrip = new System.Windows.Forms.ToolStrip();
-			this.closelToolStripButton = new System.Windows.Forms.ToolStripButton();
+			this.closeToolStripButton = new System.Windows.Forms.ToolStripButton();
 			this.applyToolStripButton = new System.Windows.Forms.ToolStripButton();
 			this.moveDownToolStripButton = new System.Windows.Forms.ToolStripButton();
 			this.moveUpToolStripButton = new System.Windows.Forms.ToolStripButton();
@@ -77,7 +77,7 @@ namespace TallaNix.Forms
 			// 
 			this.toolStrip.ImageScalingSize = new System.Drawing.Size(24, 24);
 			this.toolStrip.Items.AddRange(new System.Windows.Forms.ToolStripItem[] {
-			this.closelToolStripButton,
+			this.closeToolStripButton,
 			this.applyToolStripButton,
 			this.moveDownToolStripButton,
 			this.moveUpToolStripButton});
@@ -88,13 +88,13 @@ namespace TallaNix.Forms
 			this.toolStrip.TabIndex = 3;
 			this.toolStrip.Text = "toolStrip1";
 			// 
-			// closelToolStripButton
+			// closeToolStripButton
 			// 
-			this.closelToolStripButton.Alignment = System.Windows.Forms.ToolStripItemAlignment.Right;
-			this.closelToolStripButton.Name = "closelToolStripButton";
-			this.closelToolStripButton.Size = new System.Drawing.Size(70, 24);
-			this.closelToolStripButton.Text = "Закрыть";
-			this.closelToolStripButton.Click += new System.EventHandler(this.closelToolStripButton_Click);
+			this.closeToolStripButton.Alignment = System.Windows.Forms.ToolStripItemAlignment.Right;
+			this.closeToolStripButton.Name = "closeToolStripButton";
+			this.closeToolStripButton.Size = new System.Drawing.Size(70, 24);
+			this.closeToolStripButton.Text = "Закрыть";
+			this.closeToolStripButton.Click += new System.EventHandler(this.closeToolStripButton_Click);
 			// 
 			// applyToolStripButton
 			// 
@@ -153,7 +153,7 @@ namespace TallaNix.Forms
 
 		private System.Windows.Forms.Panel panel2;
 		private System.Windows.Forms.ToolStrip toolStrip;
-		private System.Windows.Forms.ToolStripButton closelToolStripButton;
+		private System.Windows.Forms.ToolStripButton closeToolStripButton;
 		private System.Windows.Forms.Panel panel1;
 		private System.Windows.Forms.DataGridView dataGridView;
 		private System.Windows.Forms.BindingSource bindingSource;

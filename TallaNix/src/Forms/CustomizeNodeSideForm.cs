@@ -212,7 +212,7 @@ namespace TallaNix.Forms
 			e.Cancel = true;
 		}
 
-		private void closelToolStripButton_Click(object sender, EventArgs e)
+		private void closeToolStripButton_Click(object sender, EventArgs e)
 		{
 			Close();
 		}

@@ -140,7 +140,7 @@ namespace TallaNix.Io
             link.RealLink.Initializing = false;
             link.RealLink.SuspendsUpdates = false;
 
-            ((JohnRealLink)link.RealLink).TestComplete();
+            ((LinkStroke)link.RealLink).InvalidateBounds();
         }
 
         /// <summary>

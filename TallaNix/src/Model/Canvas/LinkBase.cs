@@ -229,7 +229,7 @@ public class LinkBase: GoLabeledLink, INodeDecoration, IServerModelItem, ILink, 
     //------------------- end of highlit scheme
 
     public override GoLink CreateRealLink() {
-        return new JohnRealLink();
+        return new LinkStroke();
     }
 
     public bool IsSubjectOfUnited() {
@@ -514,11 +514,11 @@ public class LinkBase: GoLabeledLink, INodeDecoration, IServerModelItem, ILink, 
 }  // end of LinkBase class
 
 [Serializable]
-public class JohnRealLink: GoLink {
+public class LinkStroke: GoLink {
 
-    public JohnRealLink(): base() {}
+    public LinkStroke(): base() {}
 
-    public void TestComplete() {
+    public void InvalidateBounds() {
         InvalidBounds = true;
     }
 

@@ -5,7 +5,7 @@ using Northwoods.Go;
 namespace TallaNix.Model.Canvas
 {
     /// <summary>
-    /// A pass-through point of a line: a small round body (PinNodeXxx) with two ports on its edge.
+    /// A pass-through point of a line: a small round body (PinNodeBody) with two ports on its edge.
     /// A chain of links through pins is one line on the server (a united link). Each port faces
     /// the direction its link leaves in (LinkDir, degrees, 0 to the right, 90 down).
     /// </summary>
@@ -15,7 +15,7 @@ namespace TallaNix.Model.Canvas
         private const float Radius = 12f;
 
         private readonly bool _addDefaultLabel;
-        private PinNodeXxx _body;
+        private PinNodeBody _body;
         private GoText _label;
         private Port _port1;
         private Port _port2;
@@ -41,7 +41,7 @@ namespace TallaNix.Model.Canvas
             Copyable = IsPalette;
             Resizable = false;
 
-            _body = new PinNodeXxx { Selectable = false };
+            _body = new PinNodeBody { Selectable = false };
             Add(_body);
             if (_addDefaultLabel)
             {
@@ -182,7 +182,7 @@ namespace TallaNix.Model.Canvas
         {
             base.CopyChildren(newgroup, env);
             var pin = (PinNode)newgroup;
-            pin._body = (PinNodeXxx)env[_body];
+            pin._body = (PinNodeBody)env[_body];
             pin._label = (GoText)env[_label];
             pin._port1 = (Port)env[_port1];
             pin._port2 = (Port)env[_port2];

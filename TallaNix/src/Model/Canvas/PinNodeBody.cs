@@ -11,9 +11,9 @@ namespace TallaNix.Model.Canvas
     /// Round, fixed-size node whose port can neither start nor end user-drawn links.
     /// </summary>
     [Serializable]
-    public class PinNodeXxx : GoBasicNode
+    public class PinNodeBody : GoBasicNode
     {
-        public PinNodeXxx()
+        public PinNodeBody()
         {
             Resizable = false;
 

@@ -233,7 +233,7 @@ namespace TallaNix.Forms
                 }
             else
                 {
-                using (var choice = new ChoiceItemForm2<UnitNode>()) node = choice.Execute(this.Text, list, System.Drawing.Point.Empty);
+                using (var choice = new ChoiceItemForm<UnitNode>()) node = choice.Execute(this.Text, list, System.Drawing.Point.Empty);
                 if (node == null) return;
                 }
             

@@ -11,7 +11,7 @@ namespace TallaNix.Forms
 	/// Modal picker: Execute returns the chosen record, or null when the dialog closes any other
 	/// way.
 	/// </summary>
-	public class ChoiceItemForm2<T> : Form
+	public class ChoiceItemForm<T> : Form
 		where T: class
 	{
 		private IEnumerable<T> _items;
@@ -26,7 +26,7 @@ namespace TallaNix.Forms
 		private ToolStripButton okToolStripButton;
 		private IContainer components = null;
 
-		public ChoiceItemForm2()
+		public ChoiceItemForm()
 		{
 			InitializeComponent();
 		}
@@ -319,7 +319,7 @@ namespace TallaNix.Forms
 			okToolStripButton.Text = "Ок";
 			okToolStripButton.Click += okToolStripButton_Click;
 			// 
-			// ChoiceItemForm2
+			// ChoiceItemForm
 			// 
 			AutoScaleDimensions = new SizeF(8F, 16F);
 			AutoScaleMode = AutoScaleMode.Font;
@@ -328,7 +328,7 @@ namespace TallaNix.Forms
 			Margin = new Padding(4);
 			MaximizeBox = false;
 			MinimizeBox = false;
-			Name = "ChoiceItemForm2";
+			Name = "ChoiceItemForm";
 			ShowInTaskbar = false;
 			StartPosition = FormStartPosition.CenterParent;
 			Text = "Выбор";
