@@ -87,27 +87,27 @@ namespace TallaNix.Io
                 Reader.RegisterGlobalId( gid );
             }
 
-            string sprtID;
-            sprtID = StringAttr( "fr", null );
+            string portId;
+            portId = StringAttr( "fr", null );
             // Ports are resolved at attribute time, so their owning nodes must already have been
             // read; an unknown key leaves the end unconnected.
-            if( sprtID != null ) link.FromPort = TryResolvePort( sprtID );
+            if( portId != null ) link.FromPort = TryResolvePort( portId );
 
-            sprtID = StringAttr( "to", null );
-            if( sprtID != null ) link.ToPort = TryResolvePort( sprtID );
+            portId = StringAttr( "to", null );
+            if( portId != null ) link.ToPort = TryResolvePort( portId );
 
             if( IsAttrPresent( "points" ) )
                 link.RealLink.SetPoints( PointFArrayAttr( "points", null ) );
 
-            int j11 = Int32Attr( "unitedGid", 0 );
+            int unitedGid = Int32Attr( "unitedGid", 0 );
             bool f1 = IsAttrPresent( "f1" );
             f1 = true;
             UnitedLink u = null;
             // When "unitedGid" names an already loaded united link, the link joins it instead of
             // reading its own roaming data.
-            if( j11 != 0 && f1 )
+            if( unitedGid != 0 && f1 )
             {
-                u = Reader.Document.UnitedLinkCollection.Find( j11 );
+                u = Reader.Document.UnitedLinkCollection.Find( unitedGid );
                 if( u != null )
                 {
                     link.UnitedLink = u;
@@ -119,9 +119,9 @@ namespace TallaNix.Io
             {
                 // Without a united link, a missing united id falls back to the link's own gid, and
                 // that id is registered so it is not reused.
-                if( j11 == 0 ) j11 = gid;
-                link.UnitedGlobalId = j11;
-                Reader.RegisterGlobalId( j11 );
+                if( unitedGid == 0 ) unitedGid = gid;
+                link.UnitedGlobalId = unitedGid;
+                Reader.RegisterGlobalId( unitedGid );
                 LinkRoamingData rd = link.EnsureRoamingData();
                 ConsumeAttributes( rd );
             }
@@ -152,8 +152,8 @@ namespace TallaNix.Io
             object p = Reader.FindShared( id );
             if( p == null ) return null;
 
-            GoPort R = p as GoPort;
-            if( R != null ) return R;
+            GoPort port = p as GoPort;
+            if( port != null ) return port;
 
             IPortAware pa = p as IPortAware;
             return pa != null ? pa.Port : null;

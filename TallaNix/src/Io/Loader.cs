@@ -36,8 +36,8 @@ namespace TallaNix.Io {
       string replicaPath;
       if(!Program.IsOfflineTest) {
         replicaPath = _infr.GetReplicaTmsPath(schemeFileName);
-        bool fileDownloaded;
-        _infr.EnsureReplicaFile(_infr.GetServerRelativeTmsPath(schemeFileName), replicaPath, out fileDownloaded);
+        bool fileNotFound;
+        _infr.EnsureReplicaFile(_infr.GetServerRelativeTmsPath(schemeFileName), replicaPath, out fileNotFound);
       } else {
         replicaPath = Path.Combine(_infr.GetOfflinePath(), schemeFileName);
       }
@@ -86,8 +86,8 @@ namespace TallaNix.Io {
       string replicaPath;
       if(!Program.IsOfflineTest) {
         replicaPath = _infr.GetReplicaTmsPath(substationListFileName);
-        bool fileDownloaded;
-        _infr.EnsureReplicaFile(_infr.GetServerRelativeTmsPath(substationListFileName), replicaPath, out fileDownloaded);
+        bool fileNotFound;
+        _infr.EnsureReplicaFile(_infr.GetServerRelativeTmsPath(substationListFileName), replicaPath, out fileNotFound);
       } else {
         replicaPath = Path.Combine(_infr.GetOfflinePath(), substationListFileName);
       }
@@ -344,8 +344,8 @@ namespace TallaNix.Io {
       if(!Program.IsOfflineTest) {
         curFilePath = _infr.GetReplicaTmsPath(fileName);
         tmpFilePath = _infr.GetReplicaTmsPath(Utils.GetSubstationUnionFileBaseName()+"tmp.xml");
-        bool fileDownloaded;
-        _infr.EnsureReplicaFile(_infr.GetServerRelativeTmsPath(fileName), curFilePath, out fileDownloaded);
+        bool fileNotFound;
+        _infr.EnsureReplicaFile(_infr.GetServerRelativeTmsPath(fileName), curFilePath, out fileNotFound);
       } else {
         curFilePath = Path.Combine(_infr.GetOfflinePath(), fileName);
         tmpFilePath = Path.Combine(_infr.GetOfflinePath(), Utils.GetSubstationUnionFileBaseName()+"tmp.xml");

@@ -208,31 +208,31 @@ namespace TallaNix.Io
 	        allData = true;
 
             // Имя файла
-            var fileName1 = Utils.GetServerUpdateFileName();
+            var updateFileName = Utils.GetServerUpdateFileName();
 
             // Имя файла схем
-            var fileName2 = Utils.GetSchemeDataFileNameOld();
+            var dataFileName = Utils.GetSchemeDataFileNameOld();
 
             // Абсолютный путь к файлам на клиенте TMS.
-            string filePath1;
-            string filePath2;
+            string updateFilePath;
+            string dataFilePath;
             if (!Program.IsOfflineTest)
             {
-                filePath1 = _infr.GetReplicaTmsPath(fileName1);
-                filePath2 = _infr.GetReplicaTmsPath(fileName2);
+                updateFilePath = _infr.GetReplicaTmsPath(updateFileName);
+                dataFilePath = _infr.GetReplicaTmsPath(dataFileName);
 
                 // Копируем локальную версию файла с сервера TMS.
-                bool exist;
+                bool fileNotFound;
                 // This pulls the server's data file into the local replica before reading, so the
                 // comparison uses the server's versions.
-                _infr.EnsureReplicaFile(_infr.GetServerRelativeTmsPath(fileName2),
-                   filePath2,
-                   out exist);
+                _infr.EnsureReplicaFile(_infr.GetServerRelativeTmsPath(dataFileName),
+                   dataFilePath,
+                   out fileNotFound);
             }
             else
             {
-                filePath1 = Path.Combine(_infr.GetOfflinePath(), fileName1);
-                filePath2 = Path.Combine(_infr.GetOfflinePath(), fileName2);
+                updateFilePath = Path.Combine(_infr.GetOfflinePath(), updateFileName);
+                dataFilePath = Path.Combine(_infr.GetOfflinePath(), dataFileName);
             }
 
             var doc = _infr.GetDoc();
@@ -252,8 +252,8 @@ namespace TallaNix.Io
             var okSchemes = new List<Substation>();
             Substation currScheme = null;
 
-            using (var reader = new StreamReader(filePath2, Encoding.GetEncoding(1251)))
-            using (var writer = new StreamWriter(filePath1, false, Encoding.UTF8))
+            using (var reader = new StreamReader(dataFilePath, Encoding.GetEncoding(1251)))
+            using (var writer = new StreamWriter(updateFilePath, false, Encoding.UTF8))
             {
                 // The package is assembled as raw text. Property values are joined into the
                 // attribute escaped as XML text.
@@ -277,23 +277,23 @@ namespace TallaNix.Io
                     if (props == null || props.Length == 0)
                         continue;
                     var line = String.Join("`", props);
-                    line = String.Format("[{0}:{1}:{2}]`{3}", 65535, item.ItemType, item.ItemId, line);
+                    line = String.Format("[{0}:{1}:{2}]`{3}", Utils.GeneralSchemeId, item.ItemType, item.ItemId, line);
                     writer.WriteLine("<cmd v=\"" + SecurityElement.Escape(line) + "\" />");
                 }
 
                 foreach (var item in doc.UnitedLinkCollection)
                 {
-                    var item2 = item as IServerModelItem;
-                    if (item2 == null)
+                    var serverItem = item as IServerModelItem;
+                    if (serverItem == null)
                         continue;
-                    if (!item2.IsValid())
+                    if (!serverItem.IsValid())
                         continue;
 
-                    var props = item2.GetProperties();
+                    var props = serverItem.GetProperties();
                     if (props == null || props.Length == 0)
                         continue;
                     var line = String.Join("`", props);
-                    line = String.Format("[{0}:{1}:{2}]`{3}", 65535, item2.ItemType, item2.ItemId, line);
+                    line = String.Format("[{0}:{1}:{2}]`{3}", Utils.GeneralSchemeId, serverItem.ItemType, serverItem.ItemId, line);
                     writer.WriteLine("<cmd v=\"" + SecurityElement.Escape(line) + "\" />");
                 }
 
@@ -390,7 +390,7 @@ namespace TallaNix.Io
             if (Program.IsOfflineTest)
                 return;
 
-            _infr.WriteServerFile(_infr.GetServerRelativeTmsPath(fileName1), filePath1, true);
+            _infr.WriteServerFile(_infr.GetServerRelativeTmsPath(updateFileName), updateFilePath, true);
         }
 
         /// <summary>
@@ -403,29 +403,29 @@ namespace TallaNix.Io
 	        allData = true;
 
             // Имя файла
-            var fileName1 = Utils.GetServerUpdateFileName();
+            var updateFileName = Utils.GetServerUpdateFileName();
 
             // Имя файла схем
-            var fileName2 = Utils.GetSubstationUnionFileName();
+            var dataFileName = Utils.GetSubstationUnionFileName();
 
             // Абсолютный путь к файлам на клиенте TMS.
-            string filePath1;
-            string filePath2;
+            string updateFilePath;
+            string dataFilePath;
             if (!Program.IsOfflineTest)
             {
-                filePath1 = _infr.GetReplicaTmsPath(fileName1);
-                filePath2 = _infr.GetReplicaTmsPath(fileName2);
+                updateFilePath = _infr.GetReplicaTmsPath(updateFileName);
+                dataFilePath = _infr.GetReplicaTmsPath(dataFileName);
 
                 // Копируем локальную версию файла с сервера TMS.
-                bool exist;
-                _infr.EnsureReplicaFile(_infr.GetServerRelativeTmsPath(fileName2),
-                   filePath2,
-                   out exist);
+                bool fileNotFound;
+                _infr.EnsureReplicaFile(_infr.GetServerRelativeTmsPath(dataFileName),
+                   dataFilePath,
+                   out fileNotFound);
             }
             else
             {
-                filePath1 = Path.Combine(_infr.GetOfflinePath(), fileName1);
-                filePath2 = Path.Combine(_infr.GetOfflinePath(), fileName2);
+                updateFilePath = Path.Combine(_infr.GetOfflinePath(), updateFileName);
+                dataFilePath = Path.Combine(_infr.GetOfflinePath(), dataFileName);
             }
 
             var doc = _infr.GetDoc();
@@ -444,8 +444,8 @@ namespace TallaNix.Io
             var okSchemes = new List<Substation>();
             Substation currScheme = null;
 
-            using (var reader = new StreamReader(filePath2, Encoding.UTF8))
-            using (var writer = new StreamWriter(filePath1, false, Encoding.UTF8))
+            using (var reader = new StreamReader(dataFilePath, Encoding.UTF8))
+            using (var writer = new StreamWriter(updateFilePath, false, Encoding.UTF8))
             {
                 writer.WriteLine("<?xml version=\"1.0\" encoding=\"utf-8\"?>");
                 writer.WriteLine("<InterfaceQUANOVANConfig>");
@@ -464,23 +464,23 @@ namespace TallaNix.Io
                     if (props == null || props.Length == 0)
                         continue;
                     var line = String.Join("`", props);
-                    line = String.Format("[{0}:{1}:{2}]`{3}", 65535, item.ItemType, item.ItemId, line);
+                    line = String.Format("[{0}:{1}:{2}]`{3}", Utils.GeneralSchemeId, item.ItemType, item.ItemId, line);
                     writer.WriteLine("<cmd v=\"" + SecurityElement.Escape(line) + "\" />");
                 }
 
                 foreach (var item in doc.UnitedLinkCollection)
                 {
-                    var item2 = item as IServerModelItem;
-                    if (item2 == null)
+                    var serverItem = item as IServerModelItem;
+                    if (serverItem == null)
                         continue;
-                    if (!item2.IsValid())
+                    if (!serverItem.IsValid())
                         continue;
 
-                    var props = item2.GetProperties();
+                    var props = serverItem.GetProperties();
                     if (props == null || props.Length == 0)
                         continue;
                     var line = String.Join("`", props);
-                    line = String.Format("[{0}:{1}:{2}]`{3}", 65535, item2.ItemType, item2.ItemId, line);
+                    line = String.Format("[{0}:{1}:{2}]`{3}", Utils.GeneralSchemeId, serverItem.ItemType, serverItem.ItemId, line);
                     writer.WriteLine("<cmd v=\"" + SecurityElement.Escape(line) + "\" />");
                 }
 
@@ -562,7 +562,7 @@ namespace TallaNix.Io
             if (Program.IsOfflineTest)
                 return;
 
-            _infr.WriteServerFile(_infr.GetServerRelativeTmsPath(fileName1), filePath1, true);
+            _infr.WriteServerFile(_infr.GetServerRelativeTmsPath(updateFileName), updateFilePath, true);
         }
 
         /// <summary>
@@ -570,15 +570,15 @@ namespace TallaNix.Io
         /// </summary>
         public void UpgradeFiles()
 	    {
-	        UpgradeFiles01();
-	        UpgradeFiles02();
+	        UpgradeSchemeCatalog();
+	        UpgradeSchemeData();
 	    }
 
         /// <summary>
         /// Converts the old scheme catalog into the substation catalog by renaming tags line by
         /// line. It runs at most once, because an existing new file stops it.
         /// </summary>
-        private void UpgradeFiles01()
+        private void UpgradeSchemeCatalog()
         {
             // Имя файла с общим каталогом подстанций (ранее схем).
 	        var oldFilePathName = Utils.GetSchemeCatalogFileNameOld();
@@ -594,11 +594,11 @@ namespace TallaNix.Io
 	            newFilePath = _infr.GetReplicaTmsPath(newFileName);
 
                 // Копируем локальную версию файла с сервера TMS.
-	            bool exist;
-                _infr.EnsureReplicaFile(_infr.GetServerRelativeTmsPath(oldFilePathName), oldFilePath, out exist);
+	            bool fileNotFound;
+                _infr.EnsureReplicaFile(_infr.GetServerRelativeTmsPath(oldFilePathName), oldFilePath, out fileNotFound);
 	            // The new file is also fetched from the server, so a client whose server is
 	            // already upgraded does not convert again.
-	            _infr.EnsureReplicaFile(_infr.GetServerRelativeTmsPath(newFileName), newFilePath, out exist);
+	            _infr.EnsureReplicaFile(_infr.GetServerRelativeTmsPath(newFileName), newFilePath, out fileNotFound);
             }
 	        else
 	        {
@@ -662,7 +662,7 @@ namespace TallaNix.Io
         /// Converts the windows-1251 scheme data file to UTF-8 with sub/ver naming. The root
         /// element becomes &lt;root&gt;.
         /// </summary>
-        private void UpgradeFiles02()
+        private void UpgradeSchemeData()
         {
             // Имя файла
             var oldFilePathName = Utils.GetSchemeDataFileNameOld();
@@ -677,13 +677,13 @@ namespace TallaNix.Io
                 newFilePath = _infr.GetReplicaTmsPath(newFileName);
 
                 // Копируем локальную версию файла с сервера TMS.
-                bool exist;
+                bool fileNotFound;
                 _infr.EnsureReplicaFile(_infr.GetServerRelativeTmsPath(oldFilePathName),
                    oldFilePath,
-                   out exist);
+                   out fileNotFound);
                 _infr.EnsureReplicaFile(_infr.GetServerRelativeTmsPath(newFileName),
                    newFilePath,
-                   out exist);
+                   out fileNotFound);
             }
             else
             {

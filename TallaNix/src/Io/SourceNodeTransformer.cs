@@ -65,22 +65,22 @@ namespace TallaNix.Io
             src.VoltageInVolts = Int32Attr( "volt", 0 );
             src.TmStatusAdr = StringAttr( "tmAdr", null );
 
-            string sprt = StringAttr( "port", null );
+            string portId = StringAttr( "port", null );
 
             // Registers the port under its saved key so links read later can resolve "fr" and "to"
             // to it.
-            if( sprt != null ) Reader.MakeShared( sprt, src.Port );
+            if( portId != null ) Reader.MakeShared( portId, src.Port );
         }
 
         public override void ConsumeObjectFinish( object obj )
         {
-            SourceNode SourceNode = (SourceNode)obj;
+            SourceNode node = (SourceNode)obj;
             // Data properties are processed before Initializing is cleared and the location is
             // set.
-            SourceNode.ProceedDataPropsCore();
-            SourceNode.Initializing = false;
-            SourceNode.Location = MemLocation;
-            SourceNode.SuspendsUpdates = false;
+            node.ProceedDataPropsCore();
+            node.Initializing = false;
+            node.Location = MemLocation;
+            node.SuspendsUpdates = false;
         }
     }
 }

@@ -71,10 +71,9 @@ namespace TallaNix.Io
         public override object Allocate()
             {
             // этот метод можно переопределить
-            object o = Activator.CreateInstance(typeof(TObject));
             // TObject needs a public parameterless constructor or this throws; subclasses override
             // to pass constructor arguments.
-            return o;
+            return Activator.CreateInstance(typeof(TObject));
             }
 
         // /////////////// UTILS

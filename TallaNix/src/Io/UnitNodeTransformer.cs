@@ -81,10 +81,10 @@ namespace TallaNix.Io
 
                     // The end segment length is written only when it differs from the default,
                     // keeping files small; on load a missing "len" means 10.
-                    int II = (int)Math.Round( p.Port.EndSegmentLength );
+                    int endSegmentLength = (int)Math.Round( p.Port.EndSegmentLength );
 
-                    if( II != EndSegmentLengthDefault )
-                        WriteAttrVal( "len", II );
+                    if( endSegmentLength != EndSegmentLengthDefault )
+                        WriteAttrVal( "len", endSegmentLength );
                 }
 
                 WriteEndElement();
@@ -98,12 +98,12 @@ namespace TallaNix.Io
         /// Set when any loaded point lacks a port position, so port positions are recalculated once
         /// the whole unit has been read.
         /// </summary>
-        bool _flag001 = false;
+        bool _portPositionsMissing = false;
 
         public override object Allocate()
         {
             // Reset per allocated unit because one transformer instance reads many units.
-            _flag001 = false;
+            _portPositionsMissing = false;
 
             UnitNode unit = new UnitNode();
             unit.Initialize();
@@ -212,18 +212,18 @@ namespace TallaNix.Io
                         PointF pp = PointFAttr( "pp", PointF.Empty );
                         p.PortPosition = pp;
                         // A missing or (0,0) "pp" marks the unit for port position recalculation.
-                        if( pp.IsEmpty ) _flag001 = true;
+                        if( pp.IsEmpty ) _portPositionsMissing = true;
 
-                        int II = Int32Attr( "len", EndSegmentLengthDefault );
-                        if( II != EndSegmentLengthDefault )
-                            p.TmpEndSegmentLength = II;
+                        int endSegmentLength = Int32Attr( "len", EndSegmentLengthDefault );
+                        if( endSegmentLength != EndSegmentLengthDefault )
+                            p.TmpEndSegmentLength = endSegmentLength;
 
-                        string sprt = StringAttr( "port", null );
-                        if( sprt != null )
+                        string portId = StringAttr( "port", null );
+                        if( portId != null )
                         {
                             // The point itself, not its port, is registered; TryResolvePort in
                             // LinkTransformer accepts either via IPortAware.
-                            Reader.MakeShared( sprt, p );
+                            Reader.MakeShared( portId, p );
                         }
 
                         c.Add( p );
@@ -245,7 +245,7 @@ namespace TallaNix.Io
 
             // Recalculation runs before CreateChildren so the created ports use the computed
             // positions.
-            if( _flag001 ) node.CalculatePortPositions( true );
+            if( _portPositionsMissing ) node.CalculatePortPositions( true );
 
             node.CreateChildren();
             node.Initializing = false;

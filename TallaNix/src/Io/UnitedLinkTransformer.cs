@@ -24,8 +24,7 @@ namespace TallaNix.Io
 
         public override object Allocate()
         {
-            UnitedLink ul = new UnitedLink();
-            return ul;
+            return new UnitedLink();
         }
 
         public override void ConsumeAttributes( object obj )

@@ -15,18 +15,18 @@ namespace TallaNix.Io
 
         public override void GenerateAttributes( object obj )
         {
-            Voltage nv = (Voltage)obj;
+            Voltage voltage = (Voltage)obj;
 
-            WriteAttrVal( "volt", nv.VoltageInVolts );
-            WriteAttrVal( "color", nv.Color );
+            WriteAttrVal( "volt", voltage.VoltageInVolts );
+            WriteAttrVal( "color", voltage.Color );
         }
 
         public override void ConsumeAttributes( object obj )
         {
-            Voltage nv = (Voltage)obj;
+            Voltage voltage = (Voltage)obj;
 
-            nv.VoltageInVolts = Int32Attr( "volt", 0 );
-            nv.Color = ColorAttr( "color", Color.Black );
+            voltage.VoltageInVolts = Int32Attr( "volt", 0 );
+            voltage.Color = ColorAttr( "color", Color.Black );
         }
     }
 }
