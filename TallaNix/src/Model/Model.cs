@@ -203,7 +203,7 @@ namespace TallaNix.Model {
 		/// if nothing matches.
 		/// </summary>
 		public static SubstationPoint FindInCollection(ICollection collection, int globalId) {
-			return collection.OfType<SubstationPoint>().FirstOrDefault(item2 => item2.GlobalId == globalId);
+			return collection.OfType<SubstationPoint>().FirstOrDefault(item => item.GlobalId == globalId);
 		}
 
 		float? _endSegmentLength;

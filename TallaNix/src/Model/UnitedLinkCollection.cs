@@ -267,7 +267,7 @@ namespace TallaNix.Model
 
         int IServerModelItem.ItemType
         {
-            get { return 65002; }
+            get { return ModelItemTypeIds.Link; }
         }
 
         int IServerModelItem.ItemId
@@ -326,8 +326,7 @@ namespace TallaNix.Model
     {
         public UnitedLinkCollection()
         {
-            var hashTable = new Hashtable();
-            _hashtable = hashTable;
+            _hashtable = new Hashtable();
         }
 
         /// <summary>

@@ -338,7 +338,7 @@ namespace TallaNix.Model.Canvas
                 UpdateUnitedLink(link);
                 // The chain beyond the old end loses its group and GlobalId before the new link is
                 // created.
-                BrokeUnitedLink(oldToPort);
+                BreakUnitedLink(oldToPort);
             }
 
             LinkBase newLink = MakeLink(link, p2, oldToPort);
@@ -485,7 +485,7 @@ namespace TallaNix.Model.Canvas
         /// Unlike OnLinkRemoved, UnitedGlobalId is reset to 0 here, so these links lose their
         /// identity.
         /// </summary>
-        private void BrokeUnitedLink(IGoPort startPort)
+        private void BreakUnitedLink(IGoPort startPort)
         {
             List<LinkBase> linkList = new List<LinkBase>();
 

@@ -286,7 +286,7 @@ public class LinkBase: GoLabeledLink, INodeDecoration, IServerModelItem, ILink, 
         ContextMenuStrip menu = new ContextMenuStrip();
         ToolStripMenuItem item = new ToolStripMenuItem();
 
-        DocView view2 = view as DocView;
+        DocView docView = view as DocView;
 
         item.Text = "Свойства";
         item.Image = Resources.Edit24;
@@ -302,7 +302,7 @@ public class LinkBase: GoLabeledLink, INodeDecoration, IServerModelItem, ILink, 
         // The identifier copied to the clipboard names the UnitedLink when there is one, matching
         // ItemId.
         IServerModelItem identItem = this.UnitedLink == null ? (IServerModelItem) this : (IServerModelItem) this.UnitedLink;
-        string identString = string.Format("#TO{0}:{1}:{2}", 65535, identItem.ItemType, identItem.ItemId);
+        string identString = string.Format("#TO{0}:{1}:{2}", Utils.GeneralSchemeId, identItem.ItemType, identItem.ItemId);
         item = new ToolStripMenuItem();
         item.Text = "Скопировать " + identString + " в буфер";
         item.Click += (s, ea) => IdToClipboardCommand(identString);
@@ -335,9 +335,9 @@ public class LinkBase: GoLabeledLink, INodeDecoration, IServerModelItem, ILink, 
             return null;
 
         // The link stays highlighted only while its menu is open.
-        if ( view2 != null ) {
-            menu.Opened += (s, e) => view2.CurrentHighlit = this;
-            menu.Closed += (s, e) => view2.CurrentHighlit = null;
+        if ( docView != null ) {
+            menu.Opened += (s, e) => docView.CurrentHighlit = this;
+            menu.Closed += (s, e) => docView.CurrentHighlit = null;
         }
 
         return menu;
@@ -479,7 +479,7 @@ public class LinkBase: GoLabeledLink, INodeDecoration, IServerModelItem, ILink, 
     }
 
     int IServerModelItem.ItemType {
-        get { return 65002 /*PrimitiveEx.LINK*/; }
+        get { return ModelItemTypeIds.Link; }
     }
     
     int IServerModelItem.ItemId {
@@ -543,8 +543,8 @@ public class LinkStroke: GoLink {
     }
 
     public override IGoHandle CreateResizeHandle(int handleid) {
-        // Only handles 1024 and 1025 are created; other resize handles are suppressed.
-        if ( handleid != 1024 && handleid != 1025 ) return null; 
+        // Only the two relinking end handles are created; other resize handles are suppressed.
+        if ( handleid != RelinkableFromHandle && handleid != RelinkableToHandle ) return null; 
         return base.CreateResizeHandle(handleid);
     }
 

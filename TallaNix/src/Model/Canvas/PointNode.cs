@@ -61,21 +61,21 @@ namespace TallaNix.Model.Canvas
             border.Inflate(-BorderOffset, -BorderOffset);
             _borderRect.Bounds = border;
 
-            _topPort = CreatePort((int)GoObject.TopSpot);
+            _topPort = CreatePort(GoObject.TopSpot);
             Add(_topPort);
-            _rightPort = CreatePort((int)GoObject.RightSpot);
+            _rightPort = CreatePort(GoObject.RightSpot);
             Add(_rightPort);
-            _bottomPort = CreatePort((int)GoObject.BottomSpot);
+            _bottomPort = CreatePort(GoObject.BottomSpot);
             Add(_bottomPort);
-            _leftPort = CreatePort((int)GoObject.LeftSpot);
+            _leftPort = CreatePort(GoObject.LeftSpot);
             Add(_leftPort);
 
             // Each 6x6 port has its own edge spot placed on the same spot of the node, so it sits
             // inside the bounds against that edge.
-            _topPort.SetSpotLocation((int)GoObject.TopSpot, this, (int)GoObject.TopSpot);
-            _rightPort.SetSpotLocation((int)GoObject.RightSpot, this, (int)GoObject.RightSpot);
-            _bottomPort.SetSpotLocation((int)GoObject.BottomSpot, this, (int)GoObject.BottomSpot);
-            _leftPort.SetSpotLocation((int)GoObject.LeftSpot, this, (int)GoObject.LeftSpot);
+            _topPort.SetSpotLocation(GoObject.TopSpot, this, GoObject.TopSpot);
+            _rightPort.SetSpotLocation(GoObject.RightSpot, this, GoObject.RightSpot);
+            _bottomPort.SetSpotLocation(GoObject.BottomSpot, this, GoObject.BottomSpot);
+            _leftPort.SetSpotLocation(GoObject.LeftSpot, this, GoObject.LeftSpot);
 
             ResolveColors(true);
             Initializing = oldInit;
@@ -181,19 +181,19 @@ namespace TallaNix.Model.Canvas
         {
             // A copy from the palette becomes an ordinary node that cannot be copied again and
             // takes its voltage colour instead of black.
-            var genode = (PointNode)base.CopyObject(env);
+            var copy = (PointNode)base.CopyObject(env);
 
-            if (genode.IsPalette)
+            if (copy.IsPalette)
             {
-                genode.IsPalette = false;
-                genode.Copyable = false;
-                genode.ResolveColors(true);
+                copy.IsPalette = false;
+                copy.Copyable = false;
+                copy.ResolveColors(true);
             }
 
             // Clears the id so the copy draws a fresh one instead of sharing the source's.
-            genode.GlobalId = 0;
+            copy.GlobalId = 0;
 
-            return genode;
+            return copy;
         }
 
         protected override void CopyChildren(GoGroup newgroup, GoCopyDictionary env)
@@ -379,7 +379,7 @@ namespace TallaNix.Model.Canvas
         {
             var menu = new ContextMenuStrip();
             // For GlobalId 17 this gives "#TO65535:65020:17"; reading ItemId can assign the id.
-            var identString = $"#TO{ushort.MaxValue}:{((IServerModelItem)this).ItemType}:{((IServerModelItem)this).ItemId}";
+            var identString = $"#TO{Utils.GeneralSchemeId}:{((IServerModelItem)this).ItemType}:{((IServerModelItem)this).ItemId}";
             var itemCopyId = new ToolStripMenuItem
             {
                 Text = "Скопировать " + identString + " в буфер",
@@ -400,7 +400,7 @@ namespace TallaNix.Model.Canvas
 
         int IServerModelItem.ItemType
         {
-            get { return 65020; }
+            get { return ModelItemTypeIds.PointNode; }
         }
 
         int IServerModelItem.ItemId

@@ -119,19 +119,19 @@ public class SourceNode : GoBasicNode, IServerModelItem, INode, IViewObject
 
     public override GoObject CopyObject(GoCopyDictionary env)
     {
-        var copyedObj = (SourceNode)base.CopyObject(env);
+        var copy = (SourceNode)base.CopyObject(env);
         // A node dragged off the palette becomes an ordinary node: it can no longer be copied and
         // loses the palette's black colour.
-        if (copyedObj.IsPalette) {
-            copyedObj.IsPalette = false;
-            copyedObj.Copyable = false;
-            copyedObj.ResolveColors(true);
+        if (copy.IsPalette) {
+            copy.IsPalette = false;
+            copy.Copyable = false;
+            copy.ResolveColors(true);
         }
         // Zero marks the id as unassigned, so the copy gets a fresh id from the document on first
         // use and never shares the source's id.
-        copyedObj.GlobalId = 0;
+        copy.GlobalId = 0;
 
-        return copyedObj;
+        return copy;
     }
 
     #region gui
@@ -192,7 +192,7 @@ public class SourceNode : GoBasicNode, IServerModelItem, INode, IViewObject
         var strip = new ContextMenuStrip();
         var serverModelItem = (IServerModelItem)this;
         // Reading ItemId may assign GlobalId; with id 12 this gives "#TO65535:65010:12".
-        var identString = string.Format("#TO{0}:{1}:{2}", 65535, serverModelItem.ItemType, serverModelItem.ItemId);
+        var identString = string.Format("#TO{0}:{1}:{2}", Utils.GeneralSchemeId, serverModelItem.ItemType, serverModelItem.ItemId);
 
         var copyItem = new ToolStripMenuItem {Text = "Скопировать "+identString +" в буфер" };
         copyItem.Click += (s,ea) => IdToClipboardCommand(identString);
@@ -211,7 +211,7 @@ public class SourceNode : GoBasicNode, IServerModelItem, INode, IViewObject
 
     #region IServerModelItem
 
-    int IServerModelItem.ItemType { get { return 65010; } }
+    int IServerModelItem.ItemType { get { return ModelItemTypeIds.Source; } }
 
     int IServerModelItem.ItemId { get { return EnsureGlobalId(); } }
 
@@ -228,8 +228,8 @@ public class SourceNode : GoBasicNode, IServerModelItem, INode, IViewObject
         // Always written, even when TmStatusAdr is null, giving "#TC=".
         propList.Add("#TC=" + TmStatusAdr);
 
-        var jumps = Utils.ToServerModelValue(this.Links);
-        if(jumps.Count > 0) propList.Add("links=" + string.Join(",", jumps));
+        var links = Utils.ToServerModelValue(this.Links);
+        if(links.Count > 0) propList.Add("links=" + string.Join(",", links));
 
         return propList.Count == 0 ? null : propList.ToArray();
     }
