@@ -263,10 +263,7 @@ namespace TallaNix
 
             BinDir = AppDomain.CurrentDomain.BaseDirectory;
 
-            var dataRoot = DataRoot;
-            var ifaceDataPath = Path.Combine(dataRoot, "InterfaceQUANOVAN");
-
-            IfaceDataPath = ifaceDataPath;
+            IfaceDataPath = Path.Combine(DataRoot, "InterfaceQUANOVAN");
 
             // Offline test mode skips the server connection and only creates the local folders.
             if (!Program.IsOfflineTest) {
@@ -320,8 +317,7 @@ namespace TallaNix
         private void EnsureInitialDirectories() {
             Win32.CreateDirectory(IfaceDataPath, CfShare.cfsSAEO());
 
-            var settingsPath = Path.Combine(IfaceDataPath, "Settings");
-            Win32.CreateDirectory(settingsPath, CfShare.cfsSAEO());
+            Win32.CreateDirectory(GetSettingsPath(), CfShare.cfsSAEO());
 
             if (Program.IsOfflineTest)
                 return;
@@ -440,7 +436,7 @@ namespace TallaNix
                 EnsureInitialFiles();
                 InModelLoading = true;
             }
-            catch (Exception x) {
+            catch (Exception) {
                 // On failure the flags are reset on the UI thread before rethrowing; otherwise
                 // InOperation would stay set and block every later reload.
                 MainForm.Invoke(new MethodInvoker(DoReloadFinally));
@@ -534,9 +530,8 @@ namespace TallaNix
 
             if (_substationCollection == null) {
                 using (var loader = new Loader()) {
-                    var couples = loader.QuerySubstationList();
-                    var substationCollection = new SubstationCollection(couples);
-                    _substationCollection = substationCollection;
+                    var substations = loader.QuerySubstationList();
+                    _substationCollection = new SubstationCollection(substations);
                 }
             }
 
@@ -565,16 +560,16 @@ namespace TallaNix
                 var basePath = CfShare.GetBasePath(_cfsConnid);
                 var tmpPath = Path.Combine(basePath, "CfShare", srcPath, "scheme*_i.json");
 
-                int numItems;
-                string nometch;
+                int errCode;
+                string errString;
 
-                var lst = CfShare.cfsFFindItems(_cfsConnid, tmpPath, out nometch, out numItems);
+                var lst = CfShare.cfsFFindItems(_cfsConnid, tmpPath, out errString, out errCode);
                 if (lst != null) {
                     foreach (var v in lst) {
-                        var finfo = v.fname;
-                        var fRelPath = GetServerRelativeTmsPath(finfo);
-                        var dstFile = GetReplicaTmsPath(finfo);
-                        var rc = TryGetServerFile(fRelPath, dstFile);
+                        var fileName = v.fname;
+                        var fRelPath = GetServerRelativeTmsPath(fileName);
+                        var dstFile = GetReplicaTmsPath(fileName);
+                        TryGetServerFile(fRelPath, dstFile);
                     }
                 }
             }
@@ -587,12 +582,12 @@ namespace TallaNix
 
             var substationCollection = GetSubstationCollection(true, true, true);
 
-            var sectObjects = new JsonSerializer();
+            var serializer = new JsonSerializer();
 
             foreach (var fpath in targets) {
                 using (var sr = new StreamReader(fpath, System.Text.Encoding.GetEncoding(1251))) {
                     using (var reader = new JsonTextReader(sr)) {
-                        var v = sectObjects.Deserialize<SchemeInterface>(reader);
+                        var v = serializer.Deserialize<SchemeInterface>(reader);
                         var find = substationCollection.Find(v.GlobalId);
                         if (find == null) {
                             find = new Substation();
@@ -626,7 +621,7 @@ namespace TallaNix
             if (!Program.IsOfflineTest) {
                 foreach (var fpath in targets) {
                     var fname = Path.GetFileName(fpath);
-                    var rc = CfShare.TryFileDelete(_cfsConnid, GetServerRelativeTmsPath(fname));
+                    CfShare.TryFileDelete(_cfsConnid, GetServerRelativeTmsPath(fname));
                 }
             }
 
@@ -654,18 +649,18 @@ namespace TallaNix
                 var basePath = CfShare.GetBasePath(_cfsConnid);
                 var tmpPath = Path.Combine(basePath, "CfShare", srcPath, "xxsub*.xml");
 
-                int numItems;
-                string nometch;
+                int errCode;
+                string errString;
 
-                var lst = CfShare.cfsFFindItems(_cfsConnid, tmpPath, out nometch, out numItems);
+                var lst = CfShare.cfsFFindItems(_cfsConnid, tmpPath, out errString, out errCode);
                 if (lst != null) {
                     foreach (var v in lst) {
-                        var finfo = v.fname;
-                        var fRelPath = GetServerRelativeTmsPath(finfo);
-                        var dstFile = GetReplicaTmsPath(finfo);
+                        var fileName = v.fname;
+                        var fRelPath = GetServerRelativeTmsPath(fileName);
+                        var dstFile = GetReplicaTmsPath(fileName);
                         // The result of each copy is ignored; a file that failed to copy is simply
                         // missing from the local scan below.
-                        var rc = TryGetServerFile(fRelPath, dstFile);
+                        TryGetServerFile(fRelPath, dstFile);
                     }
                 }
             }
@@ -709,7 +704,7 @@ namespace TallaNix
             if (!Program.IsOfflineTest) {
                 foreach (var fpath in targets) {
                     var fname = Path.GetFileName(fpath);
-                    var rc = CfShare.TryFileDelete(_cfsConnid, GetServerRelativeTmsPath(fname));
+                    CfShare.TryFileDelete(_cfsConnid, GetServerRelativeTmsPath(fname));
                 }
             }
 
@@ -770,13 +765,13 @@ namespace TallaNix
                 InUserMode = false;
 
                 using (var loader = new Loader()) {
-                    var substationCatalog = loader.LoadDoc();
+                    var doc = loader.LoadDoc();
 
-                    if (substationCatalog != null) {
+                    if (doc != null) {
                         var docPosition = _docView.DocPosition;
                         var docScale = _docView.DocScale;
 
-                        _docView.SetDoc(substationCatalog);
+                        _docView.SetDoc(doc);
                         _docView.DocPosition = docPosition;
                         _docView.DocScale = docScale;
                     }
@@ -805,13 +800,13 @@ namespace TallaNix
                 InUserMode = false;
 
                 using (var loader = new Loader()) {
-                    var substationCowbell = loader.LoadDoc();
+                    var doc = loader.LoadDoc();
 
-                    if (substationCowbell != null) {
+                    if (doc != null) {
                         var docPosition = _docView.DocPosition;
                         var docScale = _docView.DocScale;
 
-                        _docView.SetDoc(substationCowbell);
+                        _docView.SetDoc(doc);
                         _docView.DocPosition = docPosition;
                         _docView.DocScale = docScale;
 
@@ -840,12 +835,12 @@ namespace TallaNix
                 InUserMode = false;
 
                 using (var loader = new Loader()) {
-                    var substationCowbell = loader.LoadDocForCheckpoint(checkpoint);
-                    if (substationCowbell != null) {
+                    var doc = loader.LoadDocForCheckpoint(checkpoint);
+                    if (doc != null) {
                         var docPosition = _docView.DocPosition;
                         var docScale = _docView.DocScale;
 
-                        _docView.SetDoc(substationCowbell);
+                        _docView.SetDoc(doc);
                         _docView.DocPosition = docPosition;
                         _docView.DocScale = docScale;
                     }

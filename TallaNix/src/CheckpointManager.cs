@@ -19,7 +19,7 @@ namespace TallaNix
         private readonly AppInfrastructure _infr;
         private readonly DocView _docView;
         private DateTime? _truncateDt;
-        private int _count01;
+        private int _savesSinceTruncate;
         private int _keepCount;
         private readonly List<CheckpointInfo> _lastpoints = new List<CheckpointInfo>();
 
@@ -64,7 +64,7 @@ namespace TallaNix
 
             // This counts saves since the last truncation, which TruncateFiles checks after 20
             // saves.
-            _count01++;
+            _savesSinceTruncate++;
         }
 
         public void TryRestoreDoc()
@@ -97,9 +97,9 @@ namespace TallaNix
 		    // Получаем список точек восстановления.
 		    // По нему выбираем и возвращаем пользователю.
 		    var items = new List<CheckpointInfo>();
-		    foreach (var fileName0 in fileNames)
+		    foreach (var filePath in fileNames)
 		    {
-		        var fileName = Path.GetFileNameWithoutExtension(fileName0);
+		        var fileName = Path.GetFileNameWithoutExtension(filePath);
 
 		        DateTime dt;
                 // Files whose names do not parse are skipped.
@@ -180,7 +180,7 @@ namespace TallaNix
 
 	    private bool NeedTruncateFiles()
         {
-            if (_count01 < 20)
+            if (_savesSinceTruncate < 20)
                 return false;
 
             return true;
@@ -189,7 +189,7 @@ namespace TallaNix
         private void TruncateFiles()
         {
             _truncateDt = DateTime.Now;
-            _count01 = 0;
+            _savesSinceTruncate = 0;
 
             var docPath = !Program.IsOfflineTest
                    ? _infr.GetReplicaTmsPath()

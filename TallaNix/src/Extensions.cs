@@ -102,12 +102,12 @@ namespace TallaNix
 
 		#endregion // ILink extensions
 
-		private static int FindVoltageCore(INodePort port, int linkMax, HashSet<object> danePorts, HashSet<object> doneLinks)
+		private static int FindVoltageCore(INodePort port, int linkMax, HashSet<object> donePorts, HashSet<object> doneLinks)
 		{
 			// Each port and link is visited once, which stops cycles in the diagram from recursing
 			// forever.
-			if (danePorts.Contains(port)) return 0;
-			danePorts.Add(port);
+			if (donePorts.Contains(port)) return 0;
+			donePorts.Add(port);
 			int voltage = port.GetVoltageInVolts();
 			if (voltage > 0) return voltage;
 			if (linkMax > 0)
@@ -126,7 +126,7 @@ namespace TallaNix
 					if (nextPort == null) continue;
 					// Each step over a link lowers linkMax by one; with linkMax 3 the search
 					// reaches at most three links away.
-					voltage = FindVoltageCore(nextPort, linkMax - 1, danePorts, doneLinks);
+					voltage = FindVoltageCore(nextPort, linkMax - 1, donePorts, doneLinks);
 					if (voltage > 0) return voltage;
 				}
 			}
@@ -138,7 +138,7 @@ namespace TallaNix
 				{
 					INodePort npt = pt as INodePort;
 					if (npt == null) continue;
-					voltage = FindVoltageCore(npt, linkMax, danePorts, doneLinks);
+					voltage = FindVoltageCore(npt, linkMax, donePorts, doneLinks);
 					if (voltage > 0) return voltage;
 				}
 			}

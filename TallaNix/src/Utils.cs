@@ -143,17 +143,17 @@ namespace TallaNix
 		/// </summary>
 		public static List<string> ToServerModelValue(IEnumerable<Northwoods.Go.IGoLink> links)
 		{
-			List<string> doubleValue = new List<string>();
+			List<string> ids = new List<string>();
 			foreach (Northwoods.Go.IGoLink link in links)
 			{ 
-				var lk = link as Model.Canvas.LinkBase;
-				if (lk == null) continue;
+				var linkBase = link as Model.Canvas.LinkBase;
+				if (linkBase == null) continue;
 				// A link merged into a united link reports the united link's id, so every part of
 				// it maps to the same value.
-				var i = lk.UnitedLink as IServerModelItem ?? lk;
-				doubleValue.Add(i.ItemId.ToString(CultureInfo.InvariantCulture));
+				var item = linkBase.UnitedLink as IServerModelItem ?? linkBase;
+				ids.Add(item.ItemId.ToString(CultureInfo.InvariantCulture));
 			}
-			return doubleValue;
+			return ids;
 		}
 
 		public static DataTable CreateLineTypeTable(bool withNone)

@@ -88,7 +88,7 @@ namespace TallaNix.Forms
 			{
 				f.Initialize(node, zone);
 
-				DialogResult dr = f.ShowDialog();
+				f.ShowDialog();
 			}
 		}
 

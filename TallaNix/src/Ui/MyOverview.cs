@@ -45,12 +45,6 @@ namespace TallaNix.Ui
         /// </summary>
         public override PointF LimitDocPosition(PointF p)
             {
-            // These reads have no effect on the result; the position is returned as given.
-            var viewSize = this.DocumentSize;
-            var docTopLeft = this.DocumentTopLeft;
-            var docPos = this.DocPosition;
-            var docExtent = this.DocExtentSize;
-
             // Returning p unchanged lets the overview scroll the observed view past the document
             // bounds, where the base class would clamp it.
             return p;

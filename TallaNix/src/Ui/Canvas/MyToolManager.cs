@@ -78,14 +78,14 @@ namespace TallaNix.Ui.Canvas
 						LinkBase l = o.TopLevelObject as LinkBase;
 						if (l != null)
 						{
-							GoObject o2 = l.GetUnitedLinkFarPort(e.DocPoint);
-							if (o2 != null)
+							GoObject farPort = l.GetUnitedLinkFarPort(e.DocPoint);
+							if (farPort != null)
 							{
 								// The far port is shown and selected, and the base handler is
 								// skipped so the click starts no other tool.
 								v.ShowConductingLinkage(l);
-								v.ScrollRectangleToVisible(o2.Bounds);
-								v.Selection.Select(o2);
+								v.ScrollRectangleToVisible(farPort.Bounds);
+								v.Selection.Select(farPort);
 								return;
 							}
 						}

@@ -37,13 +37,11 @@ namespace TallaNix.Ui.Canvas
 
 		public override void Undo()
 		{
-			var ev = EditToUndo;
 			base.Undo();
 		}
 
 		public override void Redo()
 		{
-			var ev = EditToRedo;
 			base.Redo();
 		}
 	}

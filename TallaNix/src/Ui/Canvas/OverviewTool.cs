@@ -102,13 +102,13 @@ namespace TallaNix.Ui.Canvas
             GoView view = base.View;
 
             // DocPoint was taken at the overview scale, before the scale is reset below.
-            PointF viewPt = evt.DocPoint;
+            PointF clickPt = evt.DocPoint;
             view.DocScale = 1.0F;
             // This must follow the reset so the visible size is in scale-1 document units.
             // Example: an 800x600 display and a click at (1000,500) give position (600,200).
             RectangleF r = view.ConvertViewToDoc(view.DisplayRectangle);
-            PointF docPt = new PointF(viewPt.X - 0.5F * r.Width,
-                                      viewPt.Y - 0.5F * r.Height);
+            PointF docPt = new PointF(clickPt.X - 0.5F * r.Width,
+                                      clickPt.Y - 0.5F * r.Height);
 
             view.DocPosition = docPt;
 
