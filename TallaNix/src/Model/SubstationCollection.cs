@@ -15,19 +15,18 @@ namespace TallaNix.Model {
 		private readonly Hashtable _hashtable;
 
 		public SubstationCollection(ICollection<Substation> items) {
-			var h = new Hashtable(items.Count);
+			_hashtable = new Hashtable(items.Count);
 			foreach (Substation it in items) {
 				int key = it.GlobalId;
 				// When nonzero ids repeat, the first item wins and the later ones are left out of
 				// the list too. Id 0 is not indexed, as in AddSubstation.
 				if (key != 0) {
-					if (h.ContainsKey(key))
+					if (_hashtable.ContainsKey(key))
 						continue;
-					h.Add(key, it);
+					_hashtable.Add(key, it);
 				}
 				base.Add(it);
 			}
-			_hashtable = h;
 		}
 
 		/// <summary>
